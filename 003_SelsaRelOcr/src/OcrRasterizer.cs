@@ -84,7 +84,7 @@ internal static class OcrRasterizer
         using var rendered = renderer.Render(
             new RenderRequest(request.SourceId, request.SourcePageIndex, quarterTurns, widthPixels, heightPixels,
                 RenderQuality.Sharp),
-            full: false,
+            keepPageLoaded: false,
             cancellationToken);
 
         // Sized for a tightly packed gray image, one byte per pixel with no row padding.

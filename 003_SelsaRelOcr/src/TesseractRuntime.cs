@@ -80,7 +80,7 @@ internal static class TesseractRuntime
     {
         try
         {
-            return new OcrAvailability(true, EnsureInitialized());
+            return new OcrAvailability(true, EnsureInitialized(), null);
         }
         catch (InvalidOperationException error)
         {
