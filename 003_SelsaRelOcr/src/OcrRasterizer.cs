@@ -83,7 +83,7 @@ internal static class OcrRasterizer
 
         using var rendered = renderer.Render(
             new RenderRequest(request.SourceId, request.SourcePageIndex, quarterTurns, widthPixels, heightPixels,
-                RenderQuality.Sharp),
+                RenderQuality.Full),
             keepPageLoaded: false,
             cancellationToken);
 

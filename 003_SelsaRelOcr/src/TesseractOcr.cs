@@ -219,7 +219,7 @@ public sealed class TesseractOcr : IPageOcr, IDisposable
             cacheHash = OcrResultCache.ComputeHash(key);
             if (_cache.TryGet(cacheHash, out string? cachedText, out int cachedConfidence))
             {
-                return new OcrPageResult(cachedText!, cachedConfidence, Cached: true, Error: null);
+                return new OcrPageResult(cachedText!, cachedConfidence, FromCache: true, Failure: null);
             }
         }
 
@@ -295,7 +295,7 @@ public sealed class TesseractOcr : IPageOcr, IDisposable
                 // Render failures that IsUnreadablePage accepts become a per-page note.
                 // ObjectDisposedException derives from InvalidOperationException and is excluded
                 // there, so it still propagates.
-                return new OcrPageResult(string.Empty, 0, Cached: false,
+                return new OcrPageResult(string.Empty, 0, FromCache: false,
                     "The page could not be rendered for OCR: " + ex.Message);
             }
 
@@ -303,7 +303,7 @@ public sealed class TesseractOcr : IPageOcr, IDisposable
             // no error.
             if (page.IsBlank)
             {
-                return new OcrPageResult(string.Empty, 0, Cached: false, Error: null);
+                return new OcrPageResult(string.Empty, 0, FromCache: false, Failure: null);
             }
 
             // Last cancellation check before the costly recognition call.
@@ -312,7 +312,7 @@ public sealed class TesseractOcr : IPageOcr, IDisposable
                 page.Pixels, page.Width, page.Height, page.Dpi, cancellationToken);
             if (unusable)
             {
-                return new OcrPageResult(string.Empty, 0, Cached: false,
+                return new OcrPageResult(string.Empty, 0, FromCache: false,
                     "Tesseract could not recognise the page image.");
             }
 
@@ -320,7 +320,7 @@ public sealed class TesseractOcr : IPageOcr, IDisposable
             // Empty text always reports 0 confidence, whatever the engine said; otherwise the
             // value is clamped to 0..100.
             int effective = normalized.Length == 0 ? 0 : Math.Clamp(confidence, 0, 100);
-            return new OcrPageResult(normalized, effective, Cached: false, Error: null);
+            return new OcrPageResult(normalized, effective, FromCache: false, Failure: null);
         }
         finally
         {
