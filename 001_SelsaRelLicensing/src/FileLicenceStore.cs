@@ -108,9 +108,9 @@ public sealed class FileLicenceStore : ILicenceStore
             var eulaAcceptedAt = eulaVersion is { Length: > 0 }
                 ? ReadTime(root, EulaAcceptedName)
                 : null;
-            state.Eula = eulaAcceptedAt is { } acceptedAt
+            state = state with { Eula = eulaAcceptedAt is { } acceptedAt
                 ? new EulaAcceptance(eulaVersion!, acceptedAt)
-                : null;
+                : null };
 
             return state;
         }
