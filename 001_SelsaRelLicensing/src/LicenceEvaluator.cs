@@ -13,6 +13,9 @@ internal static class LicenceEvaluator
     /// <summary>The product name a token must carry.</summary>
     internal const string Product = "SelsaRel";
 
+    /// <summary>How far a licence's issue time may lie ahead of this computer's clock before the licence reads as not for this time.</summary>
+    internal static readonly TimeSpan ClockTolerance = TimeSpan.FromHours(1);
+
     /// <summary>How long before a check-in deadline or a licence file's expiry the renewal is due.</summary>
     internal static readonly TimeSpan RenewalWindow = TimeSpan.FromDays(7);
 
@@ -76,6 +79,12 @@ internal static class LicenceEvaluator
         }
 
         var time = EffectiveTime(now, state);
+        if (claims.IssuedAt - time > ClockTolerance)
+        {
+            return new LicenceStatus(LicenceState.Invalid, claims, null, null, false,
+                "This licence was issued after the date this computer's clock shows. Set the clock right and try again.");
+        }
+
         if (claims.Edition == LicenceEdition.Trial)
         {
             return claims.ExpiresAt is { } trialEnd && time >= trialEnd
