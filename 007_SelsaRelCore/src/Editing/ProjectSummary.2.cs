@@ -470,9 +470,9 @@ public sealed class ProjectSummary
     {
         ArgumentNullException.ThrowIfNull(export);
         if (!export.ExportText) return "No text files";
-        // A null Ocr setting counts as TextLayerThenOcr, and any TextSource value not listed also
+        // A null Ocr setting counts as TextLayerWithOcrFallback, and any TextSource value not listed also
         // reads "text layer + OCR".
-        string origin = (export.Ocr?.Source ?? TextSource.TextLayerThenOcr) switch
+        string origin = (export.Ocr?.Source ?? TextSource.TextLayerWithOcrFallback) switch
         {
             TextSource.OcrAll => "OCR every page",
             TextSource.TextLayerOnly => "text layer only",
@@ -515,7 +515,7 @@ public sealed class ProjectSummary
         // With no included pages, no numbering is computed, which also avoids asking for ordinal
         // -1 below.
         if (index.IncludedPageCount == 0)
-            return new(name, schema.Level, isPrimary, NumberingRangeState.NoPages, "", "", Reason: null);
+            return new(name, schema.Level, isPrimary, NumberingRangeState.NoPages, "", "", Problem: null);
         try
         {
             // Only the first and last production ordinals (0 and IncludedPageCount - 1) are looked
@@ -526,7 +526,7 @@ public sealed class ProjectSummary
             // An empty id at either end marks the set Failed with a fixed reason rather than
             // showing half a range.
             return first.Length > 0 && last.Length > 0
-                ? new(name, schema.Level, isPrimary, NumberingRangeState.Numbered, first, last, Reason: null)
+                ? new(name, schema.Level, isPrimary, NumberingRangeState.Numbered, first, last, Problem: null)
                 : new NumberingSetSummary(name, schema.Level, isPrimary, NumberingRangeState.Failed, "", "", "the numbering gave a page no id");
         }
         catch (Exception ex)

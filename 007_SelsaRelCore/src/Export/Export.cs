@@ -12,7 +12,7 @@ using SelsaRel.Core.Editing;
 using SelsaRel.Core.Model;
 
 /// <summary>The delimited layout of a load file as recorded in the manifest.</summary>
-internal sealed record ManifestDelimitedLayout(bool HeaderRow, string Field, string Quote, string Newline);
+internal sealed record ManifestDelimitedLayout(bool HeaderRow, string Field, string Quote, string? Newline);
 
 /// <summary>One delimited load file recorded in the manifest rendering.</summary>
 internal sealed record ManifestLoadFile(
@@ -20,9 +20,9 @@ internal sealed record ManifestLoadFile(
     string Path,
     string Encoding,
     bool ByteOrderMark,
-    ManifestDelimitedLayout Delimited,
+    ManifestDelimitedLayout? Delimited,
     long Length,
-    byte[] Sha256);
+    byte[]? Sha256);
 
 /// <summary>
 /// Everything the export manifest rendering reads.

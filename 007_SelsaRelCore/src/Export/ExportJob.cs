@@ -11,7 +11,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SelsaRel.Core.Editing;
-using SelsaRel.Core.Load;
 using SelsaRel.Core.Model;
 using SelsaRel.Core.Numbering;
 using SelsaRel.Core.Unitization;

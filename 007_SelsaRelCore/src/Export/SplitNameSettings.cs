@@ -28,8 +28,8 @@ public sealed class SplitNameSettings
     [JsonPropertyName("NamesVersion")]
     internal int NamesVersion { get => AutomaticNamesVersion; set => NamesVersionRead = value; }
 
-    /// <summary>The naming layout, or <c>null</c> when none is set.</summary>
-    public SplitNameLayout? Layout { get; set; }
+    /// <summary>The naming layout; flat unless set.</summary>
+    public SplitNameLayout Layout { get; set; }
 
     /// <summary>Write the concatenation of each split's retained pages into <see cref="CombinedFileName"/>.</summary>
     public bool WriteCombinedPdf { get; set; }

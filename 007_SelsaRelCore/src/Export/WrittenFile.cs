@@ -14,7 +14,7 @@ namespace SelsaRel.Core.Export;
 /// </summary>
 /// <param name="Length">The file's size in bytes, or -1 when unknown.</param>
 /// <param name="Sha256">The SHA-256 digest of the file, or null when it wasn't computed.</param>
-public readonly record struct WrittenFile(long Length, byte[] Sha256)
+public readonly record struct WrittenFile(long Length, byte[]? Sha256 = null)
 {
     /// <summary>The produced pages whose Bates numbers don't fit across the page, or null/empty.</summary>
     public IReadOnlyList<int>? StampsNotFitting { get; init; }

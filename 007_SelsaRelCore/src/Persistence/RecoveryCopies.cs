@@ -577,7 +577,7 @@ public sealed class FolderNotAnsweringException(string folder, TimeSpan timeout)
 }
 
 /// <summary>Thrown by the writer: a copy is already here and could not be retired.</summary>
-public sealed class RecoveryCopyInTheWayException(string copyPath, DateTime? writtenUtc, Exception inner)
+public sealed class RecoveryCopyInTheWayException(string copyPath, DateTime? writtenUtc, Exception? inner = null)
     : IOException($"A recovery copy is already at '{copyPath}' and could not be retired.", inner)
 {
     /// <summary>

@@ -1,0 +1,10 @@
+namespace SelsaRel.Core.Persistence;
+
+/// <summary>What a <see cref="ProjectWriteQueue"/> job writes.</summary>
+public enum ProjectWriteKind
+{
+    Save,
+    AutoSave,
+    Recovery,
+    DeleteRecovery,
+}
