@@ -152,6 +152,16 @@ namespace SelsaRel.Updates
                 }
             }
 
+            /// <summary>The full path of the process's image, or null when the query fails.</summary>
+            private static unsafe string? ImagePath(nint handle)
+            {
+                // 32,767 characters is the longest path Windows hands back.
+                var buffer = new char[32768];
+                var size = (uint)buffer.Length;
+                fixed (char* first = buffer)
+                    return QueryFullProcessImageNameW(handle, 0, first, &size) != 0 ? new string(first, 0, (int)size) : null;
+            }
+
             /// <summary>The process's command line, or null when the query can't produce one (the process went away, or its query is refused).</summary>
             private static unsafe string? CommandLine(nint handle)
             {

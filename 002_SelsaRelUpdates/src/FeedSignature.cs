@@ -128,12 +128,5 @@ namespace SelsaRel.Updates
             && fileName.Length > "releases.".Length + ".json".Length;
     }
 
-    /// A feed signature verification failure, classified.
-    internal sealed class FeedSignatureException : Exception
-    {
-        public FeedSignatureException(FeedSignatureFailure failure, string message) : base(message) => Failure = failure;
-        public FeedSignatureFailure Failure { get; }
-    }
-
     internal sealed record FeedSignatureCheck(string KeyId, long Sequence);
 }

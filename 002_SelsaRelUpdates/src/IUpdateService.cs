@@ -29,7 +29,7 @@ public interface IUpdateService : System.ComponentModel.INotifyPropertyChanged, 
     UpdateUnsupportedReason UnsupportedReason { get; }
 
     /// <summary>Null when there's nothing to offer: no feed, no check yet, or the app is current.</summary>
-    UpdateOffer Offer { get; }
+    UpdateOffer? Offer { get; }
 
     /// <summary>0–100 while Downloading; 0 otherwise.</summary>
     int DownloadPercent { get; }
@@ -70,7 +70,7 @@ public interface IUpdateService : System.ComponentModel.INotifyPropertyChanged, 
     /// Reading the queue is the caller's business: the service stays free of anything that might be
     /// executing, so this must not start work that isn't already underway.
     /// </summary>
-    RestartBlock GetRestartBlock();
+    RestartBlock? GetRestartBlock();
 
     /// <summary>
     /// Arranges for the staged update to be applied after exit, restarting the app with

@@ -93,8 +93,8 @@ internal static class UpdateErrors
     public static (UpdateCheckOutcome Outcome, string Message) ForCheck(Exception exception) => exception switch
     {
         FeedSignatureException => (UpdateCheckOutcome.Refused, FeedNotSigned),
-        UpdateEngineException { Failure: UpdateEngineFailure.NotInstalled } => (UpdateCheckOutcome.Failed, NotInstalled),
-        UpdateEngineException { Failure: UpdateEngineFailure.MalformedFeed } => (UpdateCheckOutcome.Refused, FeedUnreadable),
+        UpdateEngineException { Reason: UpdateEngineFailure.NotInstalled } => (UpdateCheckOutcome.Failed, NotInstalled),
+        UpdateEngineException { Reason: UpdateEngineFailure.MalformedFeed } => (UpdateCheckOutcome.Refused, FeedUnreadable),
         UpdateEngineException => (UpdateCheckOutcome.Failed, CheckFailed),
         HttpRequestException { StatusCode: HttpStatusCode.ProxyAuthenticationRequired } => (UpdateCheckOutcome.Unreachable, ProxySignIn),
         HttpRequestException { StatusCode: HttpStatusCode status } => (UpdateCheckOutcome.Unreachable, $"The update server didn't answer properly (HTTP {(int)status})."),
@@ -108,10 +108,10 @@ internal static class UpdateErrors
     /// </summary>
     public static string ForDownload(Exception exception) => exception switch
     {
-        UpdateEngineException { Failure: UpdateEngineFailure.NotInstalled } => NotInstalled,
-        UpdateEngineException { Failure: UpdateEngineFailure.Damaged } => DownloadDamaged,
-        UpdateEngineException { Failure: UpdateEngineFailure.Busy } => DownloadBusy,
-        UpdateEngineException { Failure: UpdateEngineFailure.PackageUnchecked } => DownloadUnchecked,
+        UpdateEngineException { Reason: UpdateEngineFailure.NotInstalled } => NotInstalled,
+        UpdateEngineException { Reason: UpdateEngineFailure.Damaged } => DownloadDamaged,
+        UpdateEngineException { Reason: UpdateEngineFailure.Busy } => DownloadBusy,
+        UpdateEngineException { Reason: UpdateEngineFailure.PackageUnchecked } => DownloadUnchecked,
         UpdateEngineException => DownloadFailed,
         HttpRequestException { StatusCode: HttpStatusCode.ProxyAuthenticationRequired } => ProxySignIn,
         HttpRequestException { StatusCode: HttpStatusCode status } => $"The update server didn't send the update (HTTP {(int)status}). Try again later.",

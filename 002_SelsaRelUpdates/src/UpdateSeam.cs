@@ -1,12 +1,5 @@
 namespace SelsaRel.Updates;
 
-/// <summary>The decision behind what the main window should say about updates.</summary>
-public enum UpdateNoticeKind
-{
-    /// <summary>A newer version is out there.</summary>
-    UpdateAvailable,
-}
-
 /// <summary>A newer version, as far as the feed says.</summary>
 public sealed record UpdateOffer(string Version, long DownloadBytes, string NotesMarkdown);
 

@@ -11,7 +11,6 @@
  */
 using System.ComponentModel;
 using System.IO;
-using SelsaRel.Updates.Internal;
 
 namespace SelsaRel.Updates;
 
@@ -222,7 +221,7 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
         // Single-threaded here (the constructor has not returned, so nothing else can see this
         // yet: the one place in this class that writes the snapshot fields without the lock).
         _state = UpdateState.Ready;
-        _offer = new UpdateOffer(staged.Version, staged.Size, staged.NotesMarkdown);
+        _offer = new UpdateOffer(staged.Version, staged.PackageBytes, staged.Notes);
         UpdateLog.Info($"SelsaRel {staged.Version} is downloaded and waiting for a restart.");
         // Assigned here only; with no usable staged package the property keeps its default
         // completed task.
@@ -975,7 +974,7 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
                 _percent = 0;
             });
         }
-        catch (UpdateEngineException failure) when (failure.Failure == UpdateEngineFailure.PackageRejected)
+        catch (UpdateEngineException failure) when (failure.Reason == UpdateEngineFailure.PackageRejected)
         {
             // the engine refused the downloaded package: its version isn't offered again in this
             // process
@@ -1056,7 +1055,7 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
             if (_state is not (UpdateState.Idle or UpdateState.Available) ||
                 _refusedVersions.Contains(staged.Version)) return;
             _state = UpdateState.Ready;
-            _offer = new UpdateOffer(staged.Version, staged.Size, staged.NotesMarkdown);
+            _offer = new UpdateOffer(staged.Version, staged.PackageBytes, staged.Notes);
             _lastError = "";
             adopted = true;
         });
@@ -1241,7 +1240,7 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
         var elapsed = _time.GetUtcNow() - new DateTimeOffset(DateTime.SpecifyKind(last, DateTimeKind.Utc));
         // A last check recorded 10 minutes in the future gives a negative elapsed time, so the
         // check is due at once rather than waiting past a full interval.
-        return elapsed is < TimeSpan.Zero or >= UpdateConstants.CheckInterval
+        return elapsed < TimeSpan.Zero || elapsed >= UpdateConstants.CheckInterval
             ? TimeSpan.Zero
             : UpdateConstants.CheckInterval - elapsed;
     }
@@ -1319,7 +1318,7 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
         UpdateVersion.TryGetMajor(version, out var major) && major == _major;
 
     private static UpdateOffer ToOffer(EngineOffer offer) =>
-        new(offer.Version, offer.DownloadBytes, offer.NotesMarkdown);
+        new(offer.Version, offer.DownloadBytes, offer.Notes);
 
     /// <summary>A copy of the snapshot fields; callers hold <c>_gate</c>.</summary>
     private Snapshot Snap() => new(_state, _offer, _percent, _lastError);

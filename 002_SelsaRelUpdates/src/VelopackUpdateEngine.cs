@@ -76,13 +76,16 @@ internal sealed class VelopackUpdateEngine : IUpdateEngine
         int majorVersion,
         string appVersion,
         bool isDebugBuild,
-        PackageVerdictCache packages)
+        PackageVerdictCache packages,
+        FeedSignatureVerifier? verifier = null,
+        IVelopackLocator? installLocator = null)
     {
         // Reuses a locator already set for the process, otherwise builds the platform default that
-        // logs to the update log; the manager and the engine then share it.
-        IVelopackLocator locator = VelopackLocator.IsCurrentSet
+        // logs to the update log; the manager and the engine then share it. A given locator and
+        // verifier (a test install folder, a test key ring) take the place of both.
+        IVelopackLocator locator = installLocator ?? (VelopackLocator.IsCurrentSet
             ? VelopackLocator.Current
-            : VelopackLocator.CreateDefaultForPlatform(logger: UpdateLog.VelopackLogger);
+            : VelopackLocator.CreateDefaultForPlatform(logger: UpdateLog.VelopackLogger));
 
         string? id = locator.AppId;
         // A different packId is only logged, compared case-insensitively, and the engine is still
@@ -94,7 +97,7 @@ internal sealed class VelopackUpdateEngine : IUpdateEngine
 
         // The downloader gets the running version and a signature verifier chosen by build type
         // and channel, and SimpleWebSource fetches the feed and the packages through it.
-        var downloader = new UpdateDownloader(appVersion, FeedSignatureVerifier.CreateDefault(isDebugBuild, channel));
+        var downloader = new UpdateDownloader(appVersion, verifier ?? FeedSignatureVerifier.CreateDefault(isDebugBuild, channel));
         // Prereleases pass the filter only when the running version is itself a prerelease.
         var source = new SameMajorSource(
             new SimpleWebSource(feed, downloader),
@@ -433,7 +436,8 @@ internal sealed class CheckedUpdateManager : UpdateManager
 /// A package refusal shaped as a Velopack checksum failure, carrying the check result so
 /// DownloadAsync can tell Invalid from CouldNotCheck.
 /// </summary>
-internal sealed class PackageRejectedException : ChecksumFailedException
+internal sealed class PackageRejectedException(string packagePath, PackageCheckResult result)
+    : ChecksumFailedException(packagePath, $"The package check refused it ({result.Verdict}): {result.Detail}")
 {
-    public PackageCheckResult Result { get; }
+    public PackageCheckResult Result { get; } = result;
 }
