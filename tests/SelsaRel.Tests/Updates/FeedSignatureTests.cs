@@ -20,14 +20,15 @@ public class FeedSignatureTests
     }
 
     [Theory]
-    [InlineData(FeedSignatureFailure.Mismatch)]
-    [InlineData(FeedSignatureFailure.Missing)]
-    [InlineData(FeedSignatureFailure.WrongChannel)]
-    [InlineData(FeedSignatureFailure.UnknownKey)]
-    [InlineData(FeedSignatureFailure.DevelopmentKeyRefused)]
-    [InlineData(FeedSignatureFailure.Replayed)]
-    public async Task A_feed_is_refused_with_its_failure(FeedSignatureFailure expected)
+    [InlineData(nameof(FeedSignatureFailure.Mismatch))]
+    [InlineData(nameof(FeedSignatureFailure.Missing))]
+    [InlineData(nameof(FeedSignatureFailure.WrongChannel))]
+    [InlineData(nameof(FeedSignatureFailure.UnknownKey))]
+    [InlineData(nameof(FeedSignatureFailure.DevelopmentKeyRefused))]
+    [InlineData(nameof(FeedSignatureFailure.Replayed))]
+    public async Task A_feed_is_refused_with_its_failure(string failure)
     {
+        var expected = Enum.Parse<FeedSignatureFailure>(failure);
         await using var feed = await TestFeed.StartAsync();
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var signed = feed.Publish(7, [feed.Package("4.4.0")],

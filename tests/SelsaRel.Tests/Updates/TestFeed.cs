@@ -5,7 +5,6 @@
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using SelsaRel.Stubs.UpdateFeed;
 using SelsaRel.Updates;
@@ -67,7 +66,7 @@ internal sealed class TestFeed : IAsyncDisposable
         var feed = JsonSerializer.SerializeToUtf8Bytes(new { Assets = assets });
         File.WriteAllBytes(Path.Combine(FeedFolder, FeedName), feed);
         File.WriteAllText(Path.Combine(FeedFolder, FeedName + FeedSignature.FileSuffix),
-            FeedSignature.Create(feed, keyId, key ?? _key, channel, sequence), Encoding.UTF8);
+            FeedSignature.Create(feed, keyId, key ?? _key, channel, sequence));
         return feed;
     }
 
