@@ -53,7 +53,7 @@ internal enum FeedSignatureFailure
     /// <summary>The signature file (or the bulletin's embedded JSON) doesn't parse.</summary>
     Malformed,
 
-    /// <summary>A <c>bulletin-version</c> other than 1.</summary>
+    /// <summary>A format version (<c>v</c>) other than <see cref="FeedSignature.FormatVersion"/>.</summary>
     UnsupportedFormat,
 
     /// <summary>A hash or signature algorithm this build doesn't implement.</summary>
