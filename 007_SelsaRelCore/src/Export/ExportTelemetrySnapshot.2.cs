@@ -10,14 +10,15 @@ public sealed partial record ExportTelemetrySnapshot
     public bool Lists(ExportStep step) => Steps.Any(timing => timing.Step == step);
 
     /// <summary>
-    /// The step's tally and the count it is heading for: sources read of those planned, PDF files
-    /// written, text pages settled, load-file records written, portfolio files embedded. Steps
-    /// without a tally give (0, 0).
+    /// The step's tally and the count it is heading for: sources read of those planned, pages
+    /// written into PDFs, text pages settled, load-file records written, the one combined PDF,
+    /// portfolio files embedded. Steps without a tally give (0, 0).
     /// </summary>
     public (int Done, int Estimate) Progress(ExportStep step) => step switch
     {
         ExportStep.Sources => (SourcesRead, Sources),
-        ExportStep.Pdfs => (PdfFilesWritten, PdfFiles),
+        ExportStep.Pdfs => (PdfPagesWritten, Pages),
+        ExportStep.Combine => (Timing(step)?.Duration is null ? 0 : 1, 1),
         ExportStep.Text => (TextPagesDone, Pages),
         ExportStep.LoadFiles => (LoadFileRecords, Documents),
         ExportStep.Portfolio => (PortfolioFilesEmbedded, PortfolioFiles),

@@ -3,8 +3,9 @@
  * page, cleaned for Windows, or else after its source file. With a folder per source the folder is
  * the source's name. Names must be unique within their folder, ignoring case: typed names are
  * reserved first, then each clash gets a counter, "Name (2)", so a source split into several
- * unnamed documents gives "Contract", "Contract (2)" and so on. Only a typed name that had to
- * change counts as adjusted.
+ * unnamed documents gives "Contract", "Contract (2)" and so on. Such a split continuation is not
+ * an adjustment; a name numbered for clashing with another source's or a typed name is, and so is
+ * a typed name that had to be cleaned.
  */
 using System.Globalization;
 using System.Text;
@@ -30,7 +31,7 @@ public static class SplitNaming
         bool folderPerSource = settings?.Layout == SplitNameLayout.FolderPerSource;
         var documents = index.Documents;
 
-        var wanted = new (string Name, string Folder, bool Typed, string? Problem)[documents.Count];
+        var wanted = new (string Name, string Folder, bool Typed, string? Problem, int Source)[documents.Count];
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (int d = 0; d < documents.Count; d++)
         {
@@ -39,27 +40,33 @@ public static class SplitNaming
             string folder = folderPerSource ? fallback : "";
             string? problem = null;
             string typed = titleIsName ? CleanTyped(first.Title, out problem) : "";
-            wanted[d] = typed.Length > 0 ? (typed, folder, true, problem) : (fallback, folder, false, null);
+            wanted[d] = typed.Length > 0 ? (typed, folder, true, problem, first.SourceId) : (fallback, folder, false, null, first.SourceId);
             if (wanted[d].Typed)
                 taken.Add(Key(folder, typed));
         }
 
         var names = new DocumentName[documents.Count];
         var issued = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // The source of the first unnamed document issued under each name: its later parts continue it.
+        var firstSource = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         for (int d = 0; d < documents.Count; d++)
         {
-            var (name, folder, typed, problem) = wanted[d];
+            var (name, folder, typed, problem, source) = wanted[d];
             string written = name;
             // A typed name keeps its reservation unless an earlier document already holds it; an
             // untyped one also steps over names typed further on.
             for (int count = 2; issued.Contains(Key(folder, written)) || (!typed && taken.Contains(Key(folder, written))); count++)
                 written = name + " (" + count.ToString(CultureInfo.InvariantCulture) + ")";
             issued.Add(Key(folder, written));
-            bool renamed = !string.Equals(written, name, StringComparison.Ordinal);
-            string note = renamed && typed
+            bool continuation = !typed && !taken.Contains(Key(folder, name))
+                && firstSource.GetValueOrDefault(Key(folder, name), source) == source;
+            if (!typed)
+                firstSource.TryAdd(Key(folder, name), source);
+            bool adjusted = !string.Equals(written, name, StringComparison.Ordinal) && !continuation;
+            string note = adjusted
                 ? $"Renamed from “{name}”: another document {(folder.Length > 0 ? "in its folder " : "")}has that name."
                 : problem ?? "";
-            names[d] = new DocumentName(d, written, folder, typed, typed && (renamed || problem != null), note);
+            names[d] = new DocumentName(d, written, folder, typed, adjusted || problem != null, note);
         }
         return names;
     }

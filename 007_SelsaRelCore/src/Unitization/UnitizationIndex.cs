@@ -15,16 +15,19 @@ namespace SelsaRel.Core.Unitization;
 public sealed class UnitizationIndex
 {
     private readonly int[] _documentOfPage;
+    /// <summary>The document holding each page or, for an excluded page, the last one before it.</summary>
+    private readonly int[] _documentAtOrBefore;
     private readonly int[] _ordinalOfPage;
     private readonly int[] _pageAtOrdinal;
     private readonly BreakType[] _effective;
     private readonly DocumentUnit[] _documents;
     private readonly FamilyUnit[] _families;
 
-    private UnitizationIndex(int[] documentOfPage, int[] ordinalOfPage, int[] pageAtOrdinal, BreakType[] effective,
-        DocumentUnit[] documents, FamilyUnit[] families)
+    private UnitizationIndex(int[] documentOfPage, int[] documentAtOrBefore, int[] ordinalOfPage, int[] pageAtOrdinal,
+        BreakType[] effective, DocumentUnit[] documents, FamilyUnit[] families)
     {
         _documentOfPage = documentOfPage;
+        _documentAtOrBefore = documentAtOrBefore;
         _ordinalOfPage = ordinalOfPage;
         _pageAtOrdinal = pageAtOrdinal;
         _effective = effective;
@@ -43,6 +46,7 @@ public sealed class UnitizationIndex
     {
         ArgumentNullException.ThrowIfNull(pages);
         var documentOfPage = new int[pages.Count];
+        var documentAtOrBefore = new int[pages.Count];
         var ordinalOfPage = new int[pages.Count];
         var effective = new BreakType[pages.Count];
         var included = new List<int>(pages.Count);
@@ -53,6 +57,7 @@ public sealed class UnitizationIndex
         for (var i = 0; i < pages.Count; i++)
         {
             var page = pages[i];
+            documentAtOrBefore[i] = documentPages.Count - 1;
             if (page.Excluded)
             {
                 documentOfPage[i] = -1;
@@ -72,7 +77,7 @@ public sealed class UnitizationIndex
                 documentFamily.Add(familyFirst.Count - 1);
             }
 
-            documentOfPage[i] = documentPages.Count - 1;
+            documentOfPage[i] = documentAtOrBefore[i] = documentPages.Count - 1;
             ordinalOfPage[i] = included.Count;
             documentPages[^1].Add(i);
             included.Add(i);
@@ -97,7 +102,7 @@ public sealed class UnitizationIndex
             families[f] = new FamilyUnit(f, first, last, pageCount, documents[first].FirstProductionOrdinal);
         }
 
-        return new UnitizationIndex(documentOfPage, ordinalOfPage, included.ToArray(), effective, documents, families);
+        return new UnitizationIndex(documentOfPage, documentAtOrBefore, ordinalOfPage, included.ToArray(), effective, documents, families);
     }
 
     /// <summary>The document holding the page, or -1 for an excluded page.</summary>
@@ -121,13 +126,7 @@ public sealed class UnitizationIndex
 
     /// <summary>The document holding the page or, for an excluded page, the last one before it;
     /// -1 when there is none.</summary>
-    public int FindDocumentAtOrBefore(int pageIndex)
-    {
-        for (var i = Math.Min(pageIndex, PageCount - 1); i >= 0; i--)
-            if (_documentOfPage[i] >= 0)
-                return _documentOfPage[i];
-        return -1;
-    }
+    public int FindDocumentAtOrBefore(int pageIndex) => _documentAtOrBefore[pageIndex];
 
     /// <summary>The family of <see cref="FindDocumentAtOrBefore"/>, or -1.</summary>
     public int FindFamilyAtOrBefore(int pageIndex)

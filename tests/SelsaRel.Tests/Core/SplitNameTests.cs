@@ -42,14 +42,17 @@ public sealed class SplitNameTests
         session.SetBreak(0, BreakType.Document);
         session.SetBreak(2, BreakType.Document);
         session.SetBreak(4, BreakType.Document);
+
+        // A source split into unnamed parts continues its name; that is no adjustment.
+        Assert.Equal(["Contract", "Contract (2)", "Contract (3)"], session.DocumentNames.Select(n => n.Name));
+        Assert.DoesNotContain(session.DocumentNames, n => n.WasAdjusted);
+
+        // A typed name keeps its spelling; the unnamed documents step round it and are adjusted.
         session.SetTitle(4, "contract");
-
         var names = session.DocumentNames;
-
-        // The typed name keeps its spelling; the unnamed documents step round it.
         Assert.Equal(["Contract (2)", "Contract (3)", "contract"], names.Select(n => n.Name));
         Assert.Equal([false, false, true], names.Select(n => n.IsTyped));
-        Assert.DoesNotContain(names, n => n.WasAdjusted);
+        Assert.Equal([true, true, false], names.Select(n => n.WasAdjusted));
     }
 
     [Fact]

@@ -1,0 +1,38 @@
+using System.Text.Json;
+using SelsaRel.Core.Editing;
+using SelsaRel.Core.Export;
+
+namespace SelsaRel.Tests.Core;
+
+/// <summary>The export's preflight, and the manifest schema it ships.</summary>
+public sealed class ExportValidationTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("selsarel-validate-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Fact]
+    public void MissingOutputFolderBlocksAndAValidProjectHasNothingThatBlocks()
+    {
+        string source = Path.Combine(_folder, "a.pdf");
+        File.WriteAllText(source, "the preflight only looks for the file");
+        var session = new ProjectSession();
+        session.AddSource(source, 2, 40, DateTime.UnixEpoch, null, breakAtFirstPage: true);
+        session.Project.Export.OutputFolder = Path.Combine(_folder, "out");
+        session.Project.Export.Ocr.Source = TextSource.TextLayerOnly;     // no OCR engine here
+
+        var valid = ExportValidator.Validate(session.CreateSnapshot(), hasTextExtractor: true, ocr: null, hasMetadataReader: false);
+        Assert.False(valid.HasErrors, string.Join(" | ", valid.Errors.Select(e => e.Message)));
+
+        session.Project.Export.OutputFolder = "";
+        var missing = ExportValidator.Validate(session.CreateSnapshot(), hasTextExtractor: true, ocr: null, hasMetadataReader: false);
+        Assert.Equal(IssueSeverity.Error, Assert.Single(missing.Issues, i => i.Message == "Choose an output folder.").Severity);
+    }
+
+    [Fact]
+    public void ManifestSchemaIsEmbeddedUnderItsId()
+    {
+        using var schema = JsonDocument.Parse(ProductionManifest.GetSchemaJson());
+        Assert.Equal(ProductionManifest.SchemaId, schema.RootElement.GetProperty("$id").GetString());
+    }
+}
