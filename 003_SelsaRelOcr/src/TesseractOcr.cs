@@ -166,7 +166,7 @@ public sealed class TesseractOcr : IPageOcr, IDisposable
         ArgumentNullException.ThrowIfNull(settings);
         // This text source needs neither the runtime nor the models.
         if (settings.Source is
-            TextSource.SelsaRelText)
+            TextSource.TextLayerOnly)
         {
             return null;
         }
