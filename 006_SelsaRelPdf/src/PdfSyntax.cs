@@ -30,10 +30,10 @@ internal sealed class PdfSyntax
     /// </summary>
     private readonly bool _complete;
 
-    public PdfSyntax(byte[] data, bool complete)
+    public PdfSyntax(byte[] data, bool windowIsComplete)
     {
         _bytes = data;
-        _complete = complete;
+        _complete = windowIsComplete;
         Position = 0;
     }
 

@@ -1,5 +1,5 @@
 /*
- * Defines the two render quality levels and the reasons a document may fail to open.
+ * Defines the render quality levels and the reasons a document may fail to open.
  */
 namespace SelsaRel.Pdf
 {
@@ -7,6 +7,8 @@ namespace SelsaRel.Pdf
     {
         Thumbnail,
         Full,
+        /// <summary>Exact pixels for recognition: no annotations, limited image cache.</summary>
+        Sharp,
     }
 
     public enum PdfOpenError
@@ -16,5 +18,7 @@ namespace SelsaRel.Pdf
         BadFormat,
         UnsupportedSecurity,
         Unknown,
+        /// <summary>A load that failed without a reason reported with it.</summary>
+        LoadFailed,
     }
 }

@@ -13,6 +13,36 @@ namespace SelsaRel.Pdf.Interop
 {
     internal static class PdfSaver
     {
+        /// <summary>
+        /// Writes <paramref name="document"/> to <paramref name="stream"/> as a complete copy. Must be
+        /// called under <see cref="PdfiumLibrary.Enter()"/>. An exception the stream threw is
+        /// rethrown as it was; a save PDFium refuses on its own raises an IOException.
+        /// </summary>
+        public static unsafe void Save(IntPtr document, System.IO.Stream stream)
+        {
+            ArgumentNullException.ThrowIfNull(stream);
+            var state = new SaveState(stream);
+            var handle = GCHandle.Alloc(state);
+            try
+            {
+                var fileWrite = new FileWrite
+                {
+                    Version = 1,
+                    WriteBlock = &WriteBlock,
+                    State = GCHandle.ToIntPtr(handle),
+                };
+                int saved = PdfiumNative.FPDF_SaveAsCopy(document, &fileWrite, new CULong(0));
+                if (state.Error is not null)
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(state.Error);
+                if (saved == 0)
+                    throw new System.IO.IOException("PDFium could not save the document.");
+            }
+            finally
+            {
+                handle.Free();
+            }
+        }
+
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
         private static unsafe int WriteBlock(FileWrite* self, void* data, CULong size)
         {
