@@ -47,7 +47,7 @@ public sealed class PdfiumProductionWriter : IPdfProductionWriter
 
     /// <summary>
     /// Convenience overloads chain down to the full one, defaulting to no metadata, no hashes and
-    /// StampCheck.None; with StampCheck.None, FinishPageLocked reads back every page that gets
+    /// StampCheck.EveryPage; with StampCheck.EveryPage, FinishPageLocked reads back every page that gets
     /// stamps.
     /// </summary>
     public void WriteDocument(string outputPath, IReadOnlyList<ProductionPage> pages, CancellationToken cancellationToken = default) =>
@@ -57,7 +57,7 @@ public sealed class PdfiumProductionWriter : IPdfProductionWriter
         WriteDocument(outputPath, pages, metadata, FileHashes.None, cancellationToken);
 
     public WrittenFile WriteDocument(string outputPath, IReadOnlyList<ProductionPage> pages, PdfMetadataPlan? metadata, FileHashes hashes, CancellationToken cancellationToken) =>
-        WriteDocument(outputPath, pages, metadata, hashes, StampCheck.None, cancellationToken);
+        WriteDocument(outputPath, pages, metadata, hashes, StampCheck.EveryPage, cancellationToken);
 
     public WrittenFile WriteDocument(string outputPath, IReadOnlyList<ProductionPage> pages, PdfMetadataPlan? metadata, FileHashes hashes, StampCheck stampCheck, CancellationToken cancellationToken)
     {
@@ -142,7 +142,7 @@ public sealed class PdfiumProductionWriter : IPdfProductionWriter
                 try
                 {
                     int batch = ImportBatch(tempDoc, pages, start, allPrivate, imported,
-                        stampCheck == StampCheck.Strict, out var batchReader);
+                        stampCheck == StampCheck.AtRiskPages, out var batchReader);
                     // One reader can serve several runs of the same source, so it is added only
                     // once.
                     if (batchReader is not null && !(openReaders ??= new()).Contains(batchReader))
@@ -439,9 +439,9 @@ public sealed class PdfiumProductionWriter : IPdfProductionWriter
             // The object count before stamping is the baseline the read-back check compares
             // against.
             int objectCount = PdfiumNative.FPDFPage_CountObjects(pdfPage);
-            // With StampCheck.None every page is treated as at risk and read back; otherwise
+            // With StampCheck.EveryPage every page is treated as at risk and read back; otherwise
             // IsAtRisk decides.
-            bool atRisk = stampCheck == StampCheck.None
+            bool atRisk = stampCheck == StampCheck.EveryPage
                 || IsAtRisk(images, privateCopy | prewrapped, wrapped, objectCount, reader, page.SourcePageIndex);
             bool fits = StampLocked(document, pdfPage, layout, page, writtenObjects);
             if (!atRisk)
