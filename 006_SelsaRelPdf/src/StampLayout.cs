@@ -5,7 +5,7 @@
  * text upright there. The engine's rotation turns the page clockwise, so for one quarter turn the
  * seen point (u, v) is the page point (Right − v, Bottom + u).
  */
-using SelsaRel.Core.Export;
+using SelsaRel.Core.Model;
 
 namespace SelsaRel.Pdf;
 
