@@ -13,10 +13,14 @@ using SelsaRel.Core.Export;
 
 namespace SelsaRel.Pdf;
 
+/// <summary>Adds a publish plan's Info, XMP and outline to a PDF that PDFium has just saved.</summary>
 internal static class PdfMetadataUpdate
 {
     /// <summary>How far from the end of the file startxref is looked for.</summary>
     private const int TailBytes = 1024;
+
+    /// <summary>The first window read for one object's dictionary.</summary>
+    private const int FirstWindowBytes = 4096;
 
     /// <summary>The most bytes read for one object's dictionary.</summary>
     private const int ObjectWindowBytes = 1 << 20;
@@ -267,11 +271,23 @@ internal static class PdfMetadataUpdate
         {
             if (!_offsets.TryGetValue(number, out long offset) || offset < 0 || offset >= End)
                 throw new InvalidDataException($"Object {number} is missing from the saved PDF.");
-            var syntax = new PdfSyntax(ReadAt(offset, (int)Math.Min(End - offset, ObjectWindowBytes)), windowIsComplete: true);
-            syntax.ReadInteger();
-            syntax.ReadInteger();
-            syntax.ExpectKeyword("obj");
-            return syntax.ReadDictionary();
+            // The window grows fourfold while the dictionary runs past it, so the many small page
+            // dictionaries of a page tree cost a few kilobytes each.
+            for (int window = FirstWindowBytes; ; window *= 4)
+            {
+                int count = (int)Math.Min(End - offset, Math.Min(window, ObjectWindowBytes));
+                var syntax = new PdfSyntax(ReadAt(offset, count), windowIsComplete: count == End - offset || window >= ObjectWindowBytes);
+                try
+                {
+                    syntax.ReadInteger();
+                    syntax.ReadInteger();
+                    syntax.ExpectKeyword("obj");
+                    return syntax.ReadDictionary();
+                }
+                catch (PdfSyntax.EndOfWindowException)
+                {
+                }
+            }
         }
 
         /// <summary>The page objects' numbers in page order, from the catalog's page tree.</summary>

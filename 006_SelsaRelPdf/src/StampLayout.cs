@@ -9,6 +9,7 @@ using SelsaRel.Core.Model;
 
 namespace SelsaRel.Pdf;
 
+/// <summary>Lays stamps out on one page as it is seen: its box turned by its rotation.</summary>
 internal sealed class StampLayout
 {
     private readonly float _left;
