@@ -15,15 +15,16 @@ public sealed class PdfTestFiles : IDisposable
         return path;
     }
 
-    /// <summary>A one-page PDF whose page content is exactly <paramref name="content"/>, written by hand.</summary>
+    /// <summary>A one-page PDF whose page content is exactly <paramref name="content"/>, written by hand, with Helvetica as /F1.</summary>
     public string CreateWithContent(string name, float width, float height, string content)
     {
         string[] objects =
         [
             "<< /Type /Catalog /Pages 2 0 R >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Contents 4 0 R /Resources << >> >>",
+            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
             $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
         ];
         var pdf = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();

@@ -16,13 +16,13 @@ namespace SelsaRel.Tests.Pdf;
 
 public sealed class ProductionWriterTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("selsarel-writer-").FullName;
+    private readonly PdfTestFiles _files = new();
     private readonly PdfSourceCatalog _catalog = new();
 
     public void Dispose()
     {
         _catalog.Dispose();
-        Directory.Delete(_dir, recursive: true);
+        _files.Dispose();
     }
 
     [Fact]
@@ -30,7 +30,7 @@ public sealed class ProductionWriterTests : IDisposable
     {
         string a = Source("a.pdf", [new(612, 792, ["A one"]), new(612, 792, ["A two"])]);
         string b = Source("b.pdf", [new(612, 792, ["B one"], Rotate: 1)]);
-        string output = Path.Combine(_dir, "out", "doc.pdf");
+        string output = Path.Combine(_files.Folder, "out", "doc.pdf");
 
         var written = Write(output, null, FileHashes.Sha256, StampCheck.EveryPage,
             [new(1, a, 0, 0, [Bates("ABC000001")]), new(2, b, 0, 0, [Bates("ABC000002")]), new(1, a, 1, 0, [Bates("ABC000003")])]);
@@ -66,7 +66,7 @@ public sealed class ProductionWriterTests : IDisposable
         // The content clips to an inch inside the page edges and halves everything after it, and
         // never restores the state, so a stamp appended as is would be clipped away.
         string source = HandWritten("open-q.pdf", "q 72 72 468 648 re W n 0.5 0 0 0.5 0 0 cm BT /F1 24 Tf 288 800 Td (Halved) Tj ET");
-        string output = Path.Combine(_dir, "open-q-out.pdf");
+        string output = Path.Combine(_files.Folder, "open-q-out.pdf");
 
         var written = Write(output, null, FileHashes.None, StampCheck.EveryPage,
             [new(1, source, 0, 0, [Bates("ABC000001", StampPosition.BottomLeft)])]);
@@ -83,7 +83,7 @@ public sealed class ProductionWriterTests : IDisposable
     public void Metadata_and_bookmarks_from_the_plan_are_in_the_output()
     {
         string source = Source("m.pdf", [new(612, 792, ["One"]), new(612, 792, ["Two"])]);
-        string output = Path.Combine(_dir, "m-out.pdf");
+        string output = Path.Combine(_files.Folder, "m-out.pdf");
         byte[] xmp = Encoding.UTF8.GetBytes("<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\"/></x:xmpmeta>");
         var plan = new PdfMetadataPlan(true, new Dictionary<string, string?> { ["Title"] = "Exhibit Ω (1)", ["Author"] = "Counsel" }, xmp)
         {
@@ -106,7 +106,7 @@ public sealed class ProductionWriterTests : IDisposable
     public void An_endorsement_wider_than_its_page_is_reported_as_not_fitting()
     {
         string source = Source("s.pdf", [new(144, 144, ["Small"]), new(612, 792, ["Large"])]);
-        string output = Path.Combine(_dir, "s-out.pdf");
+        string output = Path.Combine(_files.Folder, "s-out.pdf");
         var endorsement = new PageStamp("CONFIDENTIAL - SUBJECT TO PROTECTIVE ORDER", StampPosition.TopCenter, 12, 18, true, true, 0xFF0000);
 
         var written = Write(output, null, FileHashes.None, StampCheck.AtRiskPages,
@@ -137,40 +137,10 @@ public sealed class ProductionWriterTests : IDisposable
 
     private static int Page(BookmarkNode node) => ((DocumentBookmarkNode)node).PageNumber;
 
-    private string Source(string name, PdfPageSpec[] pages)
-    {
-        string path = Path.Combine(_dir, name);
-        PdfDocumentBuilder.Create(path, pages);
-        return path;
-    }
+    private string Source(string name, PdfPageSpec[] pages) => _files.Create(name, pages);
 
     /// <summary>A one-page US Letter PDF with <paramref name="content"/> as its content stream and Helvetica as /F1.</summary>
-    private string HandWritten(string name, string content)
-    {
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-        ];
-        var pdf = new StringBuilder("%PDF-1.7\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        string path = Path.Combine(_dir, name);
-        File.WriteAllText(path, pdf.ToString(), Encoding.Latin1);
-        return path;
-    }
+    private string HandWritten(string name, string content) => _files.CreateWithContent(name, 612, 792, content);
 
     /// <summary>The page's rotation and the box of its last object, which is the stamp's text.</summary>
     private static (int Rotation, float Left, float Bottom, float Right, float Top) Stamp(string path, int pageIndex)
