@@ -1,10 +1,11 @@
 using System.Text.Json;
 using SelsaRel.Core.Editing;
 using SelsaRel.Core.Export;
+using SelsaRel.Pdf;
 
 namespace SelsaRel.Tests.Core;
 
-/// <summary>The export's preflight, and the manifest schema it ships.</summary>
+/// <summary>The export's preflight through <see cref="ProductionExporter"/>, and the manifest schema it ships.</summary>
 public sealed class ExportValidationTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("selsarel-validate-").FullName;
@@ -21,11 +22,13 @@ public sealed class ExportValidationTests : IDisposable
         session.Project.Export.OutputFolder = Path.Combine(_folder, "out");
         session.Project.Export.Ocr.Source = TextSource.TextLayerOnly;     // no OCR engine here
 
-        var valid = ExportValidator.Validate(session.CreateSnapshot(), hasTextExtractor: true, ocr: null, hasMetadataReader: false);
+        using var catalog = new PdfSourceCatalog();
+        var exporter = new ProductionExporter(new PdfiumProductionWriter(catalog), new PdfiumTextExtractor(catalog));
+        var valid = exporter.Validate(session.CreateSnapshot());
         Assert.False(valid.HasErrors, string.Join(" | ", valid.Errors.Select(e => e.Message)));
 
         session.Project.Export.OutputFolder = "";
-        var missing = ExportValidator.Validate(session.CreateSnapshot(), hasTextExtractor: true, ocr: null, hasMetadataReader: false);
+        var missing = exporter.Validate(session.CreateSnapshot());
         Assert.Equal(IssueSeverity.Error, Assert.Single(missing.Issues, i => i.Message == "Choose an output folder.").Severity);
     }
 
