@@ -83,7 +83,7 @@ internal static class OcrRasterizer
 
         using var rendered = renderer.Render(
             new RenderRequest(request.SourceId, request.SourcePageIndex, quarterTurns, widthPixels, heightPixels,
-                RenderQuality.Full),
+                RenderQuality.Sharp),
             keepPageLoaded: false,
             cancellationToken);
 
