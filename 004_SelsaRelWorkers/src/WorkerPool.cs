@@ -353,7 +353,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
         set
         {
             // Only the two named profiles are accepted; any other numeric value throws.
-            if (value is not (ExportProfile.Foreground or ExportProfile.Background))
+            if (value is not (ExportProfile.FullSpeed or ExportProfile.Background))
             {
                 throw new ArgumentOutOfRangeException(nameof(value), value, "Unknown export profile.");
             }
@@ -436,11 +436,11 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
         {
             lock (_gate)
             {
-                // WorkersStarted counts every slot that isn't Empty, including slots still
+                // Workers counts every slot that isn't Empty, including slots still
                 // Starting.
                 return new WorkerPoolStats(
-                    WorkersStarted: _slots.Count(slot => slot.State != SlotState.Empty),
-                    BusyWorkers: _slots.Count(slot => slot.State == SlotState.Busy),
+                    Workers: _slots.Count(slot => slot.State != SlotState.Empty),
+                    Busy: _slots.Count(slot => slot.State == SlotState.Busy),
                     QueuedExport: _exportQueue.Count,
                     QueuedBackground: _backgroundQueue.Count,
                     JobsCompleted: _jobsCompleted,
@@ -754,7 +754,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
         // report the same path.
         var fullPath = Path.GetFullPath(sourcePath);
         // Each job carries its source's password, if it has one.
-        var page = new PageJob(new SourceRef(sourceId, fullPath, PasswordFor(sourceId)), pageIndex);
+        var page = new PageJob(new SourceRef(sourceId, fullPath, PasswordFor(sourceId)), pageIndex, 0);
         return RunAsync(kind, priority, id => new JobRequest { Id = id, Kind = kind, Page = page },
             fullPath, pageIndex, subject: null, cancellationToken);
     }
@@ -1145,7 +1145,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
         // restart.
         var state = slot.State switch
         {
-            SlotState.Empty => slot.Launches == 0 ? WorkerSlotState.NotStarted : WorkerSlotState.Exited,
+            SlotState.Empty => slot.Launches == 0 ? WorkerSlotState.NotStarted : WorkerSlotState.Stopped,
             SlotState.Starting => slot.Launches > 1 ? WorkerSlotState.Restarting : WorkerSlotState.Starting,
             SlotState.Idle => WorkerSlotState.Idle,
             _ => WorkerSlotState.Busy
@@ -1718,7 +1718,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
                 // A test step may set Testing, and DesiredModeLocked then moves the worker to
                 // export mode.
                 SetDesiredModeLocked(process, DesiredModeLocked(job), effects);
-                if (step is WatchdogStep.StartTest or WatchdogStep.Starved)
+                if (step is WatchdogStep.StartTest or WatchdogStep.EndTest)
                 {
                     trace = DescribeTest(step, job, watch, process);
                 }

@@ -10,7 +10,7 @@ using SelsaRel.Pdf;
 
 namespace SelsaRel.Workers.Protocol;
 
-internal sealed record PageRef(int Source, int PageIndex, int QuarterTurns, List<PageStamp> Stamps);
+internal sealed record PageRef(int Source, int PageIndex, int QuarterTurns, IReadOnlyList<PageStamp>? Stamps);
 
 internal sealed record PageJob(SourceRef Source, int PageIndex, int QuarterTurns);
 

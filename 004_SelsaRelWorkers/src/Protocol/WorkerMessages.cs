@@ -66,13 +66,12 @@ internal sealed class WriteDocumentJob
     public required List<PageRef> Pages { get; init; }
     public PdfMetadataPlan? Metadata { get; init; }
 
-    public FileHashes? Hashes { get; init; }
+    public FileHashes Hashes { get; init; }
 
     /// <summary>
-    /// StampCheck is optional, and the stamp-related fields of WrittenFileInfo are null when it is
-    /// absent.
+    /// Which pages the writer checks the stamps on.
     /// </summary>
-    public StampCheck? StampCheck { get; init; }
+    public StampCheck StampCheck { get; init; }
 }
 
 internal sealed class WrittenFileInfo
