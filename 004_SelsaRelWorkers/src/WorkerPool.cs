@@ -699,7 +699,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
     {
         ArgumentNullException.ThrowIfNull(settings);
         // Text-layer extraction needs no OCR engine, so no worker is probed.
-        if (settings.Source == TextSource.TextLayer)
+        if (settings.Source == TextSource.TextLayerOnly)
         {
             return null;
         }

@@ -31,8 +31,8 @@ internal sealed class WorkerProductionWriter : IPdfProductionWriter
     public bool WaitForCancelledWrites(TimeSpan timeout) => _pool.WaitForCancelledExportJobs(timeout);
 
     /// <summary>
-    /// The overloads chain down to Write, filling in no metadata, no hashes, stamp checking off and
-    /// no job timeout.
+    /// The overloads chain down to Write, filling in no metadata, no hashes, a stamp check on every
+    /// page and no job timeout.
     /// </summary>
     public void WriteDocument(string outputPath, IReadOnlyList<ProductionPage> pages, CancellationToken cancellationToken = default)
         => WriteDocument(outputPath, pages, metadata: null, cancellationToken);
@@ -43,7 +43,7 @@ internal sealed class WorkerProductionWriter : IPdfProductionWriter
 
     public WrittenFile WriteDocument(string outputPath, IReadOnlyList<ProductionPage> pages,
         PdfMetadataPlan? metadata, FileHashes hashes, CancellationToken cancellationToken)
-        => WriteDocument(outputPath, pages, metadata, hashes, StampCheck.Off, cancellationToken);
+        => WriteDocument(outputPath, pages, metadata, hashes, StampCheck.EveryPage, cancellationToken);
 
     public WrittenFile WriteDocument(string outputPath, IReadOnlyList<ProductionPage> pages,
         PdfMetadataPlan? metadata, FileHashes hashes, StampCheck stampCheck,
@@ -56,7 +56,7 @@ internal sealed class WorkerProductionWriter : IPdfProductionWriter
     /// </summary>
     public WrittenFile WriteCombined(string outputPath, IReadOnlyList<ProductionPage> pages,
         PdfMetadataPlan? metadata, CancellationToken cancellationToken)
-        => Write(outputPath, pages, metadata, FileHashes.None, StampCheck.Off,
+        => Write(outputPath, pages, metadata, FileHashes.None, StampCheck.EveryPage,
                  _pool.CombineTimeout(pages?.Count ?? 0), cancellationToken);
 
     /// <summary>

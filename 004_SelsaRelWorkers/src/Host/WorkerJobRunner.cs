@@ -164,7 +164,7 @@ internal sealed class WorkerJobRunner : IDisposable
                     new OcrPageRequest(sourceId, path, page.PageIndex, page.QuarterTurns),
                     new OcrSettings
                     {
-                        Source = TextSource.Ocr,
+                        Source = TextSource.OcrAll,
                         Languages = settings.Languages,
                         Dpi = settings.Dpi,
                     },
