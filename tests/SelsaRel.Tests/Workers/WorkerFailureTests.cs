@@ -6,20 +6,26 @@ using SelsaRel.Workers;
 
 namespace SelsaRel.Tests.Workers;
 
-public sealed class WorkerFailureTests
+public sealed class WorkerFailureTests : IDisposable
 {
+    private readonly string _source;
+    private readonly string _folder;
+
+    public WorkerFailureTests() => _source = WorkerTestPool.NewPdf(out _folder, "Worker test");
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
     [Fact]
     public async Task A_crash_is_retried_once_in_a_fresh_worker()
     {
-        var source = WorkerTestPool.NewPdf(out var folder, "Retry me");
-        using var pool = WorkerTestPool.Create(folder);
+        using var pool = WorkerTestPool.Create(_folder);
         var retried = new TaskCompletionSource<WorkerFailure>(TaskCreationOptions.RunContinuationsAsynchronously);
         pool.Retrying += (_, failure) => retried.TrySetResult(failure);
 
-        var chars = await pool.CountTextLayerCharsAsync(1, source + "#crashonce", 0, JobPriority.Export,
+        var chars = await pool.CountTextLayerCharsAsync(1, _source + "#crashonce", 0, JobPriority.Export,
             CancellationToken.None).WaitAsync(WorkerTestPool.Bound);
 
-        Assert.Equal("Retryme".Length, chars);
+        Assert.Equal("Workertest".Length, chars);
         Assert.Contains("crashed", (await retried.Task.WaitAsync(WorkerTestPool.Bound)).Reason);
         Assert.Equal(1, pool.Stats.Restarts);
     }
@@ -27,28 +33,26 @@ public sealed class WorkerFailureTests
     [Fact]
     public async Task A_job_that_crashes_twice_fails_with_its_exit_and_is_logged()
     {
-        var source = WorkerTestPool.NewPdf(out var folder, "Crash me");
-        using var pool = WorkerTestPool.Create(folder);
+        using var pool = WorkerTestPool.Create(_folder);
 
         var failure = (await Assert.ThrowsAsync<WorkerJobException>(() => pool.CountTextLayerCharsAsync(1,
-            source + "#crash", 0, JobPriority.Export, CancellationToken.None).WaitAsync(WorkerTestPool.Bound))).Failure;
+            _source + "#crash", 0, JobPriority.Export, CancellationToken.None).WaitAsync(WorkerTestPool.Bound))).Failure;
 
         Assert.Equal(134, failure.ExitCode);
         Assert.Contains("exit code 134: aborted (SIGABRT)", failure.Reason);
         Assert.Contains("failed the same way", failure.Reason);
         Assert.Contains("test hook: crash", failure.StderrTail);
-        var log = await File.ReadAllLinesAsync(Path.Combine(folder, "logs", "worker-failures.jsonl"));
+        var log = await File.ReadAllLinesAsync(Path.Combine(_folder, "logs", "worker-failures.jsonl"));
         Assert.Contains(log, line => line.Contains("failed the same way") && line.Contains("#crash"));
     }
 
     [Fact]
     public async Task The_watchdog_stops_hung_export_and_stalled_background_jobs()
     {
-        var source = WorkerTestPool.NewPdf(out var folder, "Hang");
-        using var pool = WorkerTestPool.Create(folder, TimeSpan.FromSeconds(1), workers: 2);
+        using var pool = WorkerTestPool.Create(_folder, TimeSpan.FromSeconds(1), workers: 2);
 
-        var export = pool.CountTextLayerCharsAsync(1, source + "#hang", 0, JobPriority.Export, CancellationToken.None);
-        var background = pool.CountTextLayerCharsAsync(2, source + "#hang", 0, JobPriority.Background,
+        var export = pool.CountTextLayerCharsAsync(1, _source + "#hang", 0, JobPriority.Export, CancellationToken.None);
+        var background = pool.CountTextLayerCharsAsync(2, _source + "#hang", 0, JobPriority.Background,
             CancellationToken.None);
 
         var timedOut = await Assert.ThrowsAsync<WorkerJobException>(() => export.WaitAsync(WorkerTestPool.Bound));
@@ -60,13 +64,12 @@ public sealed class WorkerFailureTests
     [Fact]
     public async Task A_cancelled_job_ends_cancelled_and_frees_its_worker()
     {
-        var source = WorkerTestPool.NewPdf(out var folder, "Sleep");
-        using var pool = WorkerTestPool.Create(folder);
+        using var pool = WorkerTestPool.Create(_folder);
         using var cancel = new CancellationTokenSource();
         await pool.GetCapabilitiesAsync().WaitAsync(WorkerTestPool.Bound);
         var worker = Assert.Single(pool.WorkerProcessIds);
 
-        var sleeping = pool.CountTextLayerCharsAsync(1, source + "#sleep=30000", 0, JobPriority.Export, cancel.Token);
+        var sleeping = pool.CountTextLayerCharsAsync(1, _source + "#sleep=30000", 0, JobPriority.Export, cancel.Token);
         while (pool.Stats.BusyExport == 0)
         {
             await Task.Delay(20);
@@ -75,7 +78,7 @@ public sealed class WorkerFailureTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sleeping.WaitAsync(WorkerTestPool.Bound));
         Assert.True(pool.WaitForCancelledExportJobs(TimeSpan.FromSeconds(10)));
-        Assert.Equal("Sleep".Length, await pool.CountTextLayerCharsAsync(1, source, 0, JobPriority.Export,
+        Assert.Equal("Workertest".Length, await pool.CountTextLayerCharsAsync(1, _source, 0, JobPriority.Export,
             CancellationToken.None).WaitAsync(WorkerTestPool.Bound));
         Assert.Equal(worker, Assert.Single(pool.WorkerProcessIds));
     }

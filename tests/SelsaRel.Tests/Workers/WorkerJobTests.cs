@@ -21,7 +21,11 @@ public sealed class WorkerJobTests : IDisposable
         _pool = WorkerTestPool.Create(_folder);
     }
 
-    public void Dispose() => _pool.Dispose();
+    public void Dispose()
+    {
+        _pool.Dispose();
+        Directory.Delete(_folder, true);
+    }
 
     [Fact]
     public void A_document_written_in_a_worker_has_its_stamps_and_the_reported_digest()

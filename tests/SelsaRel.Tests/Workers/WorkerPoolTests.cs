@@ -27,6 +27,7 @@ public sealed class WorkerPoolTests
         finally
         {
             pool.Dispose();
+            Directory.Delete(folder, true);
         }
         Assert.False(WorkerTestPool.IsRunning(processIds[0]));
     }

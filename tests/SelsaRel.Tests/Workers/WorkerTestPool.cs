@@ -20,7 +20,17 @@ internal static class WorkerTestPool
     public static WorkerPool Create(string folder, TimeSpan? jobTimeout = null, int workers = 1)
     {
         var launch = WorkerLaunch.ForDotnetAssembly(Path.Combine(AppContext.BaseDirectory, "SelsaRel.Workers.dll"))
-            with { EnvironmentVariables = new Dictionary<string, string> { ["SELSAREL_WORKER_TEST_HOOKS"] = "1" } };
+            with
+            {
+                // Debian's Tesseract spreads one page over OpenMP threads that stall each other
+                // when several workers recognize at once; one thread per worker keeps a page under
+                // a second.
+                EnvironmentVariables = new Dictionary<string, string>
+                {
+                    ["SELSAREL_WORKER_TEST_HOOKS"] = "1",
+                    ["OMP_THREAD_LIMIT"] = "1",
+                }
+            };
         return new WorkerPool(launch, new WorkerPoolOptions
         {
             WorkerCount = workers,
