@@ -2,7 +2,9 @@
  * Workers 2: crashes, hangs and cancels of real worker processes, driven by the worker's test-hook
  * directives at the end of a source path, and the failure log that records them.
  */
+using System.Diagnostics;
 using SelsaRel.Workers;
+using SelsaRel.Workers.Pool;
 
 namespace SelsaRel.Tests.Workers;
 
@@ -62,6 +64,16 @@ public sealed class WorkerFailureTests : IDisposable
     }
 
     [Fact]
+    public async Task The_watchdog_stops_a_background_job_that_spins()
+    {
+        using var pool = WorkerTestPool.Create(_folder, TimeSpan.FromSeconds(1), probe: new SpinningProbe());
+
+        var spinning = await Assert.ThrowsAsync<WorkerJobException>(() => pool.CountTextLayerCharsAsync(1,
+            _source + "#sleep=30000", 0, JobPriority.Background, CancellationToken.None).WaitAsync(WorkerTestPool.Bound));
+        Assert.StartsWith("The job used 1 s of CPU time without finishing", spinning.Message);
+    }
+
+    [Fact]
     public async Task A_cancelled_job_ends_cancelled_and_frees_its_worker()
     {
         using var pool = WorkerTestPool.Create(_folder);
@@ -81,5 +93,13 @@ public sealed class WorkerFailureTests : IDisposable
         Assert.Equal("Workertest".Length, await pool.CountTextLayerCharsAsync(1, _source, 0, JobPriority.Export,
             CancellationToken.None).WaitAsync(WorkerTestPool.Bound));
         Assert.Equal(worker, Assert.Single(pool.WorkerProcessIds));
+    }
+
+    /// <summary>Reports a worker using two cores' worth of CPU time all along.</summary>
+    private sealed class SpinningProbe : IWorkerActivityProbe
+    {
+        private readonly Stopwatch _elapsed = Stopwatch.StartNew();
+
+        public ActivitySample? Sample(WorkerProcess process) => new(_elapsed.Elapsed * 2, 0);
     }
 }

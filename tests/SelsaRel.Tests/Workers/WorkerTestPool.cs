@@ -5,6 +5,7 @@
 using System.Diagnostics;
 using SelsaRel.Pdf;
 using SelsaRel.Workers;
+using SelsaRel.Workers.Pool;
 
 namespace SelsaRel.Tests.Workers;
 
@@ -17,7 +18,8 @@ internal static class WorkerTestPool
         .Select(version => Path.Combine(version, "tessdata"))
         .First(folder => File.Exists(Path.Combine(folder, "eng.traineddata")));
 
-    public static WorkerPool Create(string folder, TimeSpan? jobTimeout = null, int workers = 1)
+    public static WorkerPool Create(string folder, TimeSpan? jobTimeout = null, int workers = 1,
+        IWorkerActivityProbe? probe = null)
     {
         var launch = WorkerLaunch.ForDotnetAssembly(Path.Combine(AppContext.BaseDirectory, "SelsaRel.Workers.dll"))
             with
@@ -38,7 +40,7 @@ internal static class WorkerTestPool
             OcrCacheFolder = Path.Combine(folder, "ocr-cache"),
             FailureLogFolder = Path.Combine(folder, "logs"),
             JobTimeout = jobTimeout ?? TimeSpan.FromMinutes(1),
-        });
+        }, CpuTopology.Current, null, null, probe);
     }
 
     /// <summary>A fresh folder holding a one-page PDF with the given lines.</summary>
