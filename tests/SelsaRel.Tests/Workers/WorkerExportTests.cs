@@ -20,10 +20,10 @@ public sealed class WorkerExportTests : IDisposable
     [Fact]
     public async Task An_export_over_the_pool_gives_the_files_of_the_in_process_export()
     {
-        // The second page's text layer is too thin, so it is OCR'd.
+        // Both text layers are thick enough to keep, so neither export waits on an in-process OCR.
         var source = Path.Combine(_folder, "source.pdf");
         PdfDocumentBuilder.Create(source, [new PdfPageSpec(612, 792, ["Quarterly report", "Shipping manifest"]),
-            new PdfPageSpec(612, 792, ["Invoice"])]);
+            new PdfPageSpec(612, 792, ["Invoice 42 for the shipment"])]);
         var session = new ProjectSession();
         session.AddSource(source, 2, new FileInfo(source).Length, File.GetLastWriteTimeUtc(source), null,
             breakAtFirstPage: true);
