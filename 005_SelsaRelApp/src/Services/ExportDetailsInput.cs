@@ -5,11 +5,6 @@
  */
 using SelsaRel.App.Services.Monitoring;
 using SelsaRel.Core.Export;
-using SelsaRel.Core.Progress;
-using SelsaRel.Core.Services;
-using SelsaRel.Core.Storage;
-using SelsaRel.Workers.Ocr;
-using SelsaRel.Workers.Rendering;
 
 namespace SelsaRel.App.Services;
 

@@ -10,7 +10,6 @@
 using SelsaRel.App.Dialogs;
 using SelsaRel.Core.Editing;
 using SelsaRel.Core.Export;
-using SelsaRel.Core.Names;
 
 namespace SelsaRel.App.Services;
 

@@ -8,7 +8,6 @@
  * way.
  */
 using System;
-using SelsaRel.Core.Monitoring;
 
 namespace SelsaRel.App.Services.Monitoring;
 
