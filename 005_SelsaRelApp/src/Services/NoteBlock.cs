@@ -22,11 +22,6 @@ public enum NoteBlockKind
 }
 
 /// <summary>
-/// A run of text with the inline formatting that applies to it.
-/// </summary>
-public sealed record NoteInline(string Text, bool Bold, bool Italic, bool Code);
-
-/// <summary>
 /// A block-level unit within a release-notes entry. <see cref="Marker"/> holds a list item's
 /// bullet glyph or item number and is empty everywhere else.
 /// </summary>
