@@ -334,7 +334,7 @@ namespace SelsaRel.App
                 // synchronization context, so update callbacks still reach the UI thread.
                 var context = SynchronizationContext.Current ?? new DispatcherSynchronizationContext(Dispatcher);
                 var service = _updates = Updates.UpdateServiceFactory.Create(
-                    appSettings, context, version.Version, version.Major, UpdateRuntimeIdentifier);
+                    appSettings, context, version.Version, version.Major, UpdateRuntimeIdentifier, IsDebugBuild);
                 DiagnosticsCollector.AttachUpdates(service, appSettings);
                 viewModel.AttachUpdates(service);
                 // Automatic checks are skipped while the licence is locked or an export is
@@ -363,7 +363,7 @@ namespace SelsaRel.App
                 // Windows itself reports no shutdown; otherwise it stays staged and is only
                 // logged.
                 if (!_sessionEnding && GetSystemMetrics(SM_SHUTTINGDOWN) == 0) updates.ApplyOnExitIfReady();
-                else if (updates.State == Updates.UpdateState.ReadyToApplyOnExit)
+                else if (updates.State == Updates.UpdateState.Ready)
                     AppLog.Info("Windows is ending the session: the staged update waits for the next quit (no restart)");
             }
             catch (Exception ex) { AppLog.Error("Applying the staged update at exit failed", ex); }

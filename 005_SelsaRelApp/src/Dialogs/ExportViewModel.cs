@@ -1562,9 +1562,9 @@ public sealed partial class ExportViewModel : ObservableObject
             // pp".
             var (done, count) = snapshot.Progress(step);
             // Items with no meaningful count stay indeterminate; so does a one-item combined PDF or portfolio.
-            var meaningful = step is not (ExportStep.Checking or ExportStep.Finishing) &&
+            var meaningful = step is not (ExportStep.Check or ExportStep.Finishing) &&
                              count > 0 &&
-                             (step is not (ExportStep.WritingCombined or ExportStep.WritingPortfolio) || count > 1);
+                             (step is not (ExportStep.Combine or ExportStep.Portfolio) || count > 1);
             IsIndeterminate = !meaningful;
             // done is capped at count, so the bar never goes past 100 %.
             ProgressPercent = meaningful ? 100.0 * Math.Min(done, count) / count : 0;
@@ -1572,8 +1572,8 @@ public sealed partial class ExportViewModel : ObservableObject
                 ? ""
                 : step switch
                 {
-                    ExportStep.ReadingMetadata => $"{done:N0} / {count:N0} {(count == 1 ? "source" : "sources")}",
-                    ExportStep.Ocr or ExportStep.WritingPdfs => $"{done:N0} / {count:N0} {(count == 1 ? "p" : "pp")}",
+                    ExportStep.Sources => $"{done:N0} / {count:N0} {(count == 1 ? "source" : "sources")}",
+                    ExportStep.Text or ExportStep.Pdfs => $"{done:N0} / {count:N0} {(count == 1 ? "p" : "pp")}",
                     _ => $"{done:N0} / {count:N0} {(count == 1 ? "doc" : "docs")}",
                 };
         }
@@ -1584,7 +1584,7 @@ public sealed partial class ExportViewModel : ObservableObject
         // rendered.
         CurrentItem = _lastProgress.CurrentItem ?? "";
         // The cache line shows only during the OCR step.
-        CacheText = snapshot.Step == ExportStep.Ocr ? DescribeCacheUse(snapshot) : "";
+        CacheText = snapshot.Step == ExportStep.Text ? DescribeCacheUse(snapshot) : "";
 
         IssuesText = snapshot.IssueCounts.Describe();
         RenderReading();
@@ -1845,13 +1845,13 @@ public sealed partial class ExportViewModel : ObservableObject
 
     private static string StageName(ExportStep step, ExportTelemetrySnapshot snapshot) => step switch
     {
-        ExportStep.Checking => "Checking settings",
-        ExportStep.ReadingMetadata => "Reading source metadata",
-        ExportStep.WritingPdfs => "Writing PDFs",
-        ExportStep.Ocr => snapshot.TextMayOcr ? "Recognising text (OCR)" : "Writing text files",
-        ExportStep.WritingLoadFiles => "Writing load files",
-        ExportStep.WritingCombined => "Writing the combined PDF",
-        ExportStep.WritingPortfolio => "Writing the PDF portfolio",
+        ExportStep.Check => "Checking settings",
+        ExportStep.Sources => "Reading source metadata",
+        ExportStep.Pdfs => "Writing PDFs",
+        ExportStep.Text => snapshot.TextMayOcr ? "Recognising text (OCR)" : "Writing text files",
+        ExportStep.LoadFiles => "Writing load files",
+        ExportStep.Combine => "Writing the combined PDF",
+        ExportStep.Portfolio => "Writing the PDF portfolio",
         _ => "Finishing",
     };
 
@@ -2645,7 +2645,7 @@ public sealed partial class ExportViewModel : ObservableObject
 
         // During PDF writing and OCR a progress line is logged on each slow tick, built from the
         // card texts just rendered.
-        if ((snapshot.Step is ExportStep.WritingPdfs or ExportStep.Ocr) && CountText.Length > 0)
+        if ((snapshot.Step is ExportStep.Pdfs or ExportStep.Text) && CountText.Length > 0)
         {
             log.AddProgress(snapshot.Elapsed, $"{StageText}: {CountText} · {DocumentsText} · {LeftText}");
         }

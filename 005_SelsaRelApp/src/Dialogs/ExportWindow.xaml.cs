@@ -658,9 +658,9 @@ public partial class ExportWindow : Window
             return;
         }
 
-        // Heading announcements go to StageHeading, all others to AnnouncementLine, the line bound
+        // Stage announcements go to StageHeading, all others to AnnouncementLine, the line bound
         // to Note.
-        FrameworkElement target = announcement.Target == ExportAnnouncementTarget.Heading ? StageHeading : AnnouncementLine;
+        FrameworkElement target = announcement.Target == ExportAnnouncementTarget.Stage ? StageHeading : AnnouncementLine;
         // A hidden element isn't read, so raising an event on it is skipped.
         if (!target.IsVisible)
         {

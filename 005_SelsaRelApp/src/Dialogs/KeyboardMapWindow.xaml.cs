@@ -56,17 +56,17 @@ public partial class KeyboardMapWindow : Window
                 case Key.End: Scroller.ScrollToBottom(); e.Handled = true; return;
             }
         }
-        // Auto-repeat is ignored, so holding the close key acts only once; only Close and
-        // KeyboardShortcuts are handled here, and every other resolved command passes on
-        // unhandled.
+        // Auto-repeat is ignored, so holding the close key acts only once; only ShowShortcuts
+        // (which closes the map) and CustomizeShortcuts are handled here, and every other
+        // resolved command passes on unhandled.
         if (e.IsRepeat || !_keyMap.TryResolve(WpfKeyNames.ChordOf(key), out var command))
             return;
-        if (command == CommandId.Close)
+        if (command == CommandId.ShowShortcuts)
         {
             e.Handled = true;
             Close();
         }
-        else if (command == CommandId.KeyboardShortcuts)
+        else if (command == CommandId.CustomizeShortcuts)
         {
             e.Handled = true;
             OpenCustomizer();

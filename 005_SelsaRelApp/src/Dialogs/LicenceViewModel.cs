@@ -113,15 +113,15 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
     /// The licence element's kind ("Done" licensed, "Warn" a warning state,
     /// "Neutral" otherwise), mapped to a style by the view.
     /// </summary>
-    public string TagKind => LicenceText.StateIsWarning(Status) ? "Warn" : Status.State == LicenceState.Licensed ? "Done" : "Neutral";
+    public string TagKind => LicenceText.StateIsWarning(Status) ? "Warn" : Status.State == LicenceState.ProActive ? "Done" : "Neutral";
 
     public string Message => Status.Message;
 
     /// <summary>
-    /// Claims are hidden when the state is None, even if the status carries some; every detail and
+    /// Claims are hidden when the state is Unlicensed, even if the status carries some; every detail and
     /// action flag below reads this rather than Status.Claims.
     /// </summary>
-    private LicenceClaims? Claims => Status.State == LicenceState.None ? null : Status.Claims;
+    private LicenceClaims? Claims => Status.State == LicenceState.Unlicensed ? null : Status.Claims;
 
     public bool ShowDetails => Claims is not null;
 
@@ -132,11 +132,11 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
         {
             var claims = Claims;
             // For example, a perpetual offline licence reads as the edition followed by " ·
-            // perpetual · offline"; any edition other than Perpetual is shown as " · 14 days".
+            // perpetual · offline"; any edition other than Pro is shown as " · 14 days".
             return claims is null
                 ? ""
                 : LicenceText.Edition(claims)
-                  + (claims.Edition == LicenceEdition.Perpetual ? " · perpetual" : " · 14 days")
+                  + (claims.Edition == LicenceEdition.Pro ? " · perpetual" : " · 14 days")
                   + (claims.Offline ? " · offline" : "");
         }
     }
@@ -174,27 +174,27 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
     public string EndsText => LicenceText.EndsRow(Status).Value;
 
     /// <summary>The licence key field's heading: another key when an expired or a valid licence is held.</summary>
-    public string KeySectionTitle => Status.State is LicenceState.Expired or LicenceState.Licensed
+    public string KeySectionTitle => Status.State is LicenceState.TrialEnded or LicenceState.ProActive
         ? "Use another licence key"
         : "Activate a licence key";
 
     /// <summary>Buy is shown while no licence holds, unless the stored token is unreadable.</summary>
-    public bool ShowBuy => !Status.TokenUnreadable && Status.State is LicenceState.None or LicenceState.Unverified or LicenceState.NotCovered or LicenceState.Expired or LicenceState.Cancelled;
+    public bool ShowBuy => !Status.TokenUnreadable && Status.State is LicenceState.Unlicensed or LicenceState.Invalid or LicenceState.VersionNotCovered or LicenceState.TrialEnded;
 
-    /// <summary>Buying is the prominent action when the licence doesn't cover this version, has expired or was cancelled, or activation refused the trial here.</summary>
-    public bool IsUpgradeProminent => _trialUsedHere || Status.State is LicenceState.NotCovered or LicenceState.Expired or LicenceState.Cancelled;
+    /// <summary>Buying is the prominent action when the licence doesn't cover this version or has expired, or activation refused the trial here.</summary>
+    public bool IsUpgradeProminent => _trialUsedHere || Status.State is LicenceState.VersionNotCovered or LicenceState.TrialEnded;
 
     /// <summary>The trial activation is offered until activation refuses it.</summary>
-    public bool ShowStartTrial => !_trialUsedHere && !Status.TokenUnreadable && Status.State is LicenceState.None or LicenceState.Unverified;
+    public bool ShowStartTrial => !_trialUsedHere && !Status.TokenUnreadable && Status.State is LicenceState.Unlicensed or LicenceState.Invalid;
 
     /// <summary>Check now refreshes the verified record; meaningless with no record.</summary>
-    public bool ShowCheckNow => Claims is not null && Status.State != LicenceState.Unverified;
+    public bool ShowCheckNow => Claims is not null && Status.State != LicenceState.Invalid;
 
     /// <summary>Deactivate frees the seat of an online licence.</summary>
-    public bool ShowDeactivate => Claims is { Offline: false } && Status.State != LicenceState.Unverified;
+    public bool ShowDeactivate => Claims is { Offline: false } && Status.State != LicenceState.Invalid;
 
     /// <summary>Remove is the offline counterpart; an unverified record is removed the same way.</summary>
-    public bool ShowRemoveLocal => Claims is { Offline: true } || (Claims is not null && Status.State == LicenceState.Unverified);
+    public bool ShowRemoveLocal => Claims is { Offline: true } || (Claims is not null && Status.State == LicenceState.Invalid);
 
     public bool ShowManageMachines => Claims is not null;
 
@@ -413,7 +413,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
         bool stored;
         try
         {
-            stored = _licensing.Manager.AcceptEula("2026-09-draft");
+            stored = _licensing.Manager.AcceptEula(EulaTerms.CurrentVersion);
         }
         catch (Exception ex)
         {

@@ -119,10 +119,10 @@ public sealed class OcrOptionsViewModel : ObservableObject
 
     public bool UseTextLayerThenOcr
     {
-        get => Source == TextSource.TextLayerThenOcr;
+        get => Source == TextSource.TextLayerWithOcrFallback;
         // Only a true value acts. When a radio button is unchecked because another is checked, it
         // sets false, and that does nothing; the newly checked button switches Source.
-        set { if (value) { Source = TextSource.TextLayerThenOcr; } }
+        set { if (value) { Source = TextSource.TextLayerWithOcrFallback; } }
     }
 
     public bool UseOcrAll
@@ -145,7 +145,7 @@ public sealed class OcrOptionsViewModel : ObservableObject
 
     public bool IsOcrUsed => IsTextExported && Source != TextSource.TextLayerOnly;
 
-    public bool IsTextLayerRuleUsed => IsTextExported && Source == TextSource.TextLayerThenOcr;
+    public bool IsTextLayerRuleUsed => IsTextExported && Source == TextSource.TextLayerWithOcrFallback;
 
     public string Summary
     {

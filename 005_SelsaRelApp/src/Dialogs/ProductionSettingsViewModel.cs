@@ -877,7 +877,7 @@ public sealed class ProductionSettingsViewModel : ObservableObject
         };
 
         // A BegDoc-level schema has no separate DOCID, so that row is left out.
-        if (schema.Level != NumberingLevel.BegDoc)
+        if (schema.Level != NumberingLevel.Document)
         {
             rows.Add(new PreviewRow("First document: DOCID", numbering.GetDocId(0)));
         }
@@ -1181,7 +1181,7 @@ public sealed class ProductionSettingsViewModel : ObservableObject
         if (preset == NumberingPreset.FamilyCaldaBex)
         {
             var primary = Schemas.FirstOrDefault(s => s.IsPrimary);
-            if (primary?.Level == NumberingLevel.BegDoc && primary != schema)
+            if (primary?.Level == NumberingLevel.Document && primary != schema)
             {
                 // Seed the attachment numbering from the primary BEGDOC schema.
                 schema.Prefix = primary.Prefix;

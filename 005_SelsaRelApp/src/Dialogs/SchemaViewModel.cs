@@ -185,7 +185,7 @@ public sealed class SchemaViewModel : ObservableObject
     /// </summary>
     public bool IsSourceNameLevel => Level == NumberingLevel.SourceName;
     public bool IsNumbered => Level != NumberingLevel.SourceName;
-    public bool IsTitleStyle => NameStyle == SourceNameStyle.Title;
+    public bool IsTitleStyle => NameStyle == SourceNameStyle.FileTitle;
     public bool IsCustomStyle => NameStyle == SourceNameStyle.Custom;
 
     /// <summary>Whether the Advanced section is open.</summary>
@@ -218,13 +218,13 @@ public sealed class SchemaViewModel : ObservableObject
     public string StampColorError => HexColor.TryParse(StampColor, out _) ? "" : "Use #RRGGBB, e.g. #000000 for black.";
 
     // Display helpers
-    public bool UsesPageSuffix => Level != NumberingLevel.Bates;
+    public bool UsesPageSuffix => Level != NumberingLevel.Page;
     /// <summary>
     /// True only when the level is not Bates and IncludePageSuffix is set; the Level and
     /// IncludePageSuffix setters both raise it.
     /// </summary>
     public bool IsPageSuffixEditable => UsesPageSuffix && IncludePageSuffix;
-    public bool IsFamilyLevel => Level == NumberingLevel.FamilyMember;
+    public bool IsFamilyLevel => Level == NumberingLevel.Family;
 
     public string Summary
     {
@@ -239,10 +239,10 @@ public sealed class SchemaViewModel : ObservableObject
             string baseText = Prefix + StartNumber.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(Padding, '0') + Suffix;
             // With SuffixParent on, separator "." and padding 3, ".000" is appended as the
             // parent's own suffix.
-            if (Level == NumberingLevel.FamilyMember && SuffixParent) baseText += AttachmentSeparator + Pad(0, AttachmentPadding);
+            if (Level == NumberingLevel.Family && SuffixParent) baseText += AttachmentSeparator + Pad(0, AttachmentPadding);
             // FamilyMember with a PageBates base gets its own wording. Every other level prints
             // its enum name, for example "Document level · ABC000001".
-            string kind = Level == NumberingLevel.FamilyMember && FamilyBase == FamilyBase.PageBates ? "Family level (page Bates base)" : $"{Level} level";
+            string kind = Level == NumberingLevel.Family && FamilyBase == FamilyBase.FirstPageBates ? "Family level (page Bates base)" : $"{Level} level";
             return $"{kind} · {baseText}";
         }
     }
@@ -250,7 +250,7 @@ public sealed class SchemaViewModel : ObservableObject
     /// <summary>The preview shown for the selected source-name style.</summary>
     public string NameExample => NameStyle switch
     {
-        SourceNameStyle.Title => $"Contract{TitleSeparator}Exhibit A",
+        SourceNameStyle.FileTitle => $"Contract{TitleSeparator}Exhibit A",
         SourceNameStyle.Custom => NameTemplate,
         _ => $"Contract{NameSeparator}{Pad(1, NamePadding)}",
     };
@@ -274,7 +274,7 @@ public sealed class SchemaViewModel : ObservableObject
         switch (preset)
         {
             case NumberingPreset.PageBates:
-                Level = NumberingLevel.Bates;
+                Level = NumberingLevel.Page;
                 break;
             case NumberingPreset.DocumentPageSuffix:
                 Level = NumberingLevel.Document;
@@ -284,14 +284,14 @@ public sealed class SchemaViewModel : ObservableObject
                 PageStartNumber = 1;
                 break;
             case NumberingPreset.FamilyPlainParent:
-                Level = NumberingLevel.FamilyMember;
+                Level = NumberingLevel.Family;
                 FamilyBase = FamilyBase.Overlay;
                 SuffixParent = false;
                 AttachmentSeparator = "."; AttachmentPadding = 3;
                 break;
             case NumberingPreset.FamilyEscanIt:
-                Level = NumberingLevel.FamilyMember;
-                FamilyBase = FamilyBase.PageBates;
+                Level = NumberingLevel.Family;
+                FamilyBase = FamilyBase.FirstPageBates;
                 SuffixParent = true;
                 AttachmentSeparator = "."; AttachmentPadding = 3;
                 // This preset turns the page suffix off explicitly, whereas the plain-parent
@@ -305,7 +305,7 @@ public sealed class SchemaViewModel : ObservableObject
                 break;
             case NumberingPreset.FileNameTitle:
                 Level = NumberingLevel.SourceName;
-                NameStyle = SourceNameStyle.Title;
+                NameStyle = SourceNameStyle.FileTitle;
                 TitleSeparator = "."; NameSeparator = "."; NamePadding = 3;
                 break;
         }
@@ -318,8 +318,8 @@ public sealed class SchemaViewModel : ObservableObject
     public static NumberingPreset ClosestPreset(NumberingSchema schema) => schema.Level switch
     {
         NumberingLevel.Document => NumberingPreset.DocumentPageSuffix,
-        NumberingLevel.FamilyMember => schema.FamilyBase == FamilyBase.PageBates ? NumberingPreset.FamilyEscanIt : NumberingPreset.FamilyPlainParent,
-        NumberingLevel.SourceName => schema.NameStyle == SourceNameStyle.Title ? NumberingPreset.FileNameTitle : NumberingPreset.FileNameSequence,
+        NumberingLevel.Family => schema.FamilyBase == FamilyBase.FirstPageBates ? NumberingPreset.FamilyEscanIt : NumberingPreset.FamilyPlainParent,
+        NumberingLevel.SourceName => schema.NameStyle == SourceNameStyle.FileTitle ? NumberingPreset.FileNameTitle : NumberingPreset.FileNameSequence,
         _ => NumberingPreset.PageBates,
     };
 

@@ -243,20 +243,20 @@ public sealed class SplitNameExportViewModel : ObservableObject
 
     public bool UseTextLayerOnly
     {
-        get => _textSource == TextSource.TextLayer;
-        set { if (value) TextSource = TextSource.TextLayer; }
+        get => _textSource == TextSource.TextLayerOnly;
+        set { if (value) TextSource = TextSource.TextLayerOnly; }
     }
 
     public bool UseTextLayerThenOcr
     {
-        get => _textSource == TextSource.TextLayerThenOcr;
-        set { if (value) TextSource = TextSource.TextLayerThenOcr; }
+        get => _textSource == TextSource.TextLayerWithOcrFallback;
+        set { if (value) TextSource = TextSource.TextLayerWithOcrFallback; }
     }
 
     public bool UseOcrAll
     {
-        get => _textSource == TextSource.Ocr;
-        set { if (value) TextSource = TextSource.Ocr; }
+        get => _textSource == TextSource.OcrAll;
+        set { if (value) TextSource = TextSource.OcrAll; }
     }
 
     public bool TitleIsName

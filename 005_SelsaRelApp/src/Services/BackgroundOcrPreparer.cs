@@ -165,11 +165,11 @@ namespace SelsaRel.App.Services {
         public bool SampleFinished { get; }
 
         /// <summary>Why the total is what it is.</summary>
-        public OcrForecastBasis Basis => Source == TextSource.Text || Pages == 0
+        public OcrForecastBasis Basis => Source == TextSource.TextLayerOnly || Pages == 0
             ? OcrForecastBasis.NoOcr
             : Unchecked == 0
                 ? OcrForecastBasis.Known
-                : Sampled > 0 || Source == TextSource.Ocr
+                : Sampled > 0 || Source == TextSource.OcrAll
                     ? OcrForecastBasis.Sample
                     : OcrForecastBasis.Incomplete;
 
@@ -197,7 +197,7 @@ namespace SelsaRel.App.Services {
         /// <summary>How many of <see cref="OcrPages"/> are already cached.</summary>
         public int CachedPages => (int)Math.Round(Split(_layout.Totals).Cached);
 
-        /// <summary>Only a sampled guess under <see cref="TextSource.Auto"/> has an interval; otherwise
+        /// <summary>Only a sampled guess under <see cref="TextSource.TextLayerWithOcrFallback"/> has an interval; otherwise
         /// both ends are the total.</summary>
         public (int Low, int High) OcrPagesRange {
             get {
@@ -206,7 +206,7 @@ namespace SelsaRel.App.Services {
                 var known = KnownFresh + KnownCached;
                 // Under Ocr every page needs OCR whatever the sample says, and with nothing to
                 // scale or nothing sampled there is no spread, so the point total is returned.
-                if (Source != TextSource.Auto || Unchecked == 0 || Sampled == 0)
+                if (Source != TextSource.TextLayerWithOcrFallback || Unchecked == 0 || Sampled == 0)
                     return (OcrPages, OcrPages);
                 // For example, 20 OCR pages out of 100 sampled, with 1000 unchecked, gives rates
                 // of about 0.136 to 0.284.
@@ -229,14 +229,14 @@ namespace SelsaRel.App.Services {
             string PageCount(int value) => Number(value) + (value == 1 ? " p" : " pp");
             // Text is tested before the empty case, so a Text project with no pages still reports
             // that only the text layer is used.
-            if (Source == TextSource.Text) return "No OCR (text layer only)";
+            if (Source == TextSource.TextLayerOnly) return "No OCR (text layer only)";
             if (Pages == 0) return "Nothing to OCR";
             var cached = CachedPages;
             // This says "about" because under sampling the cached figure is scaled, not counted.
             var cachedNote = cached > 0 ? $"about {Number(cached)} ready in the OCR cache" : "";
             // Under Ocr every included page is OCRed, so the headline is Pages and not the scaled
             // OcrPages.
-            if (Source == TextSource.Ocr) {
+            if (Source == TextSource.OcrAll) {
                 // "Every page" states the basis; a count is said once.
                 var sampleNote = Unchecked == 0 ? "" : Sampled > 0 ? $"sample of {Number(Sampled)} random pages" : "";
                 // With nothing unchecked the cached figure is exact, so "about" is dropped.
@@ -293,7 +293,7 @@ namespace SelsaRel.App.Services {
             // With no unchecked pages the split is exact.
             if (counts.Unknown == 0) return (noOcr, fresh, cached);
             // Without OCR the unchecked share needs none.
-            if (Source == TextSource.Text) return (noOcr + counts.Unknown, fresh, cached);
+            if (Source == TextSource.TextLayerOnly) return (noOcr + counts.Unknown, fresh, cached);
             // The sampled counts s, v and u sum to n because failures are kept apart. For example,
             // 1000 unchecked with 150/40/10 out of 200 adds 750 no-OCR, 200 fresh and 50 cached.
             if (Sampled > 0) {
@@ -304,11 +304,11 @@ namespace SelsaRel.App.Services {
                     cached + counts.Unknown * (u / (double)n));
             }
             // OCR always runs, so the unchecked share all counts as fresh OCR.
-            return Source == TextSource.Ocr ? (noOcr, fresh + counts.Unknown, cached) : (noOcr, fresh, cached);
+            return Source == TextSource.OcrAll ? (noOcr, fresh + counts.Unknown, cached) : (noOcr, fresh, cached);
         }
 
         /// <summary>A deterministic identity for the exact settings a background result was classified
-        /// against. The threshold is left out under <see cref="TextSource.Ocr"/>, where no page is ever
+        /// against. The threshold is left out under <see cref="TextSource.OcrAll"/>, where no page is ever
         /// judged by it.</summary>
         public static string SettingsKeyFor(OcrSettings settings) {
             // A null settings object is keyed like default settings, so the two are
@@ -317,7 +317,7 @@ namespace SelsaRel.App.Services {
             // The invariant culture keeps the key the same on every locale, so stored background
             // states stay valid after a culture change.
             return string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"{settings.Source}|{settings.Languages}|{settings.Dpi}|{(settings.Source == TextSource.Ocr ? 0 : settings.MinTextLayerChars)}");
+                $"{settings.Source}|{settings.Languages}|{settings.Dpi}|{(settings.Source == TextSource.OcrAll ? 0 : settings.MinTextLayerChars)}");
         }
 
         /// <summary>The Wilson score interval for a proportion, corrected for a finite population: a
@@ -473,7 +473,7 @@ namespace SelsaRel.App.Services {
 
             // Under Text no page is OCRed, so each block is all no-OCR (64, 64 and 22 for 150
             // pages) and nothing is sampled.
-            if (settings.Source == TextSource.Text) {
+            if (settings.Source == TextSource.TextLayerOnly) {
                 for (var block = 0; block < blocks.Length; block++)
                     blocks[block] = new(Math.Min(OcrForecast.BlockPages, totalPages - block * OcrForecast.BlockPages), 0, 0, 0);
                 return (new(settings.Source, blocks, totalPages, 0), picks);
@@ -492,7 +492,7 @@ namespace SelsaRel.App.Services {
                 // reused for another.
                 var known = states != null && states.TryGetValue(
                     new OcrPageKey(page.SourceId, page.SourcePageIndex, page.QuarterTurns), out var recorded)
-                    ? recorded : BackgroundPageState.Unchecked;
+                    ? recorded : BackgroundPageState.Unknown;
                 // The ref lets each with-expression write straight back into the block array.
                 ref var counts = ref blocks[ordinal / OcrForecast.BlockPages];
                 switch (known) {
@@ -571,7 +571,7 @@ namespace SelsaRel.App.Services {
         }
 
         /// <summary>
-        /// Classify one page: unless <see cref="TextSource.Ocr"/> makes every page need OCR, enough
+        /// Classify one page: unless <see cref="TextSource.OcrAll"/> makes every page need OCR, enough
         /// text-layer characters make OCR unnecessary; otherwise the OCR cache decides between Fresh
         /// and Cached. A probe failure propagates.
         /// </summary>
@@ -579,7 +579,7 @@ namespace SelsaRel.App.Services {
             IOcrSampleProbe probe, ConcurrentDictionary<(int SourceId, int PageIndex), int>? remembered,
             CancellationToken token) {
             // Under Ocr the text layer is never consulted.
-            if (settings.Source != TextSource.Ocr) {
+            if (settings.Source != TextSource.OcrAll) {
                 // The remembered count is keyed without rotation, so all rotations of a page share
                 // one text-layer count.
                 var key = (request.SourceId, request.SourcePageIndex);

@@ -906,7 +906,7 @@ public sealed class BackgroundOcrService : IDisposable
         private async Task<BackgroundPageState> CheckAsync(OcrPageKey key, string path, CancellationToken token)
         {
             // Unless only OCR is used, a page with enough text-layer characters needs no OCR.
-            if (_settings.Source != TextSource.OcrOnly)
+            if (_settings.Source != TextSource.OcrAll)
             {
                 // The cache is keyed by source and page only; rotation doesn't change the text
                 // layer.
@@ -929,7 +929,7 @@ public sealed class BackgroundOcrService : IDisposable
 
         private async Task<BackgroundPageState> RecognizeAsync(OcrPageKey key, string path, CancellationToken token)
         {
-            OcrBandResult band = await _pool.RecognizeAsync(Request(key, path), _settings, JobPriority.Background, token).ConfigureAwait(false);
+            OcrPageResult band = await _pool.RecognizeAsync(Request(key, path), _settings, JobPriority.Background, token).ConfigureAwait(false);
             // A failed band marks the page Failed. Enqueue never requeues Failed, so the walk
             // doesn't try that page again.
             return band.Failed ? BackgroundPageState.Failed : BackgroundPageState.Ready;

@@ -82,7 +82,7 @@ public sealed record DiagnosticsInfo(
             return "off (" + reason switch
             {
                 UpdateUnsupportedReason.ManagedByPolicy => "managed by IT policy",
-                UpdateUnsupportedReason.ReadOnly => "install folder is read-only",
+                UpdateUnsupportedReason.InstallFolderReadOnly => "install folder is read-only",
                 _ => "not installed by Setup.exe",
             } + ")";
 

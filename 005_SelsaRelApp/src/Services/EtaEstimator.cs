@@ -313,7 +313,7 @@ public sealed partial class EtaEstimator
         // counts and gap totals onto every result, including the Starting reading.
         return (step switch
         {
-            ExportStep.RenderingPdf or ExportStep.BuildingTextLayer => ItemStep(input, step, done, total, now),
+            ExportStep.Pdfs or ExportStep.Text => ItemStep(input, step, done, total, now),
             _ => OtherStep(input, step, done, total),
         }) with { Step = step, StepDone = done, StepTotal = total, Gaps = _gaps, GapTime = _gapTime };
     }
@@ -325,11 +325,11 @@ public sealed partial class EtaEstimator
     /// </summary>
     private static WorkVector WorkOf(ExportStep step, ExportTelemetrySnapshot t) => step switch
     {
-        ExportStep.ReadingSources => new WorkVector(t.SourcesRead, 0, 0),
-        ExportStep.RenderingPdf => new WorkVector(t.PdfPagesWritten, 0, 0),
+        ExportStep.Sources => new WorkVector(t.SourcesRead, 0, 0),
+        ExportStep.Pdfs => new WorkVector(t.PdfPagesWritten, 0, 0),
         // Pages with a text layer, pages that went through OCR (failures included), and
         // pages whose OCR text came from the cache.
-        ExportStep.BuildingTextLayer => new WorkVector(
+        ExportStep.Text => new WorkVector(
             t.TextLayerPages,
             t.OcrDone - t.OcrFromCache + t.OcrFailed,
             t.OcrFromCache),
@@ -390,11 +390,11 @@ public sealed partial class EtaEstimator
         {
             // The startup text replaces the count only while nothing has been read and workers are
             // still starting. The reading returns early, without an elapsed time.
-            case ExportStep.ReadingSources when done == 0
+            case ExportStep.Sources when done == 0
                 && StartingText(input) is string starting:
                 return new EtaReading { State = EtaState.Starting, Text = starting };
 
-            case ExportStep.ReadingSources:
+            case ExportStep.Sources:
                 text = $"Reading source metadata ({N(done)} of {N(total)})";
                 break;
 
@@ -407,11 +407,11 @@ public sealed partial class EtaEstimator
                     : $"Writing the load files ({N(done)} of {N(total)} {(total == 1 ? "document" : "documents")})";
                 break;
 
-            case ExportStep.WritingPdf:
+            case ExportStep.Combine:
                 text = t.Activity ?? "Writing the combined PDF";
                 break;
 
-            case ExportStep.MergingPortfolio:
+            case ExportStep.Portfolio:
                 text = $"{t.Activity ?? "Writing the PDF portfolio"} ({N(done)} of {N(total)} {(total == 1 ? "document" : "documents")})";
                 break;
 
@@ -439,7 +439,7 @@ public sealed partial class EtaEstimator
                       (hashingLeft is { } left ? $" · about {EtaText.Duration(left)} left" : "");
 
         // Only source reads and load-file records are counted items with a measured rate.
-        var readingSources = step == ExportStep.ReadingSources;
+        var readingSources = step == ExportStep.Sources;
         var loadFiles = step == ExportStep.LoadFiles;
         // Steps other than sources and load files carry a pp/s unit with a null rate.
         return new EtaReading
@@ -469,11 +469,11 @@ public sealed partial class EtaEstimator
         TimeSpan sinceProgress = now - _lastProgressAt;
 
         // True when no text step follows this one.
-        bool ownsTextLayer = step == ExportStep.BuildingTextLayer || !_plan.WritesText;
+        bool ownsTextLayer = step == ExportStep.Text || !_plan.WritesText;
         var inFlight = InFlight(input.Activity, step);
         // Rendering counts PDF files still to write; the text step counts pages. Example: an empty
         // queue, 2 files left and 3 render jobs held means the step is in its tail.
-        int remainingItems = step == ExportStep.RenderingPdf
+        int remainingItems = step == ExportStep.Pdfs
             ? t.PdfFiles - t.PdfFilesWritten
             : t.Pages - t.TextPagesDone;
 
@@ -588,7 +588,7 @@ public sealed partial class EtaEstimator
 
         // When a text step follows the render step, its forecast time is added on.
         double textSeconds = 0;
-        if (step == ExportStep.RenderingPdf && _plan.WritesText)
+        if (step == ExportStep.Pdfs && _plan.WritesText)
         {
             var (futureSeconds, note) = FutureText(t, timings, input);
             textSeconds = futureSeconds;
@@ -644,7 +644,7 @@ public sealed partial class EtaEstimator
     {
         int parallelism = Parallelism(input);
 
-        if (step == ExportStep.RenderingPdf)
+        if (step == ExportStep.Pdfs)
         {
             // The render rate weighs only the first part, which WorkOf fills with PDF pages
             // written.
@@ -752,13 +752,13 @@ public sealed partial class EtaEstimator
         double? pageMean = timings.TextLayerMean?.TotalSeconds;
         double? ocrMean = timings.OcrMean?.TotalSeconds;
         double cachedMean = CachedOcrCost.TotalSeconds;
-        // CachedOnly makes plain pages free, charges uncached pages the OCR mean and cached pages
-        // the fixed cached cost. AlreadyPresent charges only the text-layer mean. Any other source
+        // OcrAll makes plain pages free, charges uncached pages the OCR mean and cached pages
+        // the fixed cached cost. TextLayerOnly charges only the text-layer mean. Any other source
         // adds the text-layer cost to OCR and cached pages, and a null mean makes its sum null.
         return _plan.TextSource switch
         {
-            TextSource.CachedOnly => (0, ocrMean, cachedMean),
-            TextSource.AlreadyPresent => (pageMean, null, null),
+            TextSource.OcrAll => (0, ocrMean, cachedMean),
+            TextSource.TextLayerOnly => (pageMean, null, null),
             _ => (pageMean, pageMean + ocrMean, pageMean + cachedMean),
         };
     }
@@ -798,8 +798,8 @@ public sealed partial class EtaEstimator
         }
         // Without a forecast, the text step's observed mix is projected once its Items reach
         // WarmUpMinItems.
-        var observed = WorkOf(ExportStep.BuildingTextLayer, t);
-        if (t.Step == ExportStep.BuildingTextLayer && observed.Items >= WarmUpMinItems)
+        var observed = WorkOf(ExportStep.Text, t);
+        if (t.Step == ExportStep.Text && observed.Items >= WarmUpMinItems)
         {
             return observed * (pagesLeft / observed.Items);
         }
@@ -856,14 +856,14 @@ public sealed partial class EtaEstimator
             return reading with { State = EtaState.Overdue, Text = text, Job = late.Job, JobSlot = late.Slot };
         }
 
-        int itemsLeft = step == ExportStep.RenderingPdf
+        int itemsLeft = step == ExportStep.Pdfs
             ? t.PdfFiles - t.PdfFilesWritten
             : t.Pages - t.TextPagesDone;
         // At least one item is reported even when the counters already show none left.
         itemsLeft = Math.Max(1, itemsLeft);
         CultureInfo inv = CultureInfo.CurrentCulture;
         string remaining;
-        if (step == ExportStep.RenderingPdf)
+        if (step == ExportStep.Pdfs)
         {
             // When every document is its own PDF file, the text speaks of documents.
             bool perDocument = t.PdfFiles == t.Documents;
@@ -935,7 +935,7 @@ public sealed partial class EtaEstimator
     private static TimeSpan? StepJobMedian(ExportStep step, EtaJobTimings timings,
         List<(int Slot, WorkerJobInfo Job)> inFlight) => step switch
         {
-            ExportStep.RenderingPdf => timings.WriteDocumentMedian,
+            ExportStep.Pdfs => timings.WriteDocumentMedian,
             _ => inFlight.Any(e => e.Job.Kind == WorkerJobKind.RecognizeWithOcr)
                 ? timings.OcrMedian ?? timings.TextLayerMedian
                 : timings.TextLayerMedian,
@@ -959,7 +959,7 @@ public sealed partial class EtaEstimator
             }
             // The render step takes document image jobs; the text step takes text-layer and OCR
             // jobs.
-            bool forStep = step == ExportStep.RenderingPdf
+            bool forStep = step == ExportStep.Pdfs
                 ? job.Kind == WorkerJobKind.WriteDocumentImages
                 : job.Kind is WorkerJobKind.BuildPageTextLayer or WorkerJobKind.RecognizeWithOcr;
             if (forStep)

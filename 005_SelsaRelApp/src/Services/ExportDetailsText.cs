@@ -65,7 +65,7 @@ public static class ExportDetailsText
     // No sample, or one still in its measuring phase, reads "Measuring…"; any other sample lacking
     // an average was not measured at all.
     if (sample?.AverageBusy is not { } busy)
-      return sample is null || sample.Source == MonitorSource.Measuring ? "Measuring…" : "Not measured";
+      return sample is null || sample.Source == ProcessorSource.Measuring ? "Measuring…" : "Not measured";
     string busiest = sample.BusiestProcessor is { } value
       ? ", busiest processor " + Percent(value, provider)
       : "";
@@ -246,7 +246,7 @@ public static class ExportDetailsText
     // sampling switched off.
     if (sample.AverageBusy is not { } busy)
     {
-      line("CPU", sample.Source == MonitorSource.Measuring
+      line("CPU", sample.Source == ProcessorSource.Measuring
         ? "measuring"
         : sample.MachineSampling
           ? "not measured (the processor figures can't be read)"

@@ -132,13 +132,13 @@ public sealed class ExportEventLog
 		string N(int value) => value.ToString("N0", inv);
 		switch (step)
 		{
-			case ExportStep.Read:
+			case ExportStep.Sources:
 				return N(s.SourcesRead) + " " + (s.SourcesRead == 1 ? "source" : "sources")
 					+ (s.SourcesFailed > 0 ? ", " + N(s.SourcesFailed) + " unreadable" : "");
-			case ExportStep.Write:
+			case ExportStep.Pdfs:
 				return N(s.PdfPagesWritten) + " " + (s.PdfPagesWritten == 1 ? "page" : "pages")
 					+ " in " + N(s.PdfFilesWritten) + " " + (s.PdfFilesWritten == 1 ? "file" : "files");
-			case ExportStep.Scan:
+			case ExportStep.Text:
 				string text = N(s.TextPagesDone) + " " + (s.TextPagesDone == 1 ? "page" : "pages");
 				// With no OCR attempted, the summary is just the page count; otherwise 40 pages
 				// with 10 OCR'd, 3 from cache and 1 failed read "40 pages, 10 OCR'd (3 from the
@@ -148,7 +148,7 @@ public sealed class ExportEventLog
 				string cached = s.OcrFromCache > 0 ? " (" + N(s.OcrFromCache) + " from the OCR cache)" : "";
 				string failed = s.OcrFailed > 0 ? ", " + N(s.OcrFailed) + " failed" : "";
 				return $"{text}, {N(s.OcrDone)} OCR'd{cached}{failed}";
-			case ExportStep.Write_load_files:
+			case ExportStep.LoadFiles:
 				return N(s.LoadFileRecords) + " " + (s.LoadFileRecords == 1 ? "document" : "documents");
 		}
 		// Steps not listed here yield an empty string, which Add treats as having no outcome.

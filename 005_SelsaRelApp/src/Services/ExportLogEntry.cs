@@ -13,7 +13,7 @@ public sealed record ExportLogEntry(
   string Text,
   int? PageIndex = null)
 {
-  public bool IsIssue => Kind is ExportLogKind.Warning or ExportLogKind.Error;
+  public bool IsIssue => Kind is ExportLogKind.Issue or ExportLogKind.OcrFailures;
   public string Time => ExportEventLog.FormatTime(At);
   public override string ToString() => Time + "  " + Text;
 }

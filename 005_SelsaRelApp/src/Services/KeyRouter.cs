@@ -131,7 +131,7 @@ public sealed class KeyRouter
         // In a text box these two commands leave the key to the editor, so the key stays with the
         // box's caret.
         bool editorOwnsCaret = textContext
-            && command is CommandId.RectifyPrevious or CommandId.RectifyNext;
+            && command is CommandId.PreviousPage or CommandId.NextPage;
         if (editorOwnsCaret)
             return;
 
@@ -147,7 +147,7 @@ public sealed class KeyRouter
         e.Handled = true;
         // A repeat of a command that doesn't allow repeats is still marked handled but not
         // executed, so holding the key runs the command once.
-        if (e.IsRepeat && !command.AllowsRepeat())
+        if (e.IsRepeat && !CommandInfo.AllowsRepeat(command))
             return;
         // Execute receives a source description built from the chord's display form, for example
         // "key " followed by that text.

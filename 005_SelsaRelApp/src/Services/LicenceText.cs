@@ -41,10 +41,10 @@ public static class LicenceText
     /// <summary>The status-chip suffix: a small word in the title and in the status-bar chip.</summary>
     public static string TitleSuffix(LicenceStatus? status) => status switch
     {
-        { State: LicenceState.Trial } => status.DaysLeft == null
+        { State: LicenceState.TrialActive } => status.DaysLeft == null
             ? "Trial"
             : "Trial, " + DaysLeft(status.DaysLeft),
-        { State: LicenceState.Activated } when status.RenewalDue =>
+        { State: LicenceState.ProActive } when status.RenewalDue =>
             IsOfflineFile(status) ? "Renew licence file" : "Check-in needed",
         _ => ""
     };
@@ -55,13 +55,13 @@ public static class LicenceText
         LicenceState.Unlicensed => status.TokenUnreadable
             ? "LICENCE FILE BUSY"
             : "NOT LICENSED",
-        LicenceState.InvalidToken => "LICENCE NOT VALID",
-        LicenceState.VersionMismatch => "VERSION NOT COVERED",
-        LicenceState.Trial => TrialTag(status.DaysLeft),
-        LicenceState.TrialExpired => "TRIAL ENDED",
-        LicenceState.Activated when status.RenewalDue =>
+        LicenceState.Invalid => "LICENCE NOT VALID",
+        LicenceState.VersionNotCovered => "VERSION NOT COVERED",
+        LicenceState.TrialActive => TrialTag(status.DaysLeft),
+        LicenceState.TrialEnded => "TRIAL ENDED",
+        LicenceState.ProActive when status.RenewalDue =>
             "PRO · " + RenewalTag(status),
-        LicenceState.Activated => "PRO",
+        LicenceState.ProActive => "PRO",
         LicenceState.CheckInRequired => IsOfflineFile(status) ? "LICENCE FILE EXPIRED" : "CHECK-IN NEEDED",
         _ => status.State.ToString().ToUpperInvariant()
     };
@@ -76,15 +76,15 @@ public static class LicenceText
         var claims = status.Claims;
         // Without claims, or in a state where the claims don't apply, both label and value are
         // empty, so the row shows blank.
-        if (claims == null || status.State is LicenceState.Unlicensed or LicenceState.InvalidToken or LicenceState.VersionMismatch)
+        if (claims == null || status.State is LicenceState.Unlicensed or LicenceState.Invalid or LicenceState.VersionNotCovered)
             return ("", "");
         if (claims.Edition == LicenceEdition.Trial)
         {
             // For a trial, the label distinguishes ended from ends. The days left are appended
-            // only while State is Trial, for example "<local time> · 3 days left".
+            // only while State is TrialActive, for example "<local time> · 3 days left".
             return status.EndsAt is { } trialEnd
-                ? (status.State == LicenceState.TrialExpired ? "TRIAL ENDED" : "TRIAL ENDS",
-                   LocalTime(trialEnd) + (status.State == LicenceState.Trial ? " · " + DaysLeft(status.DaysLeft) : ""))
+                ? (status.State == LicenceState.TrialEnded ? "TRIAL ENDED" : "TRIAL ENDS",
+                   LocalTime(trialEnd) + (status.State == LicenceState.TrialActive ? " · " + DaysLeft(status.DaysLeft) : ""))
                 : ("", "");
         }
         if (claims.Offline)
@@ -105,7 +105,7 @@ public static class LicenceText
     /// — decides whether the status-bar chip colours it as a warning.</summary>
     public static bool StateIsWarning(LicenceStatus? status) =>
         status is { IsLocked: true }
-        || status is { State: LicenceState.Trial, DaysLeft: <= 2 }
+        || status is { State: LicenceState.TrialActive, DaysLeft: <= 2 }
         || status is { RenewalDue: true };
 
     /// <summary>
@@ -133,19 +133,19 @@ public static class LicenceText
     public static string Line(LicenceStatus status)
     {
         var claims = status.Claims;
-        // Missing claims give "Not licensed" in any state except InvalidToken; for example,
-        // TrialExpired without claims also reads "Not licensed".
-        if (claims == null || status.State is LicenceState.Unlicensed or LicenceState.InvalidToken)
-            return status.State == LicenceState.InvalidToken ? "Licence not valid on this computer" : "Not licensed";
+        // Missing claims give "Not licensed" in any state except Invalid; for example,
+        // TrialEnded without claims also reads "Not licensed".
+        if (claims == null || status.State is LicenceState.Unlicensed or LicenceState.Invalid)
+            return status.State == LicenceState.Invalid ? "Licence not valid on this computer" : "Not licensed";
 
         string edition = Edition(claims);
-        // Activated and any state not listed use the default wording, edition plus coverage.
+        // ProActive and any state not listed use the default wording, edition plus coverage.
         // CheckInRequired adds wording that depends on Offline.
         string who = status.State switch
         {
-            LicenceState.Trial => $"{edition} · {DaysLeft(status.DaysLeft)}",
-            LicenceState.TrialExpired => $"{edition} · ended",
-            LicenceState.VersionMismatch => $"{edition} for {Coverage(claims)} · doesn't cover this version",
+            LicenceState.TrialActive => $"{edition} · {DaysLeft(status.DaysLeft)}",
+            LicenceState.TrialEnded => $"{edition} · ended",
+            LicenceState.VersionNotCovered => $"{edition} for {Coverage(claims)} · doesn't cover this version",
             LicenceState.CheckInRequired =>
                 $"{edition} for {Coverage(claims)}" + (claims.Offline ? " · licence file expired" : " · check-in needed"),
             _ => $"{edition} for {Coverage(claims)}"
@@ -162,17 +162,17 @@ public static class LicenceText
         // precedence over the state name.
         if (claims == null)
             return "None (" + (status.TokenUnreadable ? "licence file couldn't be read" : StateName(status.State)) + ")";
-        // Example: Pro, online, Activated with RenewalDue gives "Pro, covers 12.x, online,
+        // Example: Pro, online, ProActive with RenewalDue gives "Pro, covers 12.x, online,
         // check-in due".
         var parts = new List<string> { claims.Edition == LicenceEdition.Pro ? "Pro" : "Trial" };
         if (claims.Edition == LicenceEdition.Pro)
             parts.Add("covers " + Coverage(claims));
-        if (status.State == LicenceState.Trial)
+        if (status.State == LicenceState.TrialActive)
             parts.Add(DaysLeft(status.DaysLeft));
         parts.Add(claims.Offline ? "offline" : "online");
-        // States other than Trial and Activated add their name to the summary. An offline licence
+        // States other than TrialActive and ProActive add their name to the summary. An offline licence
         // that needs a check-in reads "licence file expired" instead.
-        if (status.State is not (LicenceState.Trial or LicenceState.Activated))
+        if (status.State is not (LicenceState.TrialActive or LicenceState.ProActive))
             parts.Add(status.State == LicenceState.CheckInRequired && claims.Offline ? "licence file expired" : StateName(status.State));
         if (status.RenewalDue)
             parts.Add(claims.Offline ? "licence file expiring" : "check-in due");
@@ -201,11 +201,11 @@ public static class LicenceText
     private static string StateName(LicenceState state) => state switch
     {
         LicenceState.Unlicensed => "not licensed",
-        LicenceState.InvalidToken => "licence not valid",
-        LicenceState.VersionMismatch => "version not covered",
-        LicenceState.Trial => "trial",
-        LicenceState.TrialExpired => "trial ended",
-        LicenceState.Activated => "active",
+        LicenceState.Invalid => "licence not valid",
+        LicenceState.VersionNotCovered => "version not covered",
+        LicenceState.TrialActive => "trial",
+        LicenceState.TrialEnded => "trial ended",
+        LicenceState.ProActive => "active",
         LicenceState.CheckInRequired => "check-in required",
         _ => state.ToString()
     };

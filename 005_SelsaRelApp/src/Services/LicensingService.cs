@@ -90,8 +90,8 @@ public sealed partial class LicensingService : ObservableObject, IDisposable
 
     public string TagText => Status switch
     {
-        { State: LicenceState.Trial } trial => LicenceText.TrialTag(trial.DaysLeft),
-        { State: LicenceState.Active, RenewalDue: true } active => LicenceText.RenewalTag(active),
+        { State: LicenceState.TrialActive } trial => LicenceText.TrialTag(trial.DaysLeft),
+        { State: LicenceState.ProActive, RenewalDue: true } active => LicenceText.RenewalTag(active),
         _ => "",
     };
 
@@ -100,8 +100,8 @@ public sealed partial class LicensingService : ObservableObject, IDisposable
     /// A due renewal always warns.
     /// </summary>
     public bool TagIsWarn =>
-        Status is { State: LicenceState.Trial, DaysLeft: <= 2 }
-        || Status is { State: LicenceState.Active, RenewalDue: true };
+        Status is { State: LicenceState.TrialActive, DaysLeft: <= 2 }
+        || Status is { State: LicenceState.ProActive, RenewalDue: true };
 
     public string TagTooltip => Status.Message + " Click to open the licence window.";
 

@@ -209,7 +209,7 @@ public sealed record SettingsBarSummary(
         // parent _000 + _001" with SuffixParent, and "Set: parent + _001" without it.
         string family = schema.SuffixParent ? $"{name}: parent {parent} + {attachment1}" : name + ": parent + " + attachment1;
         string detail = name + ": family numbering, " +
-            (schema.FamilyBase == FamilyBase.PreviousBatesNumber
+            (schema.FamilyBase == FamilyBase.FirstPageBates
                 ? "each family on its parent's page Bates number"
                 : "each family gets the next number") +
             (schema.SuffixParent

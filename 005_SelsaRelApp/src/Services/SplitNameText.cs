@@ -123,9 +123,9 @@ public static class SplitNameText
         ? new SplitNameChip("No text", "No text files are written, only PDFs.", "No text files", false, true)
         : source switch
         {
-            TextSource.PdfOnly => new SplitNameChip(
+            TextSource.TextLayerOnly => new SplitNameChip(
                 "Text, no OCR", "A text file beside each PDF, from the PDF text layer only; scanned pages get no text.", "Text files, no OCR", false, false),
-            TextSource.OcrEveryPage => new SplitNameChip(
+            TextSource.OcrAll => new SplitNameChip(
                 "OCR every page", "A text file beside each PDF; every page is OCR'd (the text layer is ignored).", "Text files, OCR on every page", false, false),
             _ => new SplitNameChip(
                 "Text + OCR", "A text file beside each PDF, from the PDF text layer; pages without text are OCR'd.", "Text files with OCR", false, false)

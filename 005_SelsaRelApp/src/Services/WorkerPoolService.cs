@@ -1067,7 +1067,7 @@ public sealed class WorkerPoolService : IDisposable
         ArgumentNullException.ThrowIfNull(settings);
         // Text taken from the PDF's own text layer needs no OCR, so those settings are always
         // accepted.
-        if (settings.Source == TextSource.TextLayer)
+        if (settings.Source == TextSource.TextLayerOnly)
         {
             return null;
         }

@@ -115,12 +115,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             List<string> hints = new(2);
             // A hint is added only when the key map has a chord for that command, so an unbound
             // command simply drops out of the text.
-            if (KeyMap.ChordFor(CommandId.ViewList) is { } next)
+            if (KeyMap.ChordFor(CommandId.SwitchListView) is { } next)
             {
                 hints.Add(next.ToDisplayString() + " next list");
             }
 
-            if (KeyMap.ChordFor(CommandId.ViewListPrevious) is { } previous)
+            if (KeyMap.ChordFor(CommandId.PreviousListView) is { } previous)
             {
                 hints.Add(previous.ToDisplayString() + " previous list");
             }

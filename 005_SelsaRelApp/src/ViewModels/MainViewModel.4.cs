@@ -53,16 +53,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // A named split takes document breaks only; keyboard and menu routes get the same answer.
-        if (command == CommandId.FamilyBreak && IsSplitName)
+        if (command == CommandId.MarkAttachment && IsSplitName)
         {
-            // FamilyBreak is caught before the shared break path, so in a named split it never
+            // MarkAttachment is caught before the shared break path, so in a named split it never
             // reaches ExecuteBreak or the controller.
             ShowStatus(DocumentsOnlyMessage);
             return;
         }
 
         // Break commands share one path, so every route reports the change the same way.
-        if (command is CommandId.DocumentBreak or CommandId.FamilyBreak or CommandId.RemoveBreak)
+        if (command is CommandId.MarkDocument or CommandId.MarkAttachment or CommandId.ClearBreak)
         {
             ExecuteBreak(command, source);
             return;
@@ -70,14 +70,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // The completion flag comes from the cached progress in _review, which RecountReview and
         // OnReviewChanged keep current.
-        if (command == CommandId.MarkReviewed && _review.IsComplete)
+        if (command == CommandId.NextUnreviewedPage && _review.IsComplete)
         {
             // Every page is already reviewed: the keystroke does nothing and says why.
             ShowStatus("Every page has been reviewed");
             return;
         }
 
-        if (command == CommandId.ResetReview)
+        if (command == CommandId.ResetReviewProgress)
         {
             // Counted before the reset; the current page is reviewed again the moment it lands.
             int current = Controller.CurrentPage;
@@ -438,8 +438,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Only the log tells the sources apart; every button runs the same Execute path.
         string source = command switch
         {
-            CommandId.DocumentBreak => "the Doc button",
-            CommandId.FamilyBreak => "the Family button",
+            CommandId.MarkDocument => "the Doc button",
+            CommandId.MarkAttachment => "the Family button",
             _ => "a unitize button",
         };
         Execute(command, source);
@@ -455,16 +455,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             CommandId.Undo => Session.CanUndo,
             CommandId.Redo => Session.CanRedo,
-            CommandId.ZoomIn or CommandId.ZoomOut or CommandId.ActualSize or CommandId.RotateView => HasPages,
-            CommandId.GoToPage or CommandId.EditNote or CommandId.EditDocumentTitle or CommandId.Export => HasPages,
+            CommandId.ZoomIn or CommandId.ZoomOut or CommandId.ScrollUp or CommandId.ScrollDown => HasPages,
+            CommandId.GoTo or CommandId.EditNote or CommandId.EditDocumentTitle or CommandId.ExportProduction => HasPages,
             _ => !Controller.IsCoreCommand(command) || HasPages,
         });
 
     /// <summary>Whether this command acts on pages: the workspace's own commands, and the shell's view and page commands.</summary>
     public bool NeedsPages(CommandId command) => Controller.IsCoreCommand(command) || command is
-        CommandId.ZoomIn or CommandId.ZoomOut or CommandId.FitPage or CommandId.FitWidth or
-        CommandId.ActualSize or CommandId.RotateView or CommandId.NextView or CommandId.PreviousView or
-        CommandId.GoToPage or CommandId.EditNote or CommandId.EditDocumentTitle;
+        CommandId.ZoomIn or CommandId.ZoomOut or CommandId.ZoomFitPage or CommandId.ZoomFitWidth or
+        CommandId.ScrollUp or CommandId.ScrollDown or CommandId.SwitchListView or CommandId.PreviousListView or
+        CommandId.GoTo or CommandId.EditNote or CommandId.EditDocumentTitle;
 
     #endregion
 
@@ -648,32 +648,32 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Commands with no case here do nothing.
         switch (command)
         {
-            case CommandId.ZoomIn or CommandId.ZoomOut or CommandId.ActualSize or CommandId.RotateView
+            case CommandId.ZoomIn or CommandId.ZoomOut or CommandId.ScrollUp or CommandId.ScrollDown
                 or CommandId.PreviousPage or CommandId.NextPage or CommandId.FirstPage or CommandId.LastPage:
                 // The viewer holds the page's scroll position, so the view asks for the motion.
                 ViewCommandRequested?.Invoke(this, command);
                 break;
-            case CommandId.FitPage:
+            case CommandId.ZoomFitPage:
                 // Only the mode is set; the view works out the zoom that fits.
                 ZoomMode = ZoomMode.FitPage;
                 break;
-            case CommandId.FitWidth:
+            case CommandId.ZoomFitWidth:
                 ZoomMode = ZoomMode.FitWidth;
                 break;
             case CommandId.ToggleThumbnails:
                 ShowThumbnails = !ShowThumbnails;
                 break;
-            case CommandId.NextView:
+            case CommandId.SwitchListView:
                 // The cycle is told whether the map can be offered at the moment.
                 CurrentList = ListViewKinds.Next(CurrentList, IsMapAvailable);
                 break;
-            case CommandId.PreviousView:
+            case CommandId.PreviousListView:
                 CurrentList = ListViewKinds.Previous(CurrentList, IsMapAvailable);
                 break;
             case CommandId.ToggleSettingsBar:
                 ShowSettingsBar = !ShowSettingsBar;
                 break;
-            case CommandId.PinSettingsBar:
+            case CommandId.ToggleSettingsBarPinned:
                 SettingsBarPinned = !SettingsBarPinned;
                 break;
             case CommandId.ToggleStatusBar:
@@ -682,10 +682,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case CommandId.ToggleRenderTime:
                 ShowRenderTime = !ShowRenderTime;
                 break;
-            case CommandId.ViewerDetails:
+            case CommandId.ToggleViewerDetails:
                 ViewerDetailsExpanded = !ViewerDetailsExpanded;
                 break;
-            case CommandId.GoToPage:
+            case CommandId.GoTo:
                 ShowGoTo();
                 break;
             case CommandId.EditNote:
@@ -703,7 +703,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
 
                 break;
-            case CommandId.ShowKeyboardMap:
+            case CommandId.ShowShortcuts:
                 Dialogs.ShowKeyboardMap(Owner, KeyMap, IsSplitName);
                 break;
             case CommandId.CustomizeShortcuts:
@@ -723,13 +723,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case CommandId.SaveProjectAs:
                 RunAsync(SaveAsAsync);
                 break;
-            case CommandId.ImportFiles:
+            case CommandId.ImportPdfs:
                 RunAsync(() => ImportAsync());
                 break;
-            case CommandId.Export:
+            case CommandId.ExportProduction:
                 Export();
                 break;
-            case CommandId.EditSettings:
+            case CommandId.ProductionSettings:
                 if (IsSplitName)
                 {
                     EditSplitNameExportSettings();
@@ -741,16 +741,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
 
                 break;
-            case CommandId.ToggleAutoSave:
+            case CommandId.ToggleProjectAutoSave:
                 ToggleProjectAutoSave();
                 break;
-            case CommandId.SetRecoveryCopies:
+            case CommandId.RecoveryCopySettings:
                 EditRecoveryCopySettings();
                 break;
-            case CommandId.ProjectInfo:
+            case CommandId.ShowProjectInfo:
                 ShowProjectInfo();
                 break;
-            case CommandId.Preferences:
+            case CommandId.ShowPreferences:
                 ShowPreferences();
                 break;
         }

@@ -159,7 +159,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         bool unavailable = engine == OcrEngineState.Unavailable;
         // AlwaysOcr wants OCR even for a page with thousands of characters; any other source
         // leaves the decision to NeedsOcr.
-        bool wantsOcr = ocrOn && (ocr.Source == TextSource.AlwaysOcr || ocr.NeedsOcr(characters));
+        bool wantsOcr = ocrOn && (ocr.Source == TextSource.OcrAll || ocr.NeedsOcr(characters));
         // Background state is asked for only when the page wants OCR; otherwise it keeps the
         // enum's default value.
         var background = wantsOcr ? _backgroundOcr.StateOf(page) : default;
@@ -179,9 +179,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             string has = "The PDF has " + count + " of text on this page.";
             if (!export.ExportText)
                 Page.SetTextLayer("Text layer", has + " Text files aren't exported (Production settings › Text & OCR).", false);
-            else if (ocr.Source == TextSource.AlwaysOcr && ready)
+            else if (ocr.Source == TextSource.OcrAll && ready)
                 Page.SetTextLayer("Text layer — OCR ready", has + " The export OCRs every page and ignores the text layer; this page's OCR text is already in the OCR cache, so the export just reads it.", false);
-            else if (ocr.Source == TextSource.AlwaysOcr)
+            else if (ocr.Source == TextSource.OcrAll)
                 Page.SetTextLayer("Text layer — OCR'd anyway", has + " The export OCRs every page and ignores the text layer (Production settings › Text & OCR)." + (unavailable ? " " + Workers.StatusText : ""), unavailable);
             else
                 Page.SetTextLayer("Text layer", has + " The export uses it as the page's text.", false);
@@ -240,7 +240,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public string UpdateToastHelp => "From the keyboard: Help › Check for updates… (Alt+H, then U).";
 
     /// <summary>False for the "install failed" toast, which has no chip to point to.</summary>
-    public bool UpdateToastFollowsChip => _updateToastKind != UpdateToastKind.InstallFailed;
+    public bool UpdateToastFollowsChip => _updateToastKind != UpdateToastKind.NotInstalled;
 
     /// <summary>True when updates are managed by policy; the auto-check checkbox hides then.</summary>
     [ObservableProperty] public partial bool UpdatesManagedByPolicy { get; private set; }
@@ -366,9 +366,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // With updates switched off, the reason is added to the error and no check is offered.
-        if (Updates.UnsupportedReason == UpdateUnsupportedReason.UpdatesSwitchedOff)
+        if (Updates.UnsupportedReason != UpdateUnsupportedReason.None)
         {
-            ShowError("Could not open the project", message + "\n\n" + UpdateText.Unsupported(UpdateUnsupportedReason.UpdatesSwitchedOff));
+            ShowError("Could not open the project", message + "\n\n" + UpdateText.Unsupported(Updates.UnsupportedReason));
             return;
         }
 
@@ -430,8 +430,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         switch (_updateToastKind)
         {
-            case UpdateToastKind.ReadyToApply:
-                // A ReadyToApply toast can outlive the Ready state, so a stale click opens the
+            case UpdateToastKind.Ready:
+                // A Ready toast can outlive the Ready state, so a stale click opens the
                 // panel instead of a refused restart.
                 if (Updates.State == UpdateState.Ready)
                     RestartToUpdate();
@@ -439,7 +439,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     ShowUpdateAvailable();
 
                 break;
-            case UpdateToastKind.InstallFailed:
+            case UpdateToastKind.NotInstalled:
                 ShowWarning("Check for updates", UpdateText.NotInstalledDetails(_updateToastDetail));
 
                 break;
@@ -484,7 +484,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             // If CheckNowAsync throws, the finally block still re-enables the command and the
             // exception goes to this method's caller.
-            outcome = await updates.CheckNowAsync(userInitiated: true);
+            outcome = await updates.CheckNowAsync(manual: true);
         }
         finally
         {

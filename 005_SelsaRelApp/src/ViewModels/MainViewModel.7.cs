@@ -89,14 +89,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // The new state is stored before any early return, so each transition is judged exactly once.
     _drawnUpdateState = state;
 
-    if (state is UpdateState.Downloading or UpdateState.ReadyToInstall)
+    if (state is UpdateState.Downloading or UpdateState.Ready)
     {
       // If the offer is null, the version remembered earlier is kept.
       _pendingUpdateVersion = offer?.Version ?? _pendingUpdateVersion;
       return;
     }
-    // Only leaving Downloading or ReadyToInstall can raise a toast.
-    if (previous is not (UpdateState.Downloading or UpdateState.ReadyToInstall))
+    // Only leaving Downloading or Ready can raise a toast.
+    if (previous is not (UpdateState.Downloading or UpdateState.Ready))
       return;
 
     var version = _pendingUpdateVersion;
@@ -106,13 +106,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     if (lastError.Length == 0)
       return;
 
-    // For example, Downloading to UpToDate with an error gives a NotUpdated toast naming the
-    // version and no error text. ReadyToInstall to any other state with an error gives CheckFailed
+    // For example, Downloading back to Available with an error gives a DownloadFailed toast naming
+    // the version and no error text. Ready to any other state with an error gives NotInstalled
     // with the error.
-    if (previous == UpdateState.Downloading && state == UpdateState.UpToDate)
-      ShowUpdateToast(UpdateToastKind.NotUpdated, offer?.Version ?? version, "");
+    if (previous == UpdateState.Downloading && state == UpdateState.Available)
+      ShowUpdateToast(UpdateToastKind.DownloadFailed, offer?.Version ?? version, "");
     else
-      ShowUpdateToast(UpdateToastKind.CheckFailed, version, lastError);
+      ShowUpdateToast(UpdateToastKind.NotInstalled, version, lastError);
   }
 
   private void OnWorkersStateChanged(object? sender, EventArgs e)

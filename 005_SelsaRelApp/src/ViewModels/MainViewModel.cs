@@ -130,7 +130,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         ? "minute" : $"{Settings.ProjectAutoSaveMinutes} min";
 
     /// <summary>How to reach Save: its current chord, or the menu path when it has none.</summary>
-    string SaveHint => KeyMap.ChordFor(CommandId.Save) is { } chord ? $"Save ({chord.ToDisplayString()})" : "File › Save";
+    string SaveHint => KeyMap.ChordFor(CommandId.SaveProject) is { } chord ? $"Save ({chord.ToDisplayString()})" : "File › Save";
 
     void InitializeAutosave()
     {

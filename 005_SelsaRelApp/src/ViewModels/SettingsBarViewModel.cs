@@ -168,7 +168,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
         NumberingSchema primary = project.PrimarySchema;
         // File-name sets need per-document names and titles; compute once and share (null when no set names its
         // documents after their files).
-        NamingContext? naming = project.Schemas.Any(s => s.Level == NumberingLevel.FileName)
+        NamingContext? naming = project.Schemas.Any(s => s.Level == NumberingLevel.SourceName)
             ? TryCreateNaming(project)
             : null;
         // Sized for one group per numbering set.
@@ -463,14 +463,14 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 string parentStyle = schema.AttachmentSeparator + Pad(0, schema.AttachmentPadding);
                 // The switch covers all four combinations of page-Bates base and parent suffix, so
                 // every family set gets one of these four texts.
-                string style = (schema.FamilyBase == FamilyBase.PageBates, schema.SuffixParent) switch
+                string style = (schema.FamilyBase == FamilyBase.FirstPageBates, schema.SuffixParent) switch
                 {
                     (true, true) => "Family, base = page Bates, parent " + parentStyle,
                     (true, false) => "Family " + attachmentStyle + ", base = page Bates",
                     (false, true) => "Family, parent " + parentStyle,
                     (false, false) => "Family " + attachmentStyle,
                 };
-                string tooltip = (schema.FamilyBase == FamilyBase.PageBates
+                string tooltip = (schema.FamilyBase == FamilyBase.FirstPageBates
                         ? "every family is numbered with its parent's page Bates number, so ids line up with a page-level set using the same prefix"
                         : "every family gets the next number")
                     + (schema.SuffixParent
@@ -480,7 +480,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 return (style, tooltip);
             }
 
-            case NumberingLevel.FileName:
+            case NumberingLevel.SourceName:
             {
                 // When there are documents, the first document's real id is the sample. If TryGet
                 // yields null, or the index is empty, an illustrative name from SampleName is used
@@ -490,14 +490,14 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                     : SampleName(schema);
                 string style = schema.NameStyle switch
                 {
-                    SourceNameStyle.FileAndTitle => "File name + title: " + sample,
-                    SourceNameStyle.FileNameTemplate => "File name (template): " + sample,
+                    SourceNameStyle.FileTitle => "File name + title: " + sample,
+                    SourceNameStyle.Custom => "File name (template): " + sample,
                     _ => "File name: " + sample,
                 };
                 string tooltip = "documents are named after their source PDF instead of numbered: " + schema.NameStyle switch
                 {
-                    SourceNameStyle.FileAndTitle => "the file name and the document's title (from its bookmark or Edit › Document title), e.g. Contract" + schema.TitleSeparator + "Exhibit A.",
-                    SourceNameStyle.FileNameTemplate => "the template " + schema.NameTemplate + ".",
+                    SourceNameStyle.FileTitle => "the file name and the document's title (from its bookmark or Edit › Document title), e.g. Contract" + schema.TitleSeparator + "Exhibit A.",
+                    SourceNameStyle.Custom => "the template " + schema.NameTemplate + ".",
                     _ => $"a PDF that stays one document keeps its name; split ones get Contract{schema.NameSeparator}{Pad(1, schema.NamePadding)}, Contract{schema.NameSeparator}{Pad(2, schema.NamePadding)}….",
                 };
                 return (style, tooltip);
@@ -531,9 +531,9 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                         + before);
             }
 
-            case NumberingLevel.FileName:
+            case NumberingLevel.SourceName:
             {
-                if (schema.NameAttachments == SourceNameAttachments.ParentPlusIndex)
+                if (schema.NameAttachments == SourceNameAttachments.ParentSuffix)
                 {
                     string nameStyle = schema.NameSeparator + Pad(1, schema.NamePadding);
                     return (
@@ -559,7 +559,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
     {
         // A file-name set's ids carry the document's source file name, which can contain anything (illegal characters
         // and trailing dots included), so it's checked whatever the settings are.
-        if (schema.Level == NumberingLevel.FileName)
+        if (schema.Level == NumberingLevel.SourceName)
         {
             return NumberingChecks.FirstInvalidFileName(numbering);
         }
@@ -736,7 +736,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
         // The default arm covers the text-layer-plus-OCR source and any other value.
         string label = ocr.Source switch
         {
-            TextSource.AlwaysOcr => "OCR all pages",
+            TextSource.OcrAll => "OCR all pages",
             TextSource.TextLayerOnly => "Text layer only",
             _ => "Text layer + OCR",
         };
@@ -745,7 +745,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
         // pages with fewer than 20 characters of text are OCR'd.
         string detail = ocr.Source switch
         {
-            TextSource.AlwaysOcr => "Every page is OCR'd (the text layer is ignored).",
+            TextSource.OcrAll => "Every page is OCR'd (the text layer is ignored).",
             TextSource.TextLayerOnly => "Text comes from the PDF text layer only; scanned pages get no text.",
             _ => "Text comes from the PDF text layer; pages with fewer than " + Count(ocr.MinTextLayerChars, "character", "characters") + " of text are OCR'd.",
         };
@@ -909,8 +909,8 @@ public sealed partial class SettingsBarViewModel : ObservableObject
     /// </summary>
     private static string SampleName(NumberingSchema schema) => schema.NameStyle switch
     {
-        SourceNameStyle.FileAndTitle => "Contract" + schema.TitleSeparator + "Exhibit A",
-        SourceNameStyle.FileNameTemplate => schema.NameTemplate,
+        SourceNameStyle.FileTitle => "Contract" + schema.TitleSeparator + "Exhibit A",
+        SourceNameStyle.Custom => schema.NameTemplate,
         _ => "Contract" + schema.NameSeparator + Pad(1, schema.NamePadding),
     };
 
@@ -975,7 +975,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
         {
             string text;
             string detail;
-            if (schema.Level != NumberingLevel.FileName)
+            if (schema.Level != NumberingLevel.SourceName)
             {
                 text = "Number overflow";
                 // The last number is formatted with the current culture's group separators. It is

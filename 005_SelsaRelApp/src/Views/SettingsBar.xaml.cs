@@ -322,7 +322,7 @@ public partial class SettingsBar : UserControl
 
 		if (pill.OpensExportSettings)
 		{
-			(DataContext as MainViewModel)?.Execute(CommandId.ShowExportSettings);
+			(DataContext as MainViewModel)?.Execute(CommandId.ProductionSettings);
 		}
 		else
 		{
@@ -376,7 +376,7 @@ public partial class SettingsBar : UserControl
 		// A keyboard click keeps focus in the bar; a mouse click ends keyboard mode.
 		bool keyboardClick = InputManager.Current.MostRecentInputDevice is KeyboardDevice
 		                     && IsKeyboardFocusWithin;
-		(DataContext as MainViewModel)?.Execute(CommandId.SettingsBarPin);
+		(DataContext as MainViewModel)?.Execute(CommandId.ToggleSettingsBarPinned);
 		if (!keyboardClick && IsKeyboardFocusWithin)
 		{
 			ExitKeyboardMode();

@@ -65,4 +65,5 @@ public enum CommandId
     ShowProjectInfo,
     ShowPreferences,
     ToggleViewerDetails,
+    UnitizeCurrentPdfs,
 }

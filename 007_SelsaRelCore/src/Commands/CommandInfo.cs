@@ -79,7 +79,8 @@ public static class CommandInfo
             or CommandId.ToggleProjectAutoSave
             or CommandId.RecoveryCopySettings
             or CommandId.ShowProjectInfo
-            or CommandId.ShowPreferences => false,
+            or CommandId.ShowPreferences
+            or CommandId.UnitizeCurrentPdfs => false,
         _ => true,
     };
 
@@ -146,6 +147,7 @@ public static class CommandInfo
         CommandId.ShowProjectInfo => "Project information",
         CommandId.ShowPreferences => "Preferences",
         CommandId.ToggleViewerDetails => "Page details under the viewer on / off",
+        CommandId.UnitizeCurrentPdfs => "Unitize the current PDFs from their bookmarks",
         _ => id.ToString(),
     };
 
@@ -210,6 +212,7 @@ public static class CommandInfo
         CommandId.ShowProjectInfo => "Project info",
         CommandId.ShowPreferences => "Prefs",
         CommandId.ToggleViewerDetails => "Details",
+        CommandId.UnitizeCurrentPdfs => "Unitize",
         _ => id.ToString(),
     };
 

@@ -39,7 +39,7 @@ namespace SelsaRel.App.Services.Monitoring
         public TimeSpan Interval { get; init; }
 
         /// <summary>Where <see cref="Busy"/> and <see cref="AverageBusy"/> came from.</summary>
-        public ProcessorSource Source { get; init; } = ProcessorSource.Unavailable;
+        public ProcessorSource Source { get; init; } = ProcessorSource.Off;
 
         /// <summary>The machine those figures are about.</summary>
         public required ProcessorLayout Layout { get; init; }

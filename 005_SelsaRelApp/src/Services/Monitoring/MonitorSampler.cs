@@ -211,7 +211,8 @@ namespace SelsaRel.App.Services.Monitoring
 
         private void LogSource(MonitorSample sample)
         {
-            if (sample.Source == _loggedSource)
+            // A measuring sample names no source yet; the one after it is logged.
+            if (sample.Source == _loggedSource || sample.Source == ProcessorSource.Measuring)
             {
                 return;
             }
