@@ -170,12 +170,12 @@ namespace SelsaRel.App
             if (!licensing.Evaluate().IsLocked) return;
             // The autosave runs before the licence window, so its message can say whether a
             // recovery copy exists.
-            var recovered = viewModel.TryEmergencyAutosave(discardFloatingViewerChanges: true);
+            var recovered = viewModel.TryEmergencyAutosave(force: true);
             if (!licensing.LockAcknowledged)
             {
                 AppLog.Info("Locked while running: showing the licence window");
-                try { viewModel.Dialogs.ShowLicence(window, licensing, locked: true,
-                                           recoveryMessage: recovered ? "Your unsaved work was kept in a recovery copy." : null); }
+                try { viewModel.Dialogs.ShowLicence(window, licensing, openedLocked: true,
+                                           notice: recovered ? "Your unsaved work was kept in a recovery copy." : null); }
                 catch (Exception ex) { AppLog.Error("The licence window failed while locked", ex); }
                 if (!licensing.Evaluate().IsLocked)
                 {

@@ -2,6 +2,7 @@
  * The running build's version, read from an assembly's informational version: the release number
  * before a '+' and the source commit after it.
  */
+using System.Globalization;
 using System.Reflection;
 
 namespace SelsaRel.Core;
@@ -13,6 +14,9 @@ public sealed record AppVersionInfo(string Version, string Commit)
 {
     /// <summary>How the version is shown: "1.4.2", or "1.4.2 (abc1234)" with a commit.</summary>
     public string Display => Commit.Length == 0 ? Version : $"{Version} ({Commit[..Math.Min(7, Commit.Length)]})";
+
+    /// <summary>The release's major number, e.g. 1 for "1.4.2"; 0 when the version doesn't start with one.</summary>
+    public int Major => int.TryParse(Version.Split('.')[0], NumberStyles.None, CultureInfo.InvariantCulture, out var major) ? major : 0;
 
     public static AppVersionInfo FromAssembly(Assembly assembly)
     {

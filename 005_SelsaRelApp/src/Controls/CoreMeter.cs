@@ -80,6 +80,12 @@ public sealed class CoreMeter : FrameworkElement
             new FrameworkPropertyMetadata(null,
                 FrameworkPropertyMetadataOptions.AffectsRender));
 
+    private Brush EdgeBrush => (Brush)GetValue(EdgeBrushProperty);
+
+    private Brush TrackBrush => (Brush)GetValue(TrackBrushProperty);
+
+    private Brush AreaBrush => (Brush)GetValue(AreaBrushProperty);
+
     private MeterPlan _plan;
     /// <summary>
     /// The layout reference, mode and DPI scale that _plan was built for; a change in any one of

@@ -73,10 +73,10 @@ public sealed class BookmarkReviewViewModel : ObservableObject
             {
                 var bookmark = usable[j];
                 // Identity, not level, decides the heading, so exactly one row per page gets a
-                // null topLevelRow.
+                // null pageOwner.
                 if (ReferenceEquals(shallowestPerPage[bookmark.SourcePageIndex], bookmark))
                 {
-                    var row = new BookmarkReviewRow(section, bookmark, topLevelRow: null, OnRowChanged);
+                    var row = new BookmarkReviewRow(section, bookmark, pageOwner: null, OnRowChanged);
                     rowByPosition[bookmark.SourcePageIndex] = row;
                     rowsInOrder[j] = row;
                 }

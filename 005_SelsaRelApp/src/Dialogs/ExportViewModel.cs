@@ -993,7 +993,7 @@ public sealed partial class ExportViewModel : ObservableObject
             {
                 // The pool's profile follows the starting pace; the in-process fallback has no
                 // pool profile to set.
-                _workers?.SetExportProfile(startInBackground ? ExportProfile.Background : ExportProfile.Normal);
+                _workers?.SetExportProfile(startInBackground ? ExportProfile.Background : ExportProfile.FullSpeed);
             }
 
             // Subscribed before the run, so worker failures during it reach the ledger; the
@@ -1051,9 +1051,9 @@ public sealed partial class ExportViewModel : ObservableObject
         }
         finally
         {
-            // Always restores the Normal profile, drops the pool subscriptions and releases the
+            // Always restores the FullSpeed profile, drops the pool subscriptions and releases the
             // run, whatever the outcome.
-            _workers?.SetExportProfile(ExportProfile.Normal);
+            _workers?.SetExportProfile(ExportProfile.FullSpeed);
             UnsubscribeFromPool();
             _stopwatch.Stop();
             _clock.Stop();
@@ -1113,13 +1113,13 @@ public sealed partial class ExportViewModel : ObservableObject
         RenderReading();
         try
         {
-            // The finally makes sure the pool gets the Normal profile request even if Cancel
+            // The finally makes sure the pool gets the FullSpeed profile request even if Cancel
             // throws from a registered callback.
             _cancellation?.Cancel();
         }
         finally
         {
-            _workers?.RequestExportProfile(ExportProfile.Normal);
+            _workers?.RequestExportProfile(ExportProfile.FullSpeed);
         }
     }
 
@@ -1333,7 +1333,7 @@ public sealed partial class ExportViewModel : ObservableObject
             return;
         }
 
-        var profile = IsBackground ? ExportProfile.Background : ExportProfile.Normal;
+        var profile = IsBackground ? ExportProfile.Background : ExportProfile.FullSpeed;
         // Asks the pool for the new profile; the pace switch and the ETA restart follow on this
         // thread.
         _workers?.RequestExportProfile(profile);
@@ -1397,8 +1397,8 @@ public sealed partial class ExportViewModel : ObservableObject
 
     private void OnWorkerRetrying(object sender, WorkerFailure failure)
     {
-        // Only Normal-priority jobs, the export's own, are listed.
-        if (failure.Priority != JobPriority.Normal)
+        // Only Export-priority jobs, the export's own, are listed.
+        if (failure.Priority != JobPriority.Export)
         {
             return;
         }
@@ -1986,7 +1986,7 @@ public sealed partial class ExportViewModel : ObservableObject
         // ProcessingText, which follows the toggle.
         return engine.InProcess
             ? "Inside SelsaRel · one document at a time · no OCR"
-            : ExportModeText.ProcessingRow(false, workers?.DescribeExportWorkers(engine.Workers) ?? WorkerPoolService.DescribeWorkers(engine.Workers), engine.Workers);
+            : ExportModeText.ProcessingRow(false, workers?.DescribeExportWorkers(engine.Workers) ?? WorkerPoolService.DescribeWorkers(engine.Workers), engine.Workers, null);
     }
 
     private static IReadOnlyList<PreviewRow> BuildSummary(ProjectSnapshot snapshot, WorkerPoolService workers, ExportEngine engine)
@@ -2031,7 +2031,7 @@ public sealed partial class ExportViewModel : ObservableObject
 
         var volumeFolder = VolumeFolderOf(snapshot);
         rows.Add(new PreviewRow("Output folder", volumeFolder.Length > 0 ? volumeFolder : "not set"));
-        rows.Add(new PreviewRow("PDFs", export.PdfMode == PdfOutputMode.OnePerPage ? "One per page" : "One per document"));
+        rows.Add(new PreviewRow("PDFs", export.PdfMode == PdfOutputMode.PerPage ? "One per page" : "One per document"));
         rows.Add(new PreviewRow("Metadata", DescribeMetadata(export.Metadata, engine)));
         rows.Add(new PreviewRow("Text", DescribeText(export, workers, engine)));
         if (engine is not null)

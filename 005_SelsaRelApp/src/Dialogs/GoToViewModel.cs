@@ -79,6 +79,9 @@ public sealed partial class GoToViewModel : ObservableObject
         }
     }
 
+    /// <summary>Whether the typed text points at a page, so Go can close the window.</summary>
+    public bool IsResolved => TargetPage is not null;
+
     public string CurrentPosition { get; }
 
     /* '#' then a document number; a number in range -> a page number in display terms; otherwise a page id,

@@ -328,12 +328,12 @@ public sealed class ProductionSettingsViewModel : ObservableObject
 
     public bool CheckStampsOnPagesAtRisk
     {
-        get => _export.StampCheck == StampCheck.PagesAtRisk;
+        get => _export.StampCheck == StampCheck.AtRiskPages;
         set
         {
             if (value)
             {
-                SetStampCheck(StampCheck.PagesAtRisk);
+                SetStampCheck(StampCheck.AtRiskPages);
             }
         }
     }
@@ -1000,7 +1000,7 @@ public sealed class ProductionSettingsViewModel : ObservableObject
         builder.AppendLine(deliveryFolder + Path.DirectorySeparatorChar);
         // In one-PDF-per-document mode the PDF is named after the first page id, otherwise after
         // the first BEGDOC; text files always take the first BEGDOC.
-        var pdfName = (PdfMode == PdfOutputMode.OnePdfPerDocument ? firstPageId : firstBegDoc) + ".pdf";
+        var pdfName = (PdfMode == PdfOutputMode.PerDocument ? firstPageId : firstBegDoc) + ".pdf";
         builder.AppendLine("  " + Path.Combine(ImagesFolderName, subfolder, pdfName));
         if (ExportText)
         {
@@ -1330,13 +1330,13 @@ public sealed class ProductionSettingsViewModel : ObservableObject
         // pages 3 and 5, and a parent at Invoice.pdf page 0.
         var pages = new List<PageRecord>
         {
-            new() { SourceId = 1, SourcePageIndex = 0, Break = BreakType.Parent, Title = "Master Agreement" },
+            new() { SourceId = 1, SourcePageIndex = 0, Break = BreakType.Document, Title = "Master Agreement" },
             new() { SourceId = 1, SourcePageIndex = 1 },
             new() { SourceId = 1, SourcePageIndex = 2 },
             new() { SourceId = 1, SourcePageIndex = 3, Break = BreakType.Attachment, Title = "Exhibit A" },
             new() { SourceId = 1, SourcePageIndex = 4 },
             new() { SourceId = 1, SourcePageIndex = 5, Break = BreakType.Attachment, Title = "Exhibit B" },
-            new() { SourceId = 2, SourcePageIndex = 0, Break = BreakType.Parent },
+            new() { SourceId = 2, SourcePageIndex = 0, Break = BreakType.Document },
             new() { SourceId = 2, SourcePageIndex = 1 },
         };
         // Each source's PageCount matches the number of sample pages that carry its SourceId: six

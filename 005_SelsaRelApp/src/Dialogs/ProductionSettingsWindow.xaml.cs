@@ -390,7 +390,7 @@ public sealed class ProjectInfoNumberingRow
     /// <summary>
     /// True only for the Failed range state.
     /// </summary>
-    public bool IsFailed => Set.State == Core.Editing.NumberingRangeState.Failed;
+    public bool IsFailed => Set.State == Core.Numbering.NumberingRangeState.Failed;
 
     /// <summary>
     /// For a primary set named "A", this gives "A, primary set, range".

@@ -39,8 +39,8 @@ public partial class ProjectInfoWindow : Window
     {
         // The tab the button leads to, opened through the shell.
         var tab = ViewModel.NeedsOutputSettings || ViewModel.IsSplitName
-            ? ProductionSettingsTab.Outputs
-            : ProductionSettingsTab.Chapters;
+            ? ProductionSettingsTab.Output
+            : ProductionSettingsTab.Numbering;
         // When the callback reports no save, nothing is refreshed and any earlier copy message
         // stays.
         if (!_editProductionSettings(this, tab)) return;

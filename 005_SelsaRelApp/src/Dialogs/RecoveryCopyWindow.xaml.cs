@@ -73,7 +73,7 @@ public partial class RecoveryCopyWindow : Window
         var initial = location switch
         {
             RecoveryCopyLocation.NextToProject => NextToProjectChoice,
-            RecoveryCopyLocation.CustomFolder => FolderChoice,
+            RecoveryCopyLocation.Folder => FolderChoice,
             RecoveryCopyLocation.Off => OffChoice,
             _ => ProfileChoice,
         };
@@ -88,7 +88,7 @@ public partial class RecoveryCopyWindow : Window
     /// <summary>The choice to apply, normalized; null when the dialog was cancelled.</summary>
     public RecoveryCopyChoice? Choice { get; private set; }
 
-    private RecoveryCopyLocation Selected => NextToProjectChoice.IsChecked == true ? RecoveryCopyLocation.NextToProject : FolderChoice.IsChecked == true ? RecoveryCopyLocation.CustomFolder : OffChoice.IsChecked == true ? RecoveryCopyLocation.Off : RecoveryCopyLocation.Profile;
+    private RecoveryCopyLocation Selected => NextToProjectChoice.IsChecked == true ? RecoveryCopyLocation.NextToProject : FolderChoice.IsChecked == true ? RecoveryCopyLocation.Folder : OffChoice.IsChecked == true ? RecoveryCopyLocation.Off : RecoveryCopyLocation.Reserve;
 
     private void OnChoiceChanged(object sender, RoutedEventArgs e)
     {
@@ -190,7 +190,7 @@ public partial class RecoveryCopyWindow : Window
     private void OnOk(object sender, RoutedEventArgs e)
     {
         var location = Selected;
-        if (location == RecoveryCopyLocation.CustomFolder && RecoveryCopies.ValidateFolderText(FolderInput.Text) is { } problem)
+        if (location == RecoveryCopyLocation.Folder && RecoveryCopies.ValidateFolderText(FolderInput.Text) is { } problem)
         {
             // A half-typed path is not a finished check: no previous verdict may open the door onto it.
             _checkGeneration++;

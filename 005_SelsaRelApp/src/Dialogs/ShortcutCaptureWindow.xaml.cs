@@ -81,7 +81,7 @@ public partial class ShortcutCaptureWindow
         if (key == Key.Escape && bare) { DialogResult = false; return; }
         if (key == Key.Back && bare) { Remove(); return; }
 
-        var chord = KeyChord.Of(SelsaRel.App.Services.WpfKeyNames.Of(key), mods);
+        var chord = KeyChord.Of(SelsaRel.App.Services.WpfKeyNames.Of(key), (KeyModifiers)mods);
 
         // A non-null reason keeps the dialog open, shows the rejected chord and the reason, and
         // waits for another press.
@@ -119,10 +119,10 @@ public partial class ShortcutCaptureWindow
         var mods = (KeyModifiers)CountedModifiers();
         if (mods == 0) { if (ErrorLine.Visibility != Visibility.Visible) PressedText.Text = "Press a key…"; return; }
         var parts = new List<string>(4);
-        if (mods.HasFlag(KeyModifiers.Ctrl)) parts.Add("Ctrl");
+        if (mods.HasFlag(KeyModifiers.Control)) parts.Add("Ctrl");
         if (mods.HasFlag(KeyModifiers.Alt)) parts.Add("Alt");
         if (mods.HasFlag(KeyModifiers.Shift)) parts.Add("Shift");
-        if (mods.HasFlag(KeyModifiers.Win)) parts.Add("Win");
+        if (mods.HasFlag(KeyModifiers.Windows)) parts.Add("Win");
         PressedText.Text = string.Join("+", parts) + "+…";
     }
 

@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRel.Core;
+using SelsaRel.App.Services;
 using SelsaRel.Updates;
 
 namespace SelsaRel.App.Dialogs

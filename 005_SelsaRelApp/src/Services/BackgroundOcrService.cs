@@ -113,7 +113,7 @@ public sealed class BackgroundOcrService : IDisposable
     }
 
     /// <summary>
-    /// Keeps the walk in step with the project's edits: <see cref="ProjectChangeKind.PagesEdited"/>
+    /// Keeps the walk in step with the project's edits: <see cref="ProjectChangeKind.Pages"/>
     /// updates the keys of the edited pages, a settings change restarts the walk only when the settings
     /// key changed, and any other change restarts it.
     /// </summary>
@@ -128,7 +128,7 @@ public sealed class BackgroundOcrService : IDisposable
         }
         switch (change.Kind)
         {
-            case ProjectChangeKind.PagesEdited:
+            case ProjectChangeKind.Pages:
                 // With no walk there is nothing to patch; the next Restart builds every key afresh
                 // anyway.
                 if (_walk is null)
@@ -146,7 +146,7 @@ public sealed class BackgroundOcrService : IDisposable
                 }
                 ApplyPageEdits(change.FirstPage, change.LastPage);
                 break;
-            case ProjectChangeKind.ExportSettings:
+            case ProjectChangeKind.Settings:
                 // Both sides can be null. With no walk and nothing to recognise, nothing happens.
                 // With no walk but a key now available (say, text export just switched on), the
                 // walk restarts.

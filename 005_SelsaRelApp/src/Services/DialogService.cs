@@ -105,7 +105,7 @@ public sealed class DialogService(WorkerPoolService workers = null, AppSettings 
 
         // Details in the export window can be opened into the settings window, then
         // back out the same way, until a Go button is pressed.
-        Func<Window, bool> editDetails = session.Project.Mode == ProjectMode.Split
+        Func<Window, bool> editDetails = session.Project.Mode == ProjectMode.SplitName
             ? settingsOwner => EditSplitNameExport(settingsOwner, session)
             : settingsOwner => ShowProductionSettings(settingsOwner, session);
 

@@ -77,6 +77,31 @@ public sealed class DocumentMapState
         return true;
     }
 
+    /// <summary>
+    /// Packs the documents into rows for the current width, and returns what the rows need:
+    /// nothing when the index, count, metrics and width are those already packed and the content
+    /// is unchanged, a rebind when the rows stay but what they show changed, or a repack.
+    /// </summary>
+    public MapRefresh Update(object index, int documentCount, IReadOnlyList<int> familySizes, MapMetrics metrics, bool contentChanged)
+    {
+        if (IsDetached)
+            return MapRefresh.None;
+        IsDirty = false;
+        // NaN widths compare equal here, so an unmeasured map doesn't repack on every call.
+        bool samePacking = ReferenceEquals(index, _packedIndex) && _packedMetrics == metrics
+            && _packedDocumentCount == documentCount && _packedWidth.Equals(Width);
+        if (samePacking)
+            return contentChanged ? MapRefresh.Rebind : MapRefresh.None;
+
+        var starts = DocumentMapLayout.Pack([.. familySizes], Width, metrics);
+        var fit = (DocumentMapLayout.FitRow(Width, metrics, false), DocumentMapLayout.FitRow(Width, metrics, true));
+        bool repacked = documentCount != _packedDocumentCount || !starts.AsSpan().SequenceEqual(RowStarts);
+        bool rebind = contentChanged || fit != _packedFit || _packedMetrics != metrics || !ReferenceEquals(index, _packedIndex);
+        (_packedIndex, _packedMetrics, _packedDocumentCount, _packedWidth, _packedFit) = (index, metrics, documentCount, Width, fit);
+        RowStarts = starts;
+        return repacked ? MapRefresh.Repacked : rebind ? MapRefresh.Rebind : MapRefresh.None;
+    }
+
     /// <summary>Fits a row to the packed width.</summary>
     public (double, double) FitRow(MapMetrics metrics, bool continuation)
         => DocumentMapLayout.FitRow(_packedWidth, metrics, continuation);

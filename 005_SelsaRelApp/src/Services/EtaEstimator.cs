@@ -921,10 +921,10 @@ public sealed partial class EtaEstimator
     /// <summary>The rate model's expected duration for a job of this kind; null when the model has none.</summary>
     private static TimeSpan? Expected(WorkerJobInfo job, Model model) => job.Kind switch
     {
-        WorkerJobKind.WriteDocumentImages when model.PerPageSeconds is { } perPage
+        WorkerJobKind.WriteDocument when model.PerPageSeconds is { } perPage
             && job.PageCount is { } pages => Seconds(perPage * Math.Max(1, pages)),
-        WorkerJobKind.RecognizeWithOcr => model.OcrJob,
-        WorkerJobKind.BuildPageTextLayer => model.TextLayerJob,
+        WorkerJobKind.Ocr => model.OcrJob,
+        WorkerJobKind.ExtractText => model.TextLayerJob,
         _ => null,
     };
 
@@ -936,7 +936,7 @@ public sealed partial class EtaEstimator
         List<(int Slot, WorkerJobInfo Job)> inFlight) => step switch
         {
             ExportStep.Pdfs => timings.WriteDocumentMedian,
-            _ => inFlight.Any(e => e.Job.Kind == WorkerJobKind.RecognizeWithOcr)
+            _ => inFlight.Any(e => e.Job.Kind == WorkerJobKind.Ocr)
                 ? timings.OcrMedian ?? timings.TextLayerMedian
                 : timings.TextLayerMedian,
         };
@@ -960,8 +960,8 @@ public sealed partial class EtaEstimator
             // The render step takes document image jobs; the text step takes text-layer and OCR
             // jobs.
             bool forStep = step == ExportStep.Pdfs
-                ? job.Kind == WorkerJobKind.WriteDocumentImages
-                : job.Kind is WorkerJobKind.BuildPageTextLayer or WorkerJobKind.RecognizeWithOcr;
+                ? job.Kind == WorkerJobKind.WriteDocument
+                : job.Kind is WorkerJobKind.ExtractText or WorkerJobKind.Ocr;
             if (forStep)
             {
                 jobs.Add((slot.Slot, job));
@@ -978,7 +978,7 @@ public sealed partial class EtaEstimator
     private string OcrGivesUp(WorkerJobInfo job)
     {
         // Names the plan's job timeout, after which the retry happens.
-        return job.Kind == WorkerJobKind.RecognizeWithOcr
+        return job.Kind == WorkerJobKind.Ocr
             ? $" · the engine retries once after {EtaText.Duration(_plan.JobTimeout)}"
             : "";
     }

@@ -44,11 +44,11 @@ public sealed record EtaJobTimings
             return comparable.Count >= MinJobs ? comparable : all;
         }
         var write = For(WorkerJobKind.WriteDocument);
-        var text = For(WorkerJobKind.TextLayer);
-        // When text-layer history is too short, compound-export timings supply the text-layer mean
+        var text = For(WorkerJobKind.ExtractText);
+        // When text-layer history is too short, text-layer check timings supply the text-layer mean
         // and median.
         if (text.Count < MinJobs)
-            text = For(WorkerJobKind.CompoundExport);
+            text = For(WorkerJobKind.CountTextLayerChars);
         var ocr = For(WorkerJobKind.Ocr);
         return new EtaJobTimings
         {

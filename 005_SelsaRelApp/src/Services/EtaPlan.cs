@@ -22,7 +22,7 @@ public sealed record EtaPlan(
     public TimeSpan JobTimeout { get; init; } = TimeSpan.FromMinutes(5);
 
     /// <summary>Gets whether text export may run OCR.</summary>
-    public bool MayOcr => WritesText && TextSource != TextSource.Embedded;
+    public bool MayOcr => WritesText && TextSource != TextSource.TextLayerOnly;
 
     /// <summary>Derives an ETA plan from a frozen editing snapshot.</summary>
     /// <exception cref="ArgumentNullException"><paramref name="snapshot"/> is null.</exception>

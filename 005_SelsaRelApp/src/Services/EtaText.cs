@@ -177,19 +177,19 @@ public static class EtaText
         // SourcePageIndex is 0-based, so index 11 reads " p. 12".
         string page = job.SourcePageIndex is { } index
             ? " p. " + (index + 1).ToString("N0", culture) : "";
-        // Ocr, TextRead and TextValidation append the page, Metadata never does, and any unlisted
+        // Ocr, ExtractText and CountTextLayerChars append the page, ReadMetadata never does, and any unlisted
         // kind reads "starting" whatever the job fields hold.
         return job.Kind switch
         {
-            WorkerJobKind.Write => "writing " + OutputName(job)
+            WorkerJobKind.WriteDocument => "writing " + OutputName(job)
                 + (withPages && job.PageCount is { } pages
                     ? " (" + Pages(pages, culture) + ")" : ""),
             WorkerJobKind.Ocr => "recognising " + name + page,
-            WorkerJobKind.TextRead =>
+            WorkerJobKind.ExtractText =>
                 "reading the text layer of " + name + page,
-            WorkerJobKind.TextValidation =>
+            WorkerJobKind.CountTextLayerChars =>
                 "checking the text layer of " + name + page,
-            WorkerJobKind.Metadata => "reading the metadata of " + name,
+            WorkerJobKind.ReadMetadata => "reading the metadata of " + name,
             _ => "starting",
         };
     }

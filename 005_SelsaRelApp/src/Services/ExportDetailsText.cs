@@ -129,6 +129,29 @@ public static class ExportDetailsText
     string Count(long value) => value.ToString("N0", provider);
   }
 
+  /// <summary>
+  /// Returns up to three OCR lines: pages recognised against those that need it (and the forecast,
+  /// while that differs), the OCR jobs running or waiting beside the export's own queue, and the
+  /// mean time per OCR'd page once one is measured. None without a snapshot.
+  /// </summary>
+  public static IReadOnlyList<string> Ocr(ExportTelemetrySnapshot? snapshot, int? expectedPages, TimeSpan? meanPerPage,
+    int ocrJobs, int queuedExport, IFormatProvider? provider = null)
+  {
+    provider ??= CultureInfo.CurrentCulture;
+    if (snapshot is null) return Array.Empty<string>();
+    var lines = new List<string>(3);
+    string expected = expectedPages is { } pages && pages != snapshot.OcrNeeded ? $" (about {Count(pages)} expected)" : "";
+    string cache = snapshot.OcrFromCache > 0 ? $", {Count(snapshot.OcrFromCache)} from the cache" : "";
+    string failed = snapshot.OcrFailed > 0 ? $", {Count(snapshot.OcrFailed)} failed" : "";
+    lines.Add($"{Count(snapshot.OcrDone)} of {Count(snapshot.OcrNeeded)} pages recognised{expected}{cache}{failed}");
+    lines.Add($"{Count(ocrJobs)} OCR {(ocrJobs == 1 ? "job" : "jobs")} running or waiting · {Count(queuedExport)} export {(queuedExport == 1 ? "job" : "jobs")} queued");
+    if (meanPerPage is { } mean)
+      lines.Add($"{mean.TotalSeconds.ToString("0.0", provider)} s per OCR'd page on average");
+    return lines;
+
+    string Count(long value) => value.ToString("N0", provider);
+  }
+
   /// <summary>The bug report behind the copy button, built from the input alone.</summary>
   public static string Build(ExportDetailsInput input, IFormatProvider? provider = null)
   {

@@ -105,7 +105,7 @@ public sealed class ExportEventLog
 		{
 			case ExportEventKind.StepStarted:
 				return AddLine(new ExportLogEntry(entry.At, ExportLogKind.Step, Label(entry.Step, snapshot) + ": started"));
-			case ExportEventKind.StepCompleted:
+			case ExportEventKind.StepFinished:
 				// The duration part stays empty without a snapshot or without a recorded duration
 				// for the step; the " · " separator is added only when the summary is non-empty.
 				string? took = snapshot?.Timing(entry.Step)?.Duration is TimeSpan duration ? $" in {EtaText.Elapsed(duration)}" : "";
@@ -277,7 +277,7 @@ public sealed class ExportEventLog
 
 	/// <summary>
 	/// Adds an issue. Ordinary issues land as they come; a
-	/// <see cref="ExportIssueKind.PageTextUnavailable"/> opens a group line whose text is rewritten
+	/// <see cref="ExportIssueKind.OcrFailed"/> opens a group line whose text is rewritten
 	/// while follow-ups arrive within a minute of the group's start, so a run with nothing
 	/// readable reads as one problem, not hundreds.
 	/// </summary>
@@ -288,7 +288,7 @@ public sealed class ExportEventLog
 		var line = new ExportLogEntry(issue.At, ExportLogKind.Issue, issue.Message, issue.PageIndex);
 		_issues.Add(line);
 
-		if (issue.Kind != ExportIssueKind.PageTextUnavailable)
+		if (issue.Kind != ExportIssueKind.OcrFailed)
 		{
 			AddLine(line);
 			return;

@@ -166,7 +166,7 @@ public sealed class ExportIssueLedger
 
 		// Added outside the lock, so no outbound call runs under it.
 		foreach (var failure in landing)
-			_telemetry.AddIssue(ExportIssueKind.WorkerProcessFailed, Describe(failure), sourcePath: failure.SourcePath);
+			_telemetry.AddIssue(ExportIssueKind.WorkerFailure, Describe(failure), sourcePath: failure.SourcePath);
 	}
 
 	/// <summary>
@@ -197,7 +197,7 @@ public sealed class ExportIssueLedger
 
 		// Filed outside the lock but after the latch was set, so a concurrent reading that also
 		// finds the disk low files nothing.
-		return _telemetry.AddIssue(ExportIssueKind.DiskSpaceLow,
+		return _telemetry.AddIssue(ExportIssueKind.LowDiskSpace,
 			FreeSpaceCheck.During(reading, remainingBytes).Text + " The export carries on.");
 	}
 
@@ -232,7 +232,7 @@ public sealed class ExportIssueLedger
 		string percent = Math.Round(Math.Clamp(freeShare, 0, 1) * 100)
 			.ToString("0", System.Globalization.CultureInfo.CurrentCulture);
 		string? available = availableBytes is { } bytes ? " (" + DisplayFormat.Size(bytes) + ")" : null;
-		return _telemetry.AddIssue(ExportIssueKind.MemoryLow,
+		return _telemetry.AddIssue(ExportIssueKind.LowMemory,
 			$"Memory is low: {percent} % free{available}. The export carries on.");
 	}
 
@@ -243,7 +243,7 @@ public sealed class ExportIssueLedger
 			return false;
 
 		foreach (var issue in reported)
-			if (issue.Kind == ExportIssueKind.SourceSkipped
+			if (issue.Kind == ExportIssueKind.MetadataUnreadable
 				&& issue.SourcePath is { } skipped
 				&& SamePath(skipped, path))
 				return true;

@@ -101,7 +101,7 @@ public sealed record ExportWorkerRow(
             WorkerSlotState.Restarting => new ExportWorkerRow(
                 activity.Slot, id, "START", false,
                 "Restarting (crash or hang)", "", retry),
-            WorkerSlotState.Unstarted => new ExportWorkerRow(
+            WorkerSlotState.NotStarted => new ExportWorkerRow(
                 activity.Slot, id, "IDLE", false, "Not started", "", retry),
             WorkerSlotState.Stopped => new ExportWorkerRow(
                 activity.Slot, id, "IDLE", false, "Stopped", "", retry),
@@ -112,10 +112,10 @@ public sealed record ExportWorkerRow(
     /// <summary> The kind tag for a worker's current job. </summary>
     public static string TagOf(WorkerJobKind kind) => kind switch
     {
-        WorkerJobKind.Write => "PDF",
-        WorkerJobKind.TextRead or WorkerJobKind.TextValidation => "TEXT",
+        WorkerJobKind.WriteDocument => "PDF",
+        WorkerJobKind.ExtractText or WorkerJobKind.CountTextLayerChars => "TEXT",
         WorkerJobKind.Ocr => "OCR",
-        WorkerJobKind.Metadata => "META",
+        WorkerJobKind.ReadMetadata => "META",
         _ => "START",
     };
     /// <summary>
@@ -132,15 +132,15 @@ public sealed record ExportWorkerRow(
             : "";
         return job.Kind switch
         {
-            WorkerJobKind.Write => EtaText.OutputName(job)
+            WorkerJobKind.WriteDocument => EtaText.OutputName(job)
                 + (job.PageCount is { } pages
                     ? " · " + EtaText.Pages(pages, provider) : ""),
             WorkerJobKind.Ocr => source + page,
-            WorkerJobKind.TextRead => source + page
+            WorkerJobKind.ExtractText => source + page
                 + " (text layer)",
-            WorkerJobKind.TextValidation => source + page
+            WorkerJobKind.CountTextLayerChars => source + page
                 + " (checking the text layer)",
-            WorkerJobKind.Metadata => source
+            WorkerJobKind.ReadMetadata => source
                 + " (metadata)",
             _ => "Checking the OCR engine",
         };

@@ -203,7 +203,7 @@ public sealed class MapThumbnailLoader
         try
         {
             BitmapSource image = await _context.Pdf.Thumbnails.GetAsync(
-                request, RenderPriority.Background, loading.Token);
+                request, RenderPriority.Low, loading.Token);
 
             // Only while the tile still wants this very render.
             if (!loading.IsCancellationRequested && tile.WantsThumbnail && tile.Requested == request)

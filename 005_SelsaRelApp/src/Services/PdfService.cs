@@ -93,7 +93,7 @@ public sealed class PdfService : IDisposable
         page.QuarterTurns,
         ThumbnailPixelWidth,
         ThumbnailPixelHeight,
-        RenderQuality.Draft);
+        RenderQuality.Thumbnail);
 
     public bool TryGetPageSize(int sourceId, int pageIndex, out PageSize size) =>
         _pageSizes.TryGetValue((sourceId, pageIndex), out size);
@@ -195,8 +195,8 @@ public sealed class PdfService : IDisposable
         // The cost counts four bytes per pixel, matching the Bgr32 format ToBitmap produces.
         return new PageImagePipeline<BitmapSource>(
             Scheduler,
-            presenter: ToBitmap,
-            costOf: static bitmap => (long)bitmap.PixelWidth * bitmap.PixelHeight * 4,
+            converter: ToBitmap,
+            sizeOf: static bitmap => (long)bitmap.PixelWidth * bitmap.PixelHeight * 4,
             budgetBytes);
     }
 

@@ -16,7 +16,7 @@ namespace SelsaRel.App.Services;
 /// Loads and parses the release notes compiled into the application.
 /// </summary>
 /// <remarks>
-/// The notes live in a single Markdown file, <c>src/SelsaRel.App/ReleaseNotes.md</c>. It is
+/// The notes live in a single Markdown file, <c>005_SelsaRelApp/src/ReleaseNotes.md</c>. It is
 /// embedded as a resource under the fixed name <see cref="ResourceName"/>, so the model always
 /// finds the file regardless of how the build names logical resources.
 ///

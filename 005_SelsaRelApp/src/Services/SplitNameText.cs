@@ -84,7 +84,7 @@ public static class SplitNameText
             chips.Add(new SplitNameChip(
                 "PDF per document",
                 "One PDF per document, named by its name, in " + folder
-                + (settings.Layout == SplitNameLayout.FolderPerSourcePdf ? " (a folder per imported PDF)." : "."),
+                + (settings.Layout == SplitNameLayout.FolderPerSource ? " (a folder per imported PDF)." : "."),
                 "Output: PDF per document", false, false));
         }
         if (settings.WriteCombinedPdf)
@@ -93,7 +93,7 @@ public static class SplitNameText
             // appended here, so the chip shows the name as it will be written.
             chips.Add(new SplitNameChip(
                 "Combined PDF",
-                $"One PDF of every document with a bookmark per document: {FileName(settings.CombinedFileName, SplitNameOutput.CombinedPdf, basis)}.pdf in {folder}.",
+                $"One PDF of every document with a bookmark per document: {FileName(settings.CombinedFileName, SplitNameOutput.Combined, basis)}.pdf in {folder}.",
                 "Output: combined PDF", false, false));
         }
         if (settings.WritePortfolio)
@@ -108,7 +108,7 @@ public static class SplitNameText
     }
 
     /// <summary>The folders step's answer: flat or one folder per imported PDF, with an example path.</summary>
-    public static SplitNameChip FoldersChip(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSourcePdf
+    public static SplitNameChip FoldersChip(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSource
         ? new SplitNameChip(
             "Folder per PDF",
             $"One folder per imported PDF: {FolderExample(layout)}. Names are unique within each folder.",
@@ -154,7 +154,7 @@ public static class SplitNameText
     }
 
     /// <summary>An example output path for a layout, e.g. "Output\Contract bundle\Master agreement.pdf".</summary>
-    public static string FolderExample(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSourcePdf
+    public static string FolderExample(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSource
         ? @"Output\Contract bundle\Master agreement.pdf"
         : @"Output\Master agreement.pdf";
 

@@ -221,10 +221,10 @@ public sealed class WorkerPoolService : IDisposable
         // The multi-session flag is captured by the lambda, so the recommendation is computed for
         // the same host type the service was created for.
         _recommendedWorkerCount = new Lazy<int>(() => ComputeRecommendedWorkerCount(multiSessionHost));
-        // Starts with Interactive as the current wish; the callback stores whether applying
+        // Starts with FullSpeed as the current wish; the callback stores whether applying
         // reached a pool, which SetExportProfile returns.
         _exportProfile = new LatestWishApplier<ExportProfile>(
-            ExportProfile.Interactive,
+            ExportProfile.FullSpeed,
             profile => _exportProfileApplied = ApplyExportProfile(profile));
         // Subscribes to a static system event, so the service stays reachable from it until
         // Dispose unsubscribes.
@@ -325,7 +325,7 @@ public sealed class WorkerPoolService : IDisposable
         }
     }
 
-    /// <summary>What the worker pool is configured as ("Exporter") — see <see cref="WorkerPool.ExportProfile"/>. Interactive until the pool exists.</summary>
+    /// <summary>What the worker pool is configured as ("Exporter") — see <see cref="WorkerPool.ExportProfile"/>. FullSpeed until the pool exists.</summary>
     public ExportProfile ExportProfile
     {
         get
@@ -335,7 +335,7 @@ public sealed class WorkerPoolService : IDisposable
             var pool = CreatedPool;
             if (pool is null)
             {
-                return ExportProfile.Interactive;
+                return ExportProfile.FullSpeed;
             }
 
             try
@@ -345,7 +345,7 @@ public sealed class WorkerPoolService : IDisposable
             catch (Exception ex)
             {
                 LogCallFailure(nameof(WorkerPool.ExportProfile), ex);
-                return ExportProfile.Interactive;
+                return ExportProfile.FullSpeed;
             }
         }
     }
@@ -822,7 +822,7 @@ public sealed class WorkerPoolService : IDisposable
     {
         BackgroundOcrEffort.Off => BackgroundEffort.Off,
         BackgroundOcrEffort.Low => BackgroundEffort.Low,
-        BackgroundOcrEffort.Full => BackgroundEffort.Full,
+        BackgroundOcrEffort.Full => BackgroundEffort.Max,
         _ => BackgroundEffort.Medium,
     };
 

@@ -50,7 +50,7 @@ public static class WpfKeyNames
     /// shortcut formed here parses on the other side unchanged.
     /// </summary>
     public static KeyChord ChordOf(Key key) =>
-        KeyChord.Of(Of(key), Keyboard.Modifiers);
+        KeyChord.Of(Of(key), (KeyModifiers)Keyboard.Modifiers);
 
     /// <summary>
     /// Several Key names share one numeric value. Grouping by parsed value, then taking the

@@ -93,7 +93,7 @@ public sealed partial class DocumentMapTileViewModel : ObservableObject
     /// <summary>
     /// The gap kind depends on whether this tile starts a family and whether it opens its row.
     /// </summary>
-    public TileGap Gap => DocumentMapLayout.GapOf(family: !IsAttachment, firstInRow: IsFirstInRow);
+    public TileGap Gap => DocumentMapLayout.GapOf(familyStart: !IsAttachment, firstInRow: IsFirstInRow);
 
     /// <summary>
     /// The gap this tile draws: a continuation takes the row's fitted gap, every other gap the
@@ -102,7 +102,7 @@ public sealed partial class DocumentMapTileViewModel : ObservableObject
     public double GapWidth => Gap == TileGap.Continuation ? _map.FitRow(continuation: true).Item2 : _map.Metrics.GapWidth(Gap);
 
     /// <summary>Whether this tile's gap draws a connector.</summary>
-    public bool HasConnector => Gap is TileGap.Connector or TileGap.ConnectedWrap;
+    public bool HasConnector => Gap is TileGap.Attachment or TileGap.Continuation;
 
     /// <summary>True for a family's parent - every unit that is not an attachment.</summary>
     public bool IsFamilyStart => Unit is { IsAttachment: false };

@@ -216,6 +216,14 @@ public sealed class KeyboardMapViewModel : ObservableObject, IDisposable
     }
 }
 
+/// <summary>The list the main window's workspace shows.</summary>
+public enum ListViewKind
+{
+    Documents = 0,
+    Pages,
+    Map,
+}
+
 public static class ListViewKinds
 {
     private static readonly ListViewKind[] Order =

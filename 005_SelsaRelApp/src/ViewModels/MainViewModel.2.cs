@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _textLayerDelay = CreateTextLayerTimer(dispatcher);
         Shortcuts = new KeyGestureLookup(keyMap);
         Tooltips = new CommandTooltipLookup(keyMap);
-        StartKeyboard = new KeyboardMapViewModel(keyMap, useCurrentKeys: true, loadDefaults: false);
+        StartKeyboard = new KeyboardMapViewModel(keyMap, compact: true);
         Page = new CurrentPageViewModel();
         // Blank paths are dropped and case-insensitive duplicates keep their first entry before
         // the cap is applied. For example, "a.unitize", "", "A.UNITIZE", "b.unitize" gives

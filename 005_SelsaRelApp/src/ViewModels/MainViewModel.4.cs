@@ -753,6 +753,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case CommandId.ShowPreferences:
                 ShowPreferences();
                 break;
+            case CommandId.UnitizeCurrentPdfs:
+                RunAsync(UnitizeCurrentPdfsAsync);
+                break;
         }
     }
 
@@ -987,8 +990,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // The autosave debounce follows the session's own Changed, so every edit path is covered.
         _saveScheduler.NoteChange(Now);
-        // Only a folder change refreshes the folder column.
-        if (e.Kind == ProjectChangeKind.Folders)
+        // Only a settings change (the folder layout is a setting) refreshes the folder column.
+        if (e.Kind == ProjectChangeKind.Settings)
         {
             UpdateFolderColumn();
         }
@@ -1017,7 +1020,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
         }
 
-        if (e.Kind is not ProjectChangeKind.Content) // rows and thumbnails follow page-count changes
+        if (e.Kind is not ProjectChangeKind.Pages) // rows and thumbnails follow page-count changes
         {
             // The sources may have changed; the view rows follow the new page count.
             SessionContext context = Context;
@@ -1028,8 +1031,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             PageRows.Resize(Session.PageCount, i => new PageRowViewModel(context, i));
             HasPages = Session.PageCount > 0;
 
-            // A folder change leaves the review progress as it is.
-            if (e.Kind is not ProjectChangeKind.Folders)
+            // A settings change leaves the review progress as it is.
+            if (e.Kind is not ProjectChangeKind.Settings)
             {
                 RecountReview();
             }
@@ -1047,7 +1050,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _refreshAfterEdit.Schedule();
         // Structural changes refresh the settings bar at once; content-only edits wait for the
         // pause.
-        ScheduleSettingsBarRefresh(e.Kind != ProjectChangeKind.Content);
+        ScheduleSettingsBarRefresh(e.Kind != ProjectChangeKind.Pages);
     }
 
     /// <summary>

@@ -529,7 +529,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             string[] recoveryFolders = RecoveryCopies.FoldersOf(Settings).ToArray();
             // An active folder is set only when recovery copies go to their own folder; it is used
             // later to report that folder as unreachable.
-            var activeFolder = Settings.RecoveryCopyLocation == RecoveryCopyLocation.OwnFolder
+            var activeFolder = Settings.RecoveryCopyLocation == RecoveryCopyLocation.Folder
                 ? RecoveryCopies.NormalizeFolder(Settings.RecoveryCopyFolder) : null;
             UnitizationProject project;
             ProjectFileStamp? stamp;
@@ -607,17 +607,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     // Cancel returns before anything is committed, so a reopen keeps its lock and
                     // any other project's lock is disposed.
                     if (choice == MessageResult.Cancel) return;
-                    // No discards the copy. Yes starts as AdoptAndDelete and becomes Adopt only
+                    // No discards the copy. Yes starts as Declined and becomes Recovered only
                     // once the copy has loaded; if reading fails, the saved file opens and the
-                    // answer stays AdoptAndDelete.
-                    answer = choice == MessageResult.No ? RecoveryAnswer.Discard : RecoveryAnswer.AdoptAndDelete;
+                    // answer stays Declined.
+                    answer = choice == MessageResult.No ? RecoveryAnswer.Declined : RecoveryAnswer.Declined;
                     if (choice == MessageResult.Yes)
                     {
                         using var __ = BeginBusy("Recovering unsaved work…");
                         try
                         {
                             project = await Task.Run(() => ProjectSerializer.Load(copy.Path));
-                            answer = RecoveryAnswer.Adopt;
+                            answer = RecoveryAnswer.Recovered;
                             recoveredFrom = copy.Path;
                         }
                         catch (Exception e)
@@ -632,7 +632,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Settle splits the found copies into those to delete now and those to keep; the
             // consumed ones are deleted relative to this project's path.
             DeleteFoundRecoveryCopies(consumed, path);
-            var recovered = answer == RecoveryAnswer.Adopt;
+            var recovered = answer == RecoveryAnswer.Recovered;
             // From here the open counts as committed, so a failed load disposes the new lock
             // instead of handing it back.
             committed = true;

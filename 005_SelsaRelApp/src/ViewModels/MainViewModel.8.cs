@@ -63,7 +63,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var file = Path.GetFileName(path);
         switch (result.Outcome)
         {
-            case ProjectWriteOutcome.Saved:
+            case ProjectWriteOutcome.Written:
                 AppLog.Info(string.Create(CultureInfo.InvariantCulture,
                     $"Auto-saved {path} (revision {result.Revision}, {pages:N0} pages; " +
                     $"capture {capture.TotalMilliseconds:0.0} ms, " +
@@ -84,7 +84,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     // Local recovery copies of this path are detached, and their remote deletion
                     // is queued against the saved revision.
                     QueueRemoteRecoveryDeletes(Recovery.DetachLocal(LocalRecoveryCopiesOf(path)),
-                        session, result.Revision, allowShared: true);
+                        session, result.Revision, afterSave: true);
                     UpdateTitle();
                     UpdateCounts();
                     ClearStatusWarning(AutoSaveFailedNote);
@@ -92,12 +92,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     ShowStatus($"Saved automatically at {DateTime.Now:t}");
                 }
                 break;
-            case ProjectWriteOutcome.ChangedOnDisk:
-            case ProjectWriteOutcome.FileGone:
+            case ProjectWriteOutcome.ChangedOutside:
                 {
-                    // Both refusals share one branch; gone only selects the wording, and both
-                    // pause autosave through NoteChangedOutside.
-                    var gone = result.Outcome == ProjectWriteOutcome.FileGone;
+                    // A changed and a gone file share one outcome; gone (no stamp read) only
+                    // selects the wording, and both pause autosave through NoteChangedOutside.
+                    var gone = result.Stamp is null;
                     AppLog.Warn(gone
                         ? $"Auto-save refused: {path} is gone (moved, renamed or deleted outside SelsaRel)"
                         : $"Auto-save refused: {path} changed outside SelsaRel " +
@@ -170,7 +169,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         AttachSession(NewUntitledSession(choice.Setup), new HashSet<int>());
         using (BeginBusy("Closing project…"))
             await ResetSourcesAsync();
-        var splitName = choice.Setup.Mode is ProjectMode.SplitAndName;
+        var splitName = choice.Setup.Mode is ProjectMode.SplitName;
         ShowStatus(splitName ? "New Split & Name project" : "New project");
         // Split & Name projects open their own export settings; other modes open the Numbering
         // tab.

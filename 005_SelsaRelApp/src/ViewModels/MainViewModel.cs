@@ -136,7 +136,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // If another holder has the untitled autosave lock, the field stays null and setup still
         // goes on.
-        if (FileLock.TryAcquire(AutosaveLockPath(UntitledAutosavePath), out FileLock mine) is LockResult.Acquired)
+        if (FileLock.TryAcquire(AutosaveLockPath(UntitledAutosavePath), out FileLock mine) is FileLockResult.Acquired)
         {
             _untitledAutosaveLock = mine;
         }
@@ -342,10 +342,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _saveScheduler.NoteCapture(state.Revision);
         // The project's local recovery copies travel with the save, along with the stamp read when
         // the file was loaded or last saved.
-        Task<ProjectWriteResult> write = _writes.SaveAsync(state, destination, ProjectSaveKind.AutoSave, _projectFileStamp, LocalRecoveryCopiesOf(destination));
+        Task<ProjectWriteResult> write = _writes.SaveAsync(state, destination, ProjectSaveKind.Auto, _projectFileStamp, LocalRecoveryCopiesOf(destination));
         // This replaces the previous report task; FinishAutoSaveInProgressAsync awaits whichever
         // one is current.
-        _autoSave = ReportAutoSaveAsync(write, session, destination, state.PageCount, capture);
+        _autoSave = PersistAutoSaveAsync(write, session, destination, state.PageCount, capture);
     }
 
     /// <summary>Sends a snapshot to the queue as a recovery copy, where the recovery plan for the project says it goes.</summary>
@@ -397,18 +397,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
                 switch (report.Landing)
                 {
-                    case RecoveryCopyLanding.Fallback:
+                    case RecoveryCopyLanding.Redirected:
                         // The copy couldn't be written beside the project and landed in the profile folder.
                         NoteRecoveryRedirected(target, destination, result.FallbackCause);
                         break;
 
-                    case RecoveryCopyLanding.PrimaryBlocked:
+                    case RecoveryCopyLanding.HeldBack:
                         // The copy was written, but an existing copy blocks the spot beside the
                         // project; a note says so.
                         NoteRecoveryCopyHeldBack(report.CopyInTheWay, destination);
                         break;
 
-                    case RecoveryCopyLanding.Primary:
+                    case RecoveryCopyLanding.AtChosenPlace:
                         ClearStatusWarning(RecoveryRedirectedNote);
                         if (report.FolderNowChecked)
                         {
@@ -434,7 +434,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
                 break;
 
-            case ProjectWriteOutcome.Overtaken:
+            case ProjectWriteOutcome.Skipped:
                 // The project was saved while the recovery copy was on its way.
                 if (current)
                 {
@@ -445,7 +445,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
                 break;
 
-            case ProjectWriteOutcome.SaveFailed:
+            case ProjectWriteOutcome.Failed:
                 // With a fallback cause, the fallback path was tried, or the primary path when
                 // there is none; otherwise only the primary path was tried.
                 string attempted = result.FallbackCause is not null ? target.FallbackPath ?? target.Path : target.Path;

@@ -84,7 +84,7 @@ public sealed partial class MainViewModel
         // Forgotten on success, or on failure when forgetOnFailure is set, but only if the session
         // passed in is still the current one. A null session, as DeleteFoundRecoveryCopies passes,
         // never updates Recovery. A session replaced during the await doesn't either.
-        if ((result.Outcome == ProjectWriteOutcome.Succeeded
+        if ((result.Outcome == ProjectWriteOutcome.Written
                 || (forgetOnFailure && result.Outcome == ProjectWriteOutcome.Failed))
             && session != null && session == Session)
             Recovery.NoteGone(path);
@@ -189,7 +189,7 @@ public sealed partial class MainViewModel
             return;
         // A chosen folder option without a folder falls back to the Windows profile.
         var location = choice.Location == RecoveryCopyLocation.Folder && choice.Folder == null
-            ? RecoveryCopyLocation.Profile
+            ? RecoveryCopyLocation.Reserve
             : choice.Location;
         // The folder history is updated only when SameFolder says the folder really changed.
         // Picking the same location and folder again returns without saving anything.
@@ -316,7 +316,7 @@ public sealed partial class MainViewModel
     {
         // False whenever the Split & Name export settings are null or use another layout.
         ShowsFolderColumn = IsSplitName
-            && Session.Project.Export.SplitName?.Layout == SplitNameLayout.Folders;
+            && Session.Project.Export.SplitName?.Layout == SplitNameLayout.FolderPerSource;
     }
 
     // --- import ------------------------------------------------------------------------------
@@ -430,7 +430,7 @@ public sealed partial class MainViewModel
         {
             var (size, written) = ReadFileStamp(file.Path);
             var source = session.AddSource(file.Path, file.PageCount, size, written,
-                request.Custodian, removable: true);
+                request.Custodian, breakAtFirstPage: true);
             sourceIds.Add(source.Id);
             totalPages += file.PageCount;
         }
@@ -468,7 +468,7 @@ public sealed partial class MainViewModel
         // The page is recorded before rendering starts, so even a cancelled render is invalidated
         // on rollback.
         rendered.Add((sourceId, pageIndex));
-        return await pdf.Thumbnails.GetAsync(request, RenderPriority.Background,
+        return await pdf.Thumbnails.GetAsync(request, RenderPriority.Low,
             cancellationToken);
     }
 
@@ -572,14 +572,14 @@ public sealed partial class MainViewModel
     /// <summary>
     /// Compact form, also used in the start footer.
     /// </summary>
-    public string VersionText => Licensing.Version.Compact;
+    public string VersionText => Licensing.Version.Version;
 
     public string VersionDisplay => Licensing.Version.Display;
     public string VersionTooltip => Licensing.Version.Display + Environment.NewLine + "Click to copy";
 
     // --- About -------------------------------------------------------------------------------
 
-    public string StartFooterText => "SelsaRel " + Licensing.Version.Compact;
+    public string StartFooterText => "SelsaRel " + Licensing.Version.Version;
 
     // The "components" part of About and the Bug report — PDF engine, worker processes, app
     // data folder. Rebuilt each time, so a worker that is (re)starting shows its current state.
@@ -601,7 +601,7 @@ public sealed partial class MainViewModel
     private void OpenLicence() => ShowLicenceFrom(Owner);
 
     [RelayCommand]
-    private void ShowReleaseNotes() => Dialogs.ShowReleaseNotes(Owner, markSeen: null);
+    private void ShowReleaseNotes() => Dialogs.ShowReleaseNotes(Owner, updatedTo: null);
 
     [RelayCommand]
     private void CopyVersionInfo()
@@ -706,7 +706,7 @@ public sealed partial class MainViewModel
         // refresh is scheduled.
         if (Pdf.TryGetTextLayerChars(key.SourceId, key.SourcePageIndex, out var chars))
         {
-            if (!ShowTextLayer(key, chars, known: null))
+            if (!ShowTextLayer(key, chars, cached: null))
                 return;
         }
         else

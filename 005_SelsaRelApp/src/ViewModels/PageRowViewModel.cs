@@ -206,16 +206,16 @@ public sealed class PageShadow
         // Pages appended exactly at the end only extend the shadow: with 100 tracked pages,
         // FirstPage 100 and 120 pages, entries 100 to 119 are copied, and new pages are never
         // reported as rotated.
-        if (change.Kind == ProjectChangeKind.PagesInserted && change.FirstPage == _count && pages.Count > _count)
+        if (change.Kind == ProjectChangeKind.Structure && change.FirstPage == _count && pages.Count > _count)
         {
             EnsureCapacity(pages.Count);
             CopyFrom(pages, _count);
             return _rotated;
         }
-        if (change.Kind == ProjectChangeKind.PagesRemoved && pages.Count == _count)
+        if (change.Kind == ProjectChangeKind.Structure && pages.Count == _count)
             return _rotated; // a pure removal leaves the survivors' shadow state untouched
         // A full reset still returns the cleared list, so no rows are reported as rotated.
-        if (change.Kind != ProjectChangeKind.PagesMetadataChanged || change.FirstPage < 0 || pages.Count != _count)
+        if (change.Kind != ProjectChangeKind.Pages || change.FirstPage < 0 || pages.Count != _count)
         {
             // Anything else: rebuilt from scratch.
             Reset(pages);

@@ -85,7 +85,7 @@ public sealed class SessionContext
     public void InvalidateSources() => _sources = null;
 
     /// <summary>True while the project is in split mode, the mode whose documents get names.</summary>
-    public bool IsSplitName => Session.Project.Mode == ProjectMode.Split;
+    public bool IsSplitName => Session.Project.Mode == ProjectMode.SplitName;
 
     /// <summary>Every document's split name - empty outside split mode, or while the session is still at the revision a failed attempt was made at.</summary>
     public IReadOnlyList<DocumentName> SplitNames

@@ -593,7 +593,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
     {
         // Room for the output pill, a folder problem, the metadata pill and the endorsements.
         var filePills = new List<SettingsPill>(4);
-        bool perPage = export.PdfMode == PdfOutputMode.SinglePagePdf;
+        bool perPage = export.PdfMode == PdfOutputMode.PerPage;
         // A null folder counts as empty, and the text is trimmed so that a folder of only spaces
         // reads as missing.
         string folder = (export.OutputFolder ?? "").Trim();

@@ -100,8 +100,8 @@ public sealed partial class ThumbnailItemViewModel : ObservableObject, IRealizab
 	private string? DocumentName =>
 		_context.IsSplitName && IsDocumentStart ? _context.NameOf(_context.Index.DocumentOfPage(PageIndex))?.Name : null;
 
-	public bool IsDocumentStart => Effective == BreakType.DocumentBreak;
-	public bool IsAttachmentStart => Effective == BreakType.AttachmentBreak;
+	public bool IsDocumentStart => Effective == BreakType.Document;
+	public bool IsAttachmentStart => Effective == BreakType.Attachment;
 	public bool IsExcluded => Record?.Excluded ?? false;
 	public bool IsFlagged => Record?.Flagged ?? false;
 	public bool HasNote => ProductFeatures.PageNotes && !string.IsNullOrEmpty(Record?.Note);
@@ -284,7 +284,7 @@ public sealed partial class ThumbnailItemViewModel : ObservableObject, IRealizab
 	{
 		try
 		{
-			var image = await pipeline.GetAsync(request, RenderPriority.Visible, loading.Token);
+			var image = await pipeline.GetAsync(request, RenderPriority.High, loading.Token);
 			// The result is dropped if the load was cancelled, the item was unrealized meanwhile,
 			// or a different request was started since.
 			if (!loading.IsCancellationRequested && _realized && _requested == request)

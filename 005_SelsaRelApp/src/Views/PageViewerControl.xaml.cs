@@ -339,7 +339,7 @@ public partial class PageViewerControl : UserControl
         try
         {
             // ConfigureAwait(true) resumes on the UI thread, which the control updates below need.
-            BitmapSource image = await pipeline.GetAsync(request, RenderPriority.Visible, cancellationToken).ConfigureAwait(true);
+            BitmapSource image = await pipeline.GetAsync(request, RenderPriority.High, cancellationToken).ConfigureAwait(true);
 
             // The page may have changed while rendering; a stale image is dropped without touching
             // the load state of the newer request.
@@ -493,7 +493,7 @@ public partial class PageViewerControl : UserControl
 
         // Equal inputs give equal requests, which the == comparisons in Refresh and the duplicate
         // check in Prefetch rely on.
-        request = new RenderRequest(record.SourceId, record.SourcePageIndex, record.QuarterTurns, (int)cssWidth, (int)cssHeight, RenderQuality.Final);
+        request = new RenderRequest(record.SourceId, record.SourcePageIndex, record.QuarterTurns, (int)cssWidth, (int)cssHeight, RenderQuality.Full);
         return true;
     }
 

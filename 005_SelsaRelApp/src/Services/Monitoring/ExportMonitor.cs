@@ -7,6 +7,7 @@
  * lock, and it never has a sample or raises an event.
  */
 using System.Diagnostics;
+using SelsaRel.Workers;
 
 namespace SelsaRel.App.Services.Monitoring;
 

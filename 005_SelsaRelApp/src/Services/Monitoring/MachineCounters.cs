@@ -49,7 +49,7 @@ namespace SelsaRel.App.Services.Monitoring
         {
             var total = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
             // A figure that is not positive is reported as null rather than as zero.
-            return new MemoryStatus(total > 0 ? total : null, MachineTotal: null, MemoryLoadPercent: null);
+            return new MemoryStatus(total > 0 ? total : null, AvailablePhysicalBytes: null, LoadPercent: null);
         }
     }
 }

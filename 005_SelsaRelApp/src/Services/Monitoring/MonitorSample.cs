@@ -54,7 +54,7 @@ namespace SelsaRel.App.Services.Monitoring
 
         /// <summary>The share of the machine the SelsaRel processes took, or <see langword="null"/> where
         /// <see cref="AverageBusy"/> or the processes' processor time is not known.</summary>
-        public CpuShare Share { get; init; } = CpuShare.None;
+        public CpuShare? Share { get; init; }
 
         /// <summary>
         /// Built by the sampler from the processes' private bytes, the highest of those seen so far
