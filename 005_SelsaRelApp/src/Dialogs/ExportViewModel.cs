@@ -763,6 +763,9 @@ public sealed partial class ExportViewModel : ObservableObject
         }
     }
 
+    /// <summary>The go-to button works only while a low-confidence page is selected.</summary>
+    public bool CanGoToSelectedPage => SelectedLowConfidencePage != null;
+
     /// <summary>Empty when OCR failed on no page.</summary>
     public string OcrFailuresText
     {

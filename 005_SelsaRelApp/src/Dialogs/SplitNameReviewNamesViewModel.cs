@@ -89,6 +89,16 @@ public sealed partial class SplitNameReviewNamesViewModel : ObservableObject
 
     public bool IsChanged => CombinedChanged || PortfolioChanged;
 
+    /// <summary>
+    /// <see cref="UntitledHint"/> while the project is unsaved and a shown name still follows the
+    /// project's name, untouched; empty otherwise.
+    /// </summary>
+    public string Hint =>
+        !_isSaved && (ShowsCombined && !CombinedChanged && SplitNameOutputNames.IsAutomatic(_originalCombined, SplitNameOutput.Combined)
+            || ShowsPortfolio && !PortfolioChanged && SplitNameOutputNames.IsAutomatic(_originalPortfolio, SplitNameOutput.Portfolio))
+            ? UntitledHint
+            : "";
+
     public bool HasHint => Hint.Length > 0;
 
     public ExportSettings? ToSettings(ExportSettings export)

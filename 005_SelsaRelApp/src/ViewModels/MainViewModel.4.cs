@@ -265,7 +265,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void ClearStatusWarning(string titleNote)
     {
         // A null warning also returns here, since its note cannot match.
-        if (_warning?.TitleNote != titleNote)
+        if (_warning?.Note != titleNote)
         {
             return;
         }
@@ -606,7 +606,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void OpenLogFolder()
     {
         // Opening the logs acknowledges a one-off outcome; a lasting condition stays until it passes.
-        if (_warning is { } warning && !ConditionNotes.Contains(warning.TitleNote))
+        if (_warning is { } warning && !ConditionNotes.Contains(warning.Note))
         {
             SetWarning(null);
         }

@@ -482,7 +482,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// Opens a project file, asking for one when path is null, and offers a recovery copy that is
     /// newer than the saved file.
     /// </summary>
-    public async Task OpenProjectAsync(string? path)
+    public async Task OpenProjectAsync(string? path = null)
     {
         // Opening while busy is ignored. A path that no longer exists is removed from the recent
         // list before the error is shown.
@@ -716,7 +716,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// dialog opens with exactly those files; otherwise it opens on the last import folder.
     /// Read failures are reported by file name at the end instead of stopping the import.
     /// </summary>
-    public async Task ImportAsync(IReadOnlyList<string> preselectedFiles)
+    public async Task ImportAsync(IReadOnlyList<string>? preselectedFiles = null)
     {
         // Importing while busy is ignored; a cancelled dialog or an empty file list returns
         // without changes.

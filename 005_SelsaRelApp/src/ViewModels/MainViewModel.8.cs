@@ -139,7 +139,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>The new-project dialog: confirm on unsaved changes, then the fresh session
     /// and the optional Settings editor.</summary>
-    private async Task NewProjectAsync(ProjectMode? mode)
+    private async Task NewProjectAsync(ProjectMode? mode = null)
     {
         // Returns before the dialog opens, so a busy operation is never interrupted.
         if (IsBusy)

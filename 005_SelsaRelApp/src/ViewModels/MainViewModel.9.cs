@@ -214,7 +214,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
                 else
                 {
-                    RelinkResult found = await RelinkAsync(source, relinker, ask: !skipAll, problems);
+                    RelinkResult found = await RelinkAsync(source, relinker, ask: !skipAll);
                     switch (found.Outcome)
                     {
                         case RelinkOutcome.Found:
@@ -284,9 +284,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// found, then, when <paramref name="ask"/> is set, by asking until a file that opens is picked
     /// or the person skips or cancels.
     /// </summary>
-    private async Task<RelinkResult> RelinkAsync(SourceFile source, SourceRelinker relinker, bool ask, List<string> problems)
+    private async Task<RelinkResult> RelinkAsync(SourceFile source, SourceRelinker relinker, bool ask)
     {
-        if (relinker.Find(source) is { } candidate && await OpenSourceAsync(source.Id, candidate, problems) is { } count)
+        // A candidate that doesn't open is no find, and no problem of its own: the question follows.
+        if (relinker.Find(source) is { } candidate && await OpenSourceAsync(source.Id, candidate, new List<string>()) is { } count)
         {
             relinker.Learn(source.Path, candidate);
             return new RelinkResult(RelinkOutcome.Found, candidate, count, Automatic: true);

@@ -195,16 +195,16 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 SchemaPills(schema, numbering, isPrimary)));
         }
 
-        // Two sections in fixed order. Only the export section sets ExportSettingsTabs, and only
-        // the numbering section turns off PadFirstGroup.
+        // Two sections in fixed order. Only the export section, the second, has the divider before
+        // it and the export action.
         var sections = new[]
         {
-            new SettingsBarSection(NumberingSectionName, "NUMBERING", groups, PadFirstGroup: false),
+            new SettingsBarSection(NumberingSectionName, "NUMBERING", groups, showDivider: false),
             new SettingsBarSection(
                 ExportSectionName,
                 "EXPORT",
                 ExportGroups(project.Export, workers),
-                ExportSettingsTabs: true),
+                showDivider: true, hasExportAction: true),
         };
 
         // Problems are found by pill category, not by a separate check. Any pill added anywhere
@@ -298,7 +298,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 NamesSectionName,
                 "NAMES",
                 [new SettingsPillGroup(NamesGroupName, documentPills)],
-                PadFirstGroup: false),
+                showDivider: false),
             new SettingsBarSection(
                 ExportSectionName,
                 "EXPORT",
@@ -307,7 +307,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                     new SettingsPillGroup(FoldersGroupName, folderPills),
                     new SettingsPillGroup(TextOcrGroupName, textPills),
                 ],
-                ExportSettingsTabs: true),
+                showDivider: true, hasExportAction: true),
         };
 
         // Gathered from the finished pills exactly as in Build, so warning name chips and output
@@ -336,7 +336,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
             ProductionSettingsTab.Output,
             Icon: icon,
             Glyph: glyph,
-            Muted: chip.IsMuted,
+            IsMuted: chip.IsMuted,
             OpensExportSettings: true);
 
     /// <summary>
@@ -365,7 +365,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 id,
                 Icon: UrIconKind.Bates,
                 Glyph: "”",
-                Active: isPrimary),
+                IsPrimary: isPrimary),
         };
 
         // The same page-range text that the collapsed summary uses, so the two never disagree.
@@ -414,7 +414,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 name + " not stamped",
                 ProductionSettingsTab.Numbering,
                 id,
-                Muted: true)
+                IsMuted: true)
             : new SettingsPill(
                 PillCategory.Numbering,
                 "Stamp " + Choices.Abbreviation(stamp.Position),
@@ -730,7 +730,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 "No text files",
                 ProductionSettingsTab.TextOcr,
                 Glyph: "\uE8FE",
-                Muted: true);
+                IsMuted: true);
         }
 
         // The default arm covers the text-layer-plus-OCR source and any other value.
@@ -813,7 +813,7 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 "No load files",
                 ProductionSettingsTab.LoadFiles,
                 Icon: UrIconKind.Export,
-                Muted: true);
+                IsMuted: true);
         }
 
         // For example, a profile named Standard with DAT and OPT enabled shows "Standard DAT+OPT".

@@ -147,7 +147,7 @@ public partial class PageViewerControl : UserControl
 
         // The header is refitted after the text that might overflow changes, not only on resize.
         viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainViewModel.UnitizeInViewerHeader)) { FitHeaderSoon(); } };
-        viewModel.Page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PageController.PageCountText)) { FitHeaderSoon(); } };
+        viewModel.Page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CurrentPageViewModel.PageCountText)) { FitHeaderSoon(); } };
 
         // A page change resets scrolling and cancels the old load; content changes re-render the
         // same page without moving the scroll position.
@@ -171,7 +171,7 @@ public partial class PageViewerControl : UserControl
     private void OnNameBoxPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Focusing needs the fields materialized; the box is shown after its panel, so the field may not be there yet.
-        if (e.PropertyName != nameof(DocumentNameViewModel.IsOpen) || _viewModel?.NameBox.IsOpen != true)
+        if (e.PropertyName != nameof(DocumentNameBoxViewModel.IsOpen) || _viewModel?.NameBox.IsOpen != true)
         {
             return;
         }
@@ -312,7 +312,7 @@ public partial class PageViewerControl : UserControl
         if (pipeline.TryGet(request, out BitmapSource? ready) && ready is not null)
         {
             SetImage(ready, page, true, request, desiredSize);
-            viewModel.ReportRender();
+            viewModel.ReportRender(null);
         }
         else
         {
