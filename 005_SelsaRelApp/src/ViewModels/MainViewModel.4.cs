@@ -649,8 +649,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         switch (command)
         {
             case CommandId.ZoomIn or CommandId.ZoomOut or CommandId.ScrollUp or CommandId.ScrollDown
-                or CommandId.PreviousPage or CommandId.NextPage or CommandId.FirstPage or CommandId.LastPage:
-                // The viewer holds the page's scroll position, so the view asks for the motion.
+                or CommandId.PreviousPage or CommandId.NextPage or CommandId.FirstPage or CommandId.LastPage
+                or CommandId.DockViewerLeft or CommandId.DockViewerRight or CommandId.FloatViewer or CommandId.CycleViewerDock:
+                // The viewer holds the page's scroll position, and the window its placement, so the view asks for the motion.
                 ViewCommandRequested?.Invoke(this, command);
                 break;
             case CommandId.ZoomFitPage:
