@@ -79,13 +79,13 @@ namespace SelsaRel.App
                 return false;
             }
 
-            if (SettingsBar.IsKeyboardFocusWithin)
+            if (SettingsBarView.IsKeyboardFocusWithin)
             {
-                SettingsBar.ExitKeyboardMode();
+                SettingsBarView.ExitKeyboardMode();
                 return true;
             }
 
-            return SettingsBar.EnterKeyboardMode();
+            return SettingsBarView.EnterKeyboardMode();
         }
 
         private void OnViewCommand(object? sender, CommandId command)
@@ -177,7 +177,7 @@ namespace SelsaRel.App
             // came from.
             if (e.Data.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } paths)
             {
-                Dispatcher.BeginInvoke(() => _viewModel.OpenDroppedPaths(paths));
+                Dispatcher.InvokeAsync(() => _viewModel.OpenDroppedPaths(paths));
             }
         }
 
