@@ -2,15 +2,17 @@
  * The primary window. The constructor takes the view model as its DataContext, attaches a key
  * router to the window, points the view model's dialogs at the window the user works in, and
  * builds the dock manager over the one page viewer and the dock grid's named parts. Loaded docks
- * the viewer; ContentRendered reopens a saved floating viewer once the window is on screen. The
- * documents grid and the document map follow the current page through SelectionSyncRequested, and
- * a user's choice in them navigates. Closing runs the view model's discard prompt, which can
- * refuse the close; an accepted close prepares the view model for exit, lets the dock manager
- * record the floating viewer and saves the settings.
+ * the viewer; ContentRendered reopens a saved floating viewer once the window is on screen and
+ * puts the keyboard on the start screen's first action. The documents grid and the document map
+ * follow the current page through SelectionSyncRequested, and a user's choice in them navigates.
+ * Closing runs the view model's discard prompt, which can refuse the close; an accepted close
+ * prepares the view model for exit, lets the dock manager record the floating viewer and saves
+ * the settings.
  */
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using SelsaRel.App.Services;
 using SelsaRel.App.ViewModels;
 using SelsaRel.App.Views;
@@ -60,7 +62,19 @@ namespace SelsaRel.App
             // The viewer needs a host before anything can show it; a saved floating window opens
             // only once this window is on screen.
             Loaded += (_, _) => _dock.Initialize();
-            ContentRendered += (_, _) => _dock.RestoreFloating();
+            ContentRendered += (_, _) =>
+            {
+                _dock.RestoreFloating();
+                StartScreenView.FocusPrimaryAction();
+            };
+            // A switch to the pages list puts the keyboard on the current page's row.
+            viewModel.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(MainViewModel.CurrentList) && viewModel.IsPagesView)
+                {
+                    Dispatcher.InvokeAsync(() => PagesList.FocusCurrentRow(), DispatcherPriority.Loaded);
+                }
+            };
             Closing += OnClosing;
         }
 
