@@ -763,6 +763,9 @@ public sealed partial class ExportViewModel : ObservableObject
         }
     }
 
+    /// <summary>The go-to button works only while a low-confidence page is selected.</summary>
+    public bool CanGoToSelectedPage => SelectedLowConfidencePage != null;
+
     /// <summary>Empty when OCR failed on no page.</summary>
     public string OcrFailuresText
     {
@@ -993,7 +996,7 @@ public sealed partial class ExportViewModel : ObservableObject
             {
                 // The pool's profile follows the starting pace; the in-process fallback has no
                 // pool profile to set.
-                _workers?.SetExportProfile(startInBackground ? ExportProfile.Background : ExportProfile.Normal);
+                _workers?.SetExportProfile(startInBackground ? ExportProfile.Background : ExportProfile.FullSpeed);
             }
 
             // Subscribed before the run, so worker failures during it reach the ledger; the
@@ -1051,9 +1054,9 @@ public sealed partial class ExportViewModel : ObservableObject
         }
         finally
         {
-            // Always restores the Normal profile, drops the pool subscriptions and releases the
+            // Always restores the FullSpeed profile, drops the pool subscriptions and releases the
             // run, whatever the outcome.
-            _workers?.SetExportProfile(ExportProfile.Normal);
+            _workers?.SetExportProfile(ExportProfile.FullSpeed);
             UnsubscribeFromPool();
             _stopwatch.Stop();
             _clock.Stop();
@@ -1113,13 +1116,13 @@ public sealed partial class ExportViewModel : ObservableObject
         RenderReading();
         try
         {
-            // The finally makes sure the pool gets the Normal profile request even if Cancel
+            // The finally makes sure the pool gets the FullSpeed profile request even if Cancel
             // throws from a registered callback.
             _cancellation?.Cancel();
         }
         finally
         {
-            _workers?.RequestExportProfile(ExportProfile.Normal);
+            _workers?.RequestExportProfile(ExportProfile.FullSpeed);
         }
     }
 
@@ -1333,7 +1336,7 @@ public sealed partial class ExportViewModel : ObservableObject
             return;
         }
 
-        var profile = IsBackground ? ExportProfile.Background : ExportProfile.Normal;
+        var profile = IsBackground ? ExportProfile.Background : ExportProfile.FullSpeed;
         // Asks the pool for the new profile; the pace switch and the ETA restart follow on this
         // thread.
         _workers?.RequestExportProfile(profile);
@@ -1397,8 +1400,8 @@ public sealed partial class ExportViewModel : ObservableObject
 
     private void OnWorkerRetrying(object sender, WorkerFailure failure)
     {
-        // Only Normal-priority jobs, the export's own, are listed.
-        if (failure.Priority != JobPriority.Normal)
+        // Only Export-priority jobs, the export's own, are listed.
+        if (failure.Priority != JobPriority.Export)
         {
             return;
         }
@@ -1562,9 +1565,9 @@ public sealed partial class ExportViewModel : ObservableObject
             // pp".
             var (done, count) = snapshot.Progress(step);
             // Items with no meaningful count stay indeterminate; so does a one-item combined PDF or portfolio.
-            var meaningful = step is not (ExportStep.Checking or ExportStep.Finishing) &&
+            var meaningful = step is not (ExportStep.Check or ExportStep.Finishing) &&
                              count > 0 &&
-                             (step is not (ExportStep.WritingCombined or ExportStep.WritingPortfolio) || count > 1);
+                             (step is not (ExportStep.Combine or ExportStep.Portfolio) || count > 1);
             IsIndeterminate = !meaningful;
             // done is capped at count, so the bar never goes past 100 %.
             ProgressPercent = meaningful ? 100.0 * Math.Min(done, count) / count : 0;
@@ -1572,8 +1575,8 @@ public sealed partial class ExportViewModel : ObservableObject
                 ? ""
                 : step switch
                 {
-                    ExportStep.ReadingMetadata => $"{done:N0} / {count:N0} {(count == 1 ? "source" : "sources")}",
-                    ExportStep.Ocr or ExportStep.WritingPdfs => $"{done:N0} / {count:N0} {(count == 1 ? "p" : "pp")}",
+                    ExportStep.Sources => $"{done:N0} / {count:N0} {(count == 1 ? "source" : "sources")}",
+                    ExportStep.Text or ExportStep.Pdfs => $"{done:N0} / {count:N0} {(count == 1 ? "p" : "pp")}",
                     _ => $"{done:N0} / {count:N0} {(count == 1 ? "doc" : "docs")}",
                 };
         }
@@ -1584,7 +1587,7 @@ public sealed partial class ExportViewModel : ObservableObject
         // rendered.
         CurrentItem = _lastProgress.CurrentItem ?? "";
         // The cache line shows only during the OCR step.
-        CacheText = snapshot.Step == ExportStep.Ocr ? DescribeCacheUse(snapshot) : "";
+        CacheText = snapshot.Step == ExportStep.Text ? DescribeCacheUse(snapshot) : "";
 
         IssuesText = snapshot.IssueCounts.Describe();
         RenderReading();
@@ -1845,13 +1848,13 @@ public sealed partial class ExportViewModel : ObservableObject
 
     private static string StageName(ExportStep step, ExportTelemetrySnapshot snapshot) => step switch
     {
-        ExportStep.Checking => "Checking settings",
-        ExportStep.ReadingMetadata => "Reading source metadata",
-        ExportStep.WritingPdfs => "Writing PDFs",
-        ExportStep.Ocr => snapshot.TextMayOcr ? "Recognising text (OCR)" : "Writing text files",
-        ExportStep.WritingLoadFiles => "Writing load files",
-        ExportStep.WritingCombined => "Writing the combined PDF",
-        ExportStep.WritingPortfolio => "Writing the PDF portfolio",
+        ExportStep.Check => "Checking settings",
+        ExportStep.Sources => "Reading source metadata",
+        ExportStep.Pdfs => "Writing PDFs",
+        ExportStep.Text => snapshot.TextMayOcr ? "Recognising text (OCR)" : "Writing text files",
+        ExportStep.LoadFiles => "Writing load files",
+        ExportStep.Combine => "Writing the combined PDF",
+        ExportStep.Portfolio => "Writing the PDF portfolio",
         _ => "Finishing",
     };
 
@@ -1986,7 +1989,7 @@ public sealed partial class ExportViewModel : ObservableObject
         // ProcessingText, which follows the toggle.
         return engine.InProcess
             ? "Inside SelsaRel · one document at a time · no OCR"
-            : ExportModeText.ProcessingRow(false, workers?.DescribeExportWorkers(engine.Workers) ?? WorkerPoolService.DescribeWorkers(engine.Workers), engine.Workers);
+            : ExportModeText.ProcessingRow(false, workers?.DescribeExportWorkers(engine.Workers) ?? WorkerPoolService.DescribeWorkers(engine.Workers), engine.Workers, null);
     }
 
     private static IReadOnlyList<PreviewRow> BuildSummary(ProjectSnapshot snapshot, WorkerPoolService workers, ExportEngine engine)
@@ -2031,7 +2034,7 @@ public sealed partial class ExportViewModel : ObservableObject
 
         var volumeFolder = VolumeFolderOf(snapshot);
         rows.Add(new PreviewRow("Output folder", volumeFolder.Length > 0 ? volumeFolder : "not set"));
-        rows.Add(new PreviewRow("PDFs", export.PdfMode == PdfOutputMode.OnePerPage ? "One per page" : "One per document"));
+        rows.Add(new PreviewRow("PDFs", export.PdfMode == PdfOutputMode.PerPage ? "One per page" : "One per document"));
         rows.Add(new PreviewRow("Metadata", DescribeMetadata(export.Metadata, engine)));
         rows.Add(new PreviewRow("Text", DescribeText(export, workers, engine)));
         if (engine is not null)
@@ -2645,7 +2648,7 @@ public sealed partial class ExportViewModel : ObservableObject
 
         // During PDF writing and OCR a progress line is logged on each slow tick, built from the
         // card texts just rendered.
-        if ((snapshot.Step is ExportStep.WritingPdfs or ExportStep.Ocr) && CountText.Length > 0)
+        if ((snapshot.Step is ExportStep.Pdfs or ExportStep.Text) && CountText.Length > 0)
         {
             log.AddProgress(snapshot.Elapsed, $"{StageText}: {CountText} · {DocumentsText} · {LeftText}");
         }

@@ -113,7 +113,7 @@ public sealed class BackgroundOcrService : IDisposable
     }
 
     /// <summary>
-    /// Keeps the walk in step with the project's edits: <see cref="ProjectChangeKind.PagesEdited"/>
+    /// Keeps the walk in step with the project's edits: <see cref="ProjectChangeKind.Pages"/>
     /// updates the keys of the edited pages, a settings change restarts the walk only when the settings
     /// key changed, and any other change restarts it.
     /// </summary>
@@ -128,7 +128,7 @@ public sealed class BackgroundOcrService : IDisposable
         }
         switch (change.Kind)
         {
-            case ProjectChangeKind.PagesEdited:
+            case ProjectChangeKind.Pages:
                 // With no walk there is nothing to patch; the next Restart builds every key afresh
                 // anyway.
                 if (_walk is null)
@@ -146,7 +146,7 @@ public sealed class BackgroundOcrService : IDisposable
                 }
                 ApplyPageEdits(change.FirstPage, change.LastPage);
                 break;
-            case ProjectChangeKind.ExportSettings:
+            case ProjectChangeKind.Settings:
                 // Both sides can be null. With no walk and nothing to recognise, nothing happens.
                 // With no walk but a key now available (say, text export just switched on), the
                 // walk restarts.
@@ -906,7 +906,7 @@ public sealed class BackgroundOcrService : IDisposable
         private async Task<BackgroundPageState> CheckAsync(OcrPageKey key, string path, CancellationToken token)
         {
             // Unless only OCR is used, a page with enough text-layer characters needs no OCR.
-            if (_settings.Source != TextSource.OcrOnly)
+            if (_settings.Source != TextSource.OcrAll)
             {
                 // The cache is keyed by source and page only; rotation doesn't change the text
                 // layer.
@@ -929,7 +929,7 @@ public sealed class BackgroundOcrService : IDisposable
 
         private async Task<BackgroundPageState> RecognizeAsync(OcrPageKey key, string path, CancellationToken token)
         {
-            OcrBandResult band = await _pool.RecognizeAsync(Request(key, path), _settings, JobPriority.Background, token).ConfigureAwait(false);
+            OcrPageResult band = await _pool.RecognizeAsync(Request(key, path), _settings, JobPriority.Background, token).ConfigureAwait(false);
             // A failed band marks the page Failed. Enqueue never requeues Failed, so the walk
             // doesn't try that page again.
             return band.Failed ? BackgroundPageState.Failed : BackgroundPageState.Ready;

@@ -10,7 +10,6 @@
 using SelsaRel.App.Dialogs;
 using SelsaRel.Core.Editing;
 using SelsaRel.Core.Export;
-using SelsaRel.Core.Names;
 
 namespace SelsaRel.App.Services;
 
@@ -85,7 +84,7 @@ public static class SplitNameText
             chips.Add(new SplitNameChip(
                 "PDF per document",
                 "One PDF per document, named by its name, in " + folder
-                + (settings.Layout == SplitNameLayout.FolderPerSourcePdf ? " (a folder per imported PDF)." : "."),
+                + (settings.Layout == SplitNameLayout.FolderPerSource ? " (a folder per imported PDF)." : "."),
                 "Output: PDF per document", false, false));
         }
         if (settings.WriteCombinedPdf)
@@ -94,7 +93,7 @@ public static class SplitNameText
             // appended here, so the chip shows the name as it will be written.
             chips.Add(new SplitNameChip(
                 "Combined PDF",
-                $"One PDF of every document with a bookmark per document: {FileName(settings.CombinedFileName, SplitNameOutput.CombinedPdf, basis)}.pdf in {folder}.",
+                $"One PDF of every document with a bookmark per document: {FileName(settings.CombinedFileName, SplitNameOutput.Combined, basis)}.pdf in {folder}.",
                 "Output: combined PDF", false, false));
         }
         if (settings.WritePortfolio)
@@ -109,7 +108,7 @@ public static class SplitNameText
     }
 
     /// <summary>The folders step's answer: flat or one folder per imported PDF, with an example path.</summary>
-    public static SplitNameChip FoldersChip(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSourcePdf
+    public static SplitNameChip FoldersChip(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSource
         ? new SplitNameChip(
             "Folder per PDF",
             $"One folder per imported PDF: {FolderExample(layout)}. Names are unique within each folder.",
@@ -124,9 +123,9 @@ public static class SplitNameText
         ? new SplitNameChip("No text", "No text files are written, only PDFs.", "No text files", false, true)
         : source switch
         {
-            TextSource.PdfOnly => new SplitNameChip(
+            TextSource.TextLayerOnly => new SplitNameChip(
                 "Text, no OCR", "A text file beside each PDF, from the PDF text layer only; scanned pages get no text.", "Text files, no OCR", false, false),
-            TextSource.OcrEveryPage => new SplitNameChip(
+            TextSource.OcrAll => new SplitNameChip(
                 "OCR every page", "A text file beside each PDF; every page is OCR'd (the text layer is ignored).", "Text files, OCR on every page", false, false),
             _ => new SplitNameChip(
                 "Text + OCR", "A text file beside each PDF, from the PDF text layer; pages without text are OCR'd.", "Text files with OCR", false, false)
@@ -155,7 +154,7 @@ public static class SplitNameText
     }
 
     /// <summary>An example output path for a layout, e.g. "Output\Contract bundle\Master agreement.pdf".</summary>
-    public static string FolderExample(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSourcePdf
+    public static string FolderExample(SplitNameLayout layout) => layout == SplitNameLayout.FolderPerSource
         ? @"Output\Contract bundle\Master agreement.pdf"
         : @"Output\Master agreement.pdf";
 

@@ -12,13 +12,10 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SelsaRel.App.Services;
-using SelsaRel.Core.Changes;
 using SelsaRel.Core.Commands;
 using SelsaRel.Core.Editing;
-using SelsaRel.Core.Geometry;
 using SelsaRel.Core.Layout;
 using SelsaRel.Core.Persistence;
-using SelsaRel.Core.Selection;
 using SelsaRel.Licensing;
 using SelsaRel.Updates;
 using SelsaRel.Workers;
@@ -88,7 +85,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _textLayerDelay = CreateTextLayerTimer(dispatcher);
         Shortcuts = new KeyGestureLookup(keyMap);
         Tooltips = new CommandTooltipLookup(keyMap);
-        StartKeyboard = new KeyboardMapViewModel(keyMap, useCurrentKeys: true, loadDefaults: false);
+        StartKeyboard = new KeyboardMapViewModel(keyMap, compact: true);
         Page = new CurrentPageViewModel();
         // Blank paths are dropped and case-insensitive duplicates keep their first entry before
         // the cap is applied. For example, "a.unitize", "", "A.UNITIZE", "b.unitize" gives

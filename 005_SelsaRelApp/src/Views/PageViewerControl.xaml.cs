@@ -147,7 +147,7 @@ public partial class PageViewerControl : UserControl
 
         // The header is refitted after the text that might overflow changes, not only on resize.
         viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainViewModel.UnitizeInViewerHeader)) { FitHeaderSoon(); } };
-        viewModel.Page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PageController.PageCountText)) { FitHeaderSoon(); } };
+        viewModel.Page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CurrentPageViewModel.PageCountText)) { FitHeaderSoon(); } };
 
         // A page change resets scrolling and cancels the old load; content changes re-render the
         // same page without moving the scroll position.
@@ -171,7 +171,7 @@ public partial class PageViewerControl : UserControl
     private void OnNameBoxPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Focusing needs the fields materialized; the box is shown after its panel, so the field may not be there yet.
-        if (e.PropertyName != nameof(DocumentNameViewModel.IsOpen) || _viewModel?.NameBox.IsOpen != true)
+        if (e.PropertyName != nameof(DocumentNameBoxViewModel.IsOpen) || _viewModel?.NameBox.IsOpen != true)
         {
             return;
         }
@@ -312,7 +312,7 @@ public partial class PageViewerControl : UserControl
         if (pipeline.TryGet(request, out BitmapSource? ready) && ready is not null)
         {
             SetImage(ready, page, true, request, desiredSize);
-            viewModel.ReportRender();
+            viewModel.ReportRender(null);
         }
         else
         {
@@ -339,7 +339,7 @@ public partial class PageViewerControl : UserControl
         try
         {
             // ConfigureAwait(true) resumes on the UI thread, which the control updates below need.
-            BitmapSource image = await pipeline.GetAsync(request, RenderPriority.Visible, cancellationToken).ConfigureAwait(true);
+            BitmapSource image = await pipeline.GetAsync(request, RenderPriority.High, cancellationToken).ConfigureAwait(true);
 
             // The page may have changed while rendering; a stale image is dropped without touching
             // the load state of the newer request.
@@ -493,7 +493,7 @@ public partial class PageViewerControl : UserControl
 
         // Equal inputs give equal requests, which the == comparisons in Refresh and the duplicate
         // check in Prefetch rely on.
-        request = new RenderRequest(record.SourceId, record.SourcePageIndex, record.QuarterTurns, (int)cssWidth, (int)cssHeight, RenderQuality.Final);
+        request = new RenderRequest(record.SourceId, record.SourcePageIndex, record.QuarterTurns, (int)cssWidth, (int)cssHeight, RenderQuality.Full);
         return true;
     }
 

@@ -39,7 +39,7 @@ namespace SelsaRel.App.Services.Monitoring
         public TimeSpan Interval { get; init; }
 
         /// <summary>Where <see cref="Busy"/> and <see cref="AverageBusy"/> came from.</summary>
-        public ProcessorSource Source { get; init; } = ProcessorSource.Unavailable;
+        public ProcessorSource Source { get; init; } = ProcessorSource.Off;
 
         /// <summary>The machine those figures are about.</summary>
         public required ProcessorLayout Layout { get; init; }
@@ -54,7 +54,7 @@ namespace SelsaRel.App.Services.Monitoring
 
         /// <summary>The share of the machine the SelsaRel processes took, or <see langword="null"/> where
         /// <see cref="AverageBusy"/> or the processes' processor time is not known.</summary>
-        public CpuShare Share { get; init; } = CpuShare.None;
+        public CpuShare? Share { get; init; }
 
         /// <summary>
         /// Built by the sampler from the processes' private bytes, the highest of those seen so far
