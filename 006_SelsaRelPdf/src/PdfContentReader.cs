@@ -576,7 +576,7 @@ internal sealed class PdfContentReader : IDisposable
 
         // Marked as complete because the window is a fixed slice here; this parse never grows it
         // through Parse.
-        var syntax = new PdfSyntax(window, windowIsComplete: true) { Position = index + key.Length };
+        var syntax = new PdfSyntax(window, complete: true) { Position = index + key.Length };
         long offset = syntax.ReadInteger();
         // Offset 0 is rejected as well: the header occupies byte 0.
         if (offset <= 0 || offset >= _length)
@@ -823,7 +823,7 @@ internal sealed class PdfContentReader : IDisposable
             throw new InvalidDataException("a dictionary expected");
 
         // Position 2 is just past the opening "<<".
-        PdfSyntax syntax = new(dictionary, windowIsComplete: true) { Position = 2 }; // the keys are the only tokens to find
+        PdfSyntax syntax = new(dictionary, complete: true) { Position = 2 }; // the keys are the only tokens to find
 
         string? kids = null;
         byte[]? contents = null;
@@ -961,7 +961,7 @@ internal sealed class PdfContentReader : IDisposable
 
                     // The offsets held by ObjectStream are already absolute within its data, with
                     // /First added in.
-                    PdfSyntax syntax = new(stream.Data, windowIsComplete: true) { Position = stream.Offsets[entry.Index] };
+                    PdfSyntax syntax = new(stream.Data, complete: true) { Position = stream.Offsets[entry.Index] };
                     (int valueStart, int valueEnd) = syntax.SkipValue();
                     return stream.Data.AsSpan(valueStart, valueEnd - valueStart).ToArray();
                 }
@@ -1039,7 +1039,7 @@ internal sealed class PdfContentReader : IDisposable
         // The arrays are sized by /N; the check above bounds it by the data length.
         int[] numbers = new int[count];
         int[] offsets = new int[count];
-        var syntax = new PdfSyntax(data, windowIsComplete: true);
+        var syntax = new PdfSyntax(data, complete: true);
         // The header is /N pairs of object number and offset, where each offset counts from
         // /First.
         for (int i = 0; i < count; ++i)
@@ -1359,7 +1359,7 @@ internal sealed class PdfContentReader : IDisposable
             {
                 // The syntax is told whether the window reaches the end of the file, so running
                 // out there reads as a true end of data.
-                return parse(new PdfSyntax(window, windowIsComplete: read == available), window);
+                return parse(new PdfSyntax(window, complete: read == available), window);
             }
             catch (PdfSyntax.EndOfWindowException) when (read < available && read < MaxWindowBytes)
             {
@@ -1398,7 +1398,7 @@ internal sealed class PdfContentReader : IDisposable
             throw new InvalidDataException("a dictionary expected");
 
         // Keys and values are kept as raw text, in the order they appear.
-        return new PdfSyntax(value, windowIsComplete: true).ReadDictionary();
+        return new PdfSyntax(value, complete: true).ReadDictionary();
     }
 
     private static bool TryArray(byte[] value, [NotNullWhen(true)] out List<byte[]>? items)
@@ -1408,7 +1408,7 @@ internal sealed class PdfContentReader : IDisposable
             return false;
 
         // Position 1 is just past the "[".
-        var syntax = new PdfSyntax(value, windowIsComplete: true) { Position = 1 };
+        var syntax = new PdfSyntax(value, complete: true) { Position = 1 };
         var list = new List<byte[]>();
         while (true)
         {

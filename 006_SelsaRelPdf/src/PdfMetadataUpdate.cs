@@ -236,9 +236,9 @@ internal static class PdfMetadataUpdate
             int at = tail.AsSpan().LastIndexOf("startxref"u8);
             if (at < 0)
                 throw new InvalidDataException("The saved PDF has no startxref.");
-            CrossReference = new PdfSyntax(tail, windowIsComplete: true) { Position = at + 9 }.ReadInteger();
+            CrossReference = new PdfSyntax(tail, complete: true) { Position = at + 9 }.ReadInteger();
 
-            var syntax = new PdfSyntax(ReadAt(CrossReference, (int)(End - CrossReference)), windowIsComplete: true);
+            var syntax = new PdfSyntax(ReadAt(CrossReference, (int)(End - CrossReference)), complete: true);
             syntax.ExpectKeyword("xref");
             while (!syntax.TryReadKeyword("trailer"))
             {
@@ -276,7 +276,7 @@ internal static class PdfMetadataUpdate
             for (int window = FirstWindowBytes; ; window *= 4)
             {
                 int count = (int)Math.Min(End - offset, Math.Min(window, ObjectWindowBytes));
-                var syntax = new PdfSyntax(ReadAt(offset, count), windowIsComplete: count == End - offset || window >= ObjectWindowBytes);
+                var syntax = new PdfSyntax(ReadAt(offset, count), complete: count == End - offset || window >= ObjectWindowBytes);
                 try
                 {
                     syntax.ReadInteger();

@@ -30,10 +30,10 @@ internal sealed class PdfSyntax
     /// </summary>
     private readonly bool _complete;
 
-    public PdfSyntax(byte[] data, bool windowIsComplete)
+    public PdfSyntax(byte[] data, bool complete)
     {
         _bytes = data;
-        _complete = windowIsComplete;
+        _complete = complete;
         Position = 0;
     }
 

@@ -129,7 +129,11 @@ internal sealed class PrivateSourceCopy
         *(int*)_formInfo = 1; // version
         _form = PdfiumNative.FPDFDOC_InitFormFillEnvironment(Document, (void*)_formInfo);
         if (_form == IntPtr.Zero)
+        {
+            Marshal.FreeHGlobal(_formInfo);
+            _formInfo = IntPtr.Zero;
             throw new InvalidOperationException("PDFium could not read the source's form fields.");
+        }
         return _form;
     }
 }

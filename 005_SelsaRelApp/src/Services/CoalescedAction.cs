@@ -13,9 +13,6 @@ public sealed class CoalescedAction(Dispatcher dispatcher, DispatcherPriority pr
     private readonly Action _action = action ?? throw new ArgumentNullException(nameof(action));
     private int _pending;
 
-    /// <summary>Whether a run is queued and hasn't started yet.</summary>
-    public bool IsPending => Volatile.Read(ref _pending) != 0;
-
     /// <summary>Queues a run unless one is already queued.</summary>
     public void Schedule()
     {

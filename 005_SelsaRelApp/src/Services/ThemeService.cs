@@ -173,13 +173,11 @@ public sealed class ThemeService
 
         // High contrast leaves Fluent on System mode, and the mode is assigned only when it
         // differs from the current one.
-#pragma warning disable WPF0001 // Fluent's ThemeMode is marked as for evaluation
         var mode = IsHighContrast ? ThemeMode.System
             : IsDark ? ThemeMode.Dark
             : ThemeMode.Light;
         if (_app.ThemeMode != mode)
             _app.ThemeMode = mode;
-#pragma warning restore WPF0001
 
         // The dwmapi chrome colours are set when a window loads; replacing the
         // dictionaries now needs them pushed again, or a live dark/light switch

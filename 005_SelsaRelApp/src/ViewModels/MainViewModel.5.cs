@@ -610,7 +610,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     // No discards the copy. Yes starts as Declined and becomes Recovered only
                     // once the copy has loaded; if reading fails, the saved file opens and the
                     // answer stays Declined.
-                    answer = choice == MessageResult.No ? RecoveryAnswer.Declined : RecoveryAnswer.Declined;
+                    answer = RecoveryAnswer.Declined;
                     if (choice == MessageResult.Yes)
                     {
                         using var __ = BeginBusy("Recovering unsaved work…");

@@ -366,9 +366,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // With updates switched off, the reason is added to the error and no check is offered.
-        if (Updates.UnsupportedReason != UpdateUnsupportedReason.None)
+        if (Updates.UnsupportedReason == UpdateUnsupportedReason.ManagedByPolicy)
         {
-            ShowError("Could not open the project", message + "\n\n" + UpdateText.Unsupported(Updates.UnsupportedReason));
+            ShowError("Could not open the project", message + "\n\n" + UpdateText.Unsupported(UpdateUnsupportedReason.ManagedByPolicy));
             return;
         }
 

@@ -7,6 +7,7 @@
  */
 using System.Text;
 using System.Text.Json;
+using SelsaRel.Core.Persistence;
 
 namespace SelsaRel.Core.Commands;
 
@@ -22,55 +23,12 @@ public sealed class KeyMap
     /// <summary>Every bound chord with its command.</summary>
     public IReadOnlyDictionary<KeyChord, CommandId> Bindings => _owners;
 
-    /// <summary>The current default keys.</summary>
+    /// <summary>The current default keys: the v3 ones, but the note has no key and the previous list view takes Shift+Tab.</summary>
     public static KeyMap CreateDefault()
     {
-        var map = new KeyMap();
-        map.Bind(CommandId.NextPage, "Right");
-        map.Bind(CommandId.PreviousPage, "Left");
-        map.Bind(CommandId.NextDocument, "Down");
-        map.Bind(CommandId.PreviousDocument, "Up");
-        map.Bind(CommandId.PageForwardBig, "Shift+Right");
-        map.Bind(CommandId.PageBackBig, "Shift+Left");
-        map.Bind(CommandId.NextFamily, "PageDown");
-        map.Bind(CommandId.PreviousFamily, "PageUp");
-        map.Bind(CommandId.NextFlagged, "Shift+Down");
-        map.Bind(CommandId.PreviousFlagged, "Shift+Up");
-        map.Bind(CommandId.FirstPage, "Home");
-        map.Bind(CommandId.LastPage, "End");
-        map.Bind(CommandId.ZoomFitPage, "Insert");
-        map.Bind(CommandId.ZoomFitWidth, "Delete");
-        map.Bind(CommandId.ZoomIn, "OemPlus");
-        map.Bind(CommandId.ZoomOut, "OemMinus");
-        map.Bind(CommandId.ScrollDown, "Ctrl+Down");
-        map.Bind(CommandId.ScrollUp, "Ctrl+Up");
-        map.Bind(CommandId.MarkDocument, "Space", "D");
-        map.Bind(CommandId.MarkAttachment, "A");
-        map.Bind(CommandId.ClearBreak, "C");
-        map.Bind(CommandId.ToggleExclude, "X");
-        map.Bind(CommandId.ToggleFlag, "F");
-        map.Bind(CommandId.RotateCounterClockwise, "E");
-        map.Bind(CommandId.RotateClockwise, "R");
-        map.Bind(CommandId.RotateDocumentClockwise, "Ctrl+R");
-        map.Bind(CommandId.EditDocumentTitle, "T");
-        map.Bind(CommandId.Undo, "Ctrl+Z");
-        map.Bind(CommandId.Redo, "Ctrl+Y");
-        map.Bind(CommandId.SwitchListView, "Tab");
+        var map = KeyMapFile.CreateV3Default();
+        map.Bind(CommandId.None, "W");
         map.Bind(CommandId.PreviousListView, "Shift+Tab");
-        map.Bind(CommandId.ToggleThumbnails, "Q");
-        map.Bind(CommandId.CycleViewerDock, "V");
-        map.Bind(CommandId.GoTo, "Ctrl+G");
-        map.Bind(CommandId.ShowShortcuts, "F1");
-        map.Bind(CommandId.NewProject, "Ctrl+N");
-        map.Bind(CommandId.OpenProject, "Ctrl+O");
-        map.Bind(CommandId.SaveProject, "Ctrl+S");
-        map.Bind(CommandId.SaveProjectAs, "Ctrl+Shift+S");
-        map.Bind(CommandId.ImportPdfs, "Ctrl+I");
-        map.Bind(CommandId.ExportProduction, "Ctrl+E");
-        map.Bind(CommandId.ProductionSettings, "Ctrl+P");
-        map.Bind(CommandId.DockViewerLeft, "Ctrl+Shift+Left");
-        map.Bind(CommandId.DockViewerRight, "Ctrl+Shift+Right");
-        map.Bind(CommandId.FloatViewer, "Ctrl+Shift+F");
         return map;
     }
 

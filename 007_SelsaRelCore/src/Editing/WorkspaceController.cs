@@ -164,7 +164,7 @@ public sealed class WorkspaceController
 
         CurrentPage = target;
         TravelDirection = Math.Sign(target - previous);
-        CurrentPageChanged?.Invoke(this, new CurrentPageChangedEventArgs(previous, target));
+        CurrentPageChanged?.Invoke(this, new CurrentPageChangedEventArgs());
     }
 
     /// <summary>

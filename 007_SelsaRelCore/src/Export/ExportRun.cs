@@ -16,6 +16,7 @@ using System.Text;
 using SelsaRel.Core.Editing;
 using SelsaRel.Core.Model;
 using SelsaRel.Core.Numbering;
+using SelsaRel.Core.Persistence;
 using SelsaRel.Core.Unitization;
 
 namespace SelsaRel.Core.Export;
@@ -131,7 +132,7 @@ internal sealed class ExportRun
         // an earlier run's manifest and checksum go first, as they no longer describe the volume.
         var manifestFile = new RelativePath(_settings.DataFolderName, null, ExportLayout.ResolveFileName(json.FileNameTemplate, volumeName));
         string manifestPath = ExportLayout.ToDiskPath(volumeFolder, manifestFile);
-        DeleteIfPresent(manifestPath + ProductionManifest.ChecksumExtension);
+        DeleteIfPresent(ProductionManifest.ChecksumFileName(manifestPath));
         DeleteIfPresent(manifestPath);
         List<string> before = Directory.Exists(volumeFolder)
             ? Directory.EnumerateFiles(volumeFolder, "*", SearchOption.AllDirectories)
@@ -160,7 +161,9 @@ internal sealed class ExportRun
         _telemetry.BeginStep(ExportStep.LoadFiles);
         string[] schemaNames = _snapshot.Numberings.Select(numbering => numbering.Schema.Name).ToArray();
         List<LoadFileField> fields = _settings.LoadFile.Fields;
-        CompiledLoadFileTemplate[] templates = fields.Select(field => LoadFileTemplate.Compile(field.Template, schemaNames)).ToArray();
+        // The validator checks the fields only where a DAT, CSV or manifest writes them; only then are they compiled.
+        CompiledLoadFileTemplate[] templates = _settings.LoadFile is { Dat.Enabled: false, Csv.Enabled: false, Json.Enabled: false }
+            ? [] : fields.Select(field => LoadFileTemplate.Compile(field.Template, schemaNames)).ToArray();
         var context = new LoadFileRecordContext(_snapshot, _layout, _textExported, _metadata);
         List<ManifestLoadFile> loadFiles = WriteLoadFiles(volumeFolder, templates, context, hashProduced);
 
@@ -172,7 +175,8 @@ internal sealed class ExportRun
             produced.Add(ExportLayout.ToManifestPath(_layout.GetTextPath(d)));
         produced.UnionWith(loadFiles.Select(file => file.Path));
         produced.Add(ExportLayout.LogFileName(volumeName));
-        produced.Add(ExportLayout.OcrFailuresFileName(volumeName));
+        if (_ocrFailures.Count > 0)
+            produced.Add(ExportLayout.OcrFailuresFileName(volumeName));
         List<string> leftovers = before.Where(file => !produced.Contains(file) && !IsManifestFile(file, manifestFile)).Order(StringComparer.OrdinalIgnoreCase).ToList();
 
         var loadFilePaths = loadFiles.Select(file => Path.Combine(volumeFolder, file.Path)).ToList();
@@ -240,7 +244,7 @@ internal sealed class ExportRun
     {
         string path = ExportLayout.ToManifestPath(manifest);
         return string.Equals(file, path, StringComparison.OrdinalIgnoreCase)
-               || string.Equals(file, path + ProductionManifest.ChecksumExtension, StringComparison.OrdinalIgnoreCase)
+               || string.Equals(file, ProductionManifest.ChecksumFileName(path), StringComparison.OrdinalIgnoreCase)
                || string.Equals(file, ExportLayout.ToManifestPath(manifest with { FileName = ProductionManifest.SchemaFileName }), StringComparison.OrdinalIgnoreCase);
     }
 
@@ -535,7 +539,7 @@ internal sealed class ExportRun
                     _checkedPages = (_checkedPages ?? 0) + checkedPages;
             }
             DocumentUnit document = _index.Documents[_index.DocumentOfPage(pages[^1])];
-            _telemetry.PdfFileWritten(pages.Length, pages[^1] == document.PageAt(document.PageCount - 1));
+            _telemetry.PdfFileWritten(pages.Length, pages[^1] == document.LastPage);
             Report(ExportStep.Pdfs, Interlocked.Increment(ref done), count, Path.GetFileName(path));
         }, _cancellationToken);
         ThrowIfFailed(failure, pathOf);
@@ -639,8 +643,7 @@ internal sealed class ExportRun
         if (!settings.RetainSourceMetadata || _metadata is null ||
             !_metadata.TryGetValue(_pages[firstPage].SourceId, out SourceMetadata? metadata))
             return new PdfMetadataPlan(Scrub: true, Info: null, Xmp: null);
-        var info = metadata.Info.Where(entry => !ConformanceClaims.InfoKeys.Contains(entry.Key))
-            .ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.Ordinal);
+        var info = (IReadOnlyDictionary<string, string?>)ConformanceClaims.RemoveFromInfo(metadata.Info!);
         byte[]? xmp = settings.IncludeXmp && metadata.Xmp is { } packet ? ConformanceClaims.RemoveFromXmp(packet).Xmp : null;
         return new PdfMetadataPlan(Scrub: true, info, xmp);
     }
@@ -754,29 +757,24 @@ internal sealed class ExportRun
     /// </summary>
     private static (long Length, byte[]? Sha256) Produce(string path, bool sha256, Action<Stream> write)
     {
-        string folder = Path.GetDirectoryName(path)!;
-        string temporary = Path.Combine(folder, "~" + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
-            Directory.CreateDirectory(folder);
-            long length;
-            byte[]? digest;
-            using (var stream = new HashingWriteStream(new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None), sha256))
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            long length = 0;
+            byte[]? digest = null;
+            AtomicFile.WriteUnique(path, file =>
             {
+                using var stream = new HashingWriteStream(file, sha256, leaveOpen: true);
                 write(stream);
                 stream.Flush();
                 length = stream.BytesWritten;
                 digest = stream.GetSha256();
-            }
-            File.Move(temporary, path, overwrite: true);
+            }, flushToDisk: false, overwrite: true);
             return (length, digest);
         }
-        catch (Exception exception)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or EncoderFallbackException)
         {
-            DeleteIfPresent(temporary);
-            if (exception is IOException or UnauthorizedAccessException or EncoderFallbackException)
-                throw new ExportFailedException(path, exception);
-            throw;
+            throw new ExportFailedException(path, exception);
         }
     }
 

@@ -9,10 +9,10 @@ using SelsaRel.Core.Editing;
 namespace SelsaRel.Core.Export;
 
 internal static partial class ExportValidator {
-  /// <summary>Checks the DAT/CSV fields' templates, when a load file that writes them is on.</summary>
+  /// <summary>Checks the fields' templates, when a DAT, CSV or manifest that writes them is on.</summary>
   private static void CheckLoadFiles(ProjectSnapshot snapshot, bool hasMetadataReader, Issues issues) {
     LoadFileProfile load = snapshot.Project.Export.LoadFile;
-    if (!load.Dat.Enabled && !load.Csv.Enabled) {
+    if (!load.Dat.Enabled && !load.Csv.Enabled && !load.Json.Enabled) {
       return;
     }
     string[] schemaNames = snapshot.Numberings.Select(numbering => numbering.Schema.Name).ToArray();

@@ -18,9 +18,6 @@ namespace SelsaRel.Core.Numbering;
 /// <summary>The names and folders of a Split &amp; Name project's documents.</summary>
 public static class SplitNaming
 {
-    /// <summary>The name of an untyped document whose source has no usable file name.</summary>
-    public const string UnknownName = NamingContext.UnknownSourceName;
-
     /// <summary>Each document's name and folder, indexed by document, unique within each folder.</summary>
     public static IReadOnlyList<DocumentName> Resolve(UnitizationProject project, UnitizationIndex index)
     {
@@ -71,11 +68,11 @@ public static class SplitNaming
         return names;
     }
 
-    /// <summary>The name of a document that has none of its own: its source's file name, cleaned, or <see cref="UnknownName"/>.</summary>
+    /// <summary>The name of a document that has none of its own: its source's file name, cleaned, or <see cref="NamingContext.UnknownSourceName"/>.</summary>
     public static string Fallback(SourceFile? source)
     {
         string name = CleanTyped(NamingContext.FileNameWithoutExtension(source?.Path), out _);
-        return name.Length > 0 ? name : UnknownName;
+        return name.Length > 0 ? name : NamingContext.UnknownSourceName;
     }
 
     /// <summary>

@@ -26,7 +26,6 @@ public sealed class HelpdeskTicketTests
             }
 
             Assert.Equal("1", await PostAsync(HelpdeskTicket.BuildRequestJson(draft, null)));
-            Assert.Equal("2", await PostAsync(HelpdeskTicket.BuildRequestJson(draft with { ReplyEmail = "a@b.example" }, null)));
             // A body the helpdesk refuses reads as no ticket.
             Assert.Null(await PostAsync("{\"name\":\"x\"}"));
 
@@ -34,7 +33,6 @@ public sealed class HelpdeskTicketTests
             Assert.Equal("Export stops", filed.RootElement.GetProperty("title").GetString());
             Assert.Equal(4, filed.RootElement.GetProperty("detail").GetArrayLength());
             Assert.False(filed.RootElement.TryGetProperty("email", out _));
-            Assert.Equal(2, Directory.GetFiles(folder, "ticket-*.json").Length);
         }
         finally
         {

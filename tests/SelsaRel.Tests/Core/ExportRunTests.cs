@@ -74,6 +74,8 @@ public sealed class ExportRunTests : IDisposable
 
         string manifest = Path.Combine(volume, "DATA", "VOL001.json");
         Assert.Equal(Sha256(manifest) + "  VOL001.json\n", File.ReadAllText(manifest + ".sha256"));
+        using (var schema = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(volume, "DATA", ProductionManifest.SchemaFileName))))
+            Assert.Equal(ProductionManifest.SchemaId, schema.RootElement.GetProperty("$id").GetString());
         using var json = JsonDocument.Parse(File.ReadAllBytes(manifest));
         var listed = json.RootElement.GetProperty("families").EnumerateArray()
             .SelectMany(f => f.GetProperty("documents").EnumerateArray())

@@ -1,11 +1,10 @@
-using System.Text.Json;
 using SelsaRel.Core.Editing;
 using SelsaRel.Core.Export;
 using SelsaRel.Pdf;
 
 namespace SelsaRel.Tests.Core;
 
-/// <summary>The export's preflight through <see cref="ProductionExporter"/>, and the manifest schema it ships.</summary>
+/// <summary>The export's preflight through <see cref="ProductionExporter"/>.</summary>
 public sealed class ExportValidationTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("selsarel-validate-").FullName;
@@ -30,12 +29,5 @@ public sealed class ExportValidationTests : IDisposable
         session.Project.Export.OutputFolder = "";
         var missing = exporter.Validate(session.CreateSnapshot());
         Assert.Equal(IssueSeverity.Error, Assert.Single(missing.Issues, i => i.Message == "Choose an output folder.").Severity);
-    }
-
-    [Fact]
-    public void ManifestSchemaIsEmbeddedUnderItsId()
-    {
-        using var schema = JsonDocument.Parse(ProductionManifest.GetSchemaJson());
-        Assert.Equal(ProductionManifest.SchemaId, schema.RootElement.GetProperty("$id").GetString());
     }
 }

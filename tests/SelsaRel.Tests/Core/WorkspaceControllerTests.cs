@@ -14,7 +14,7 @@ public sealed class WorkspaceControllerTests
         session.AddSource("/in/b.pdf", 3, 1, DateTime.UtcNow, null, breakAtFirstPage: true);
         var controller = new WorkspaceController(session) { BigStep = 3 };
         var moves = new List<int>();
-        controller.CurrentPageChanged += (_, e) => moves.Add(e.Page);
+        controller.CurrentPageChanged += (_, _) => moves.Add(controller.CurrentPage);
         int Run(CommandId command)
         {
             Assert.True(controller.Execute(command));

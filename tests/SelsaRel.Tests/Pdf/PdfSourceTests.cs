@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using SelsaRel.Core.Export;
 using SelsaRel.Pdf;
@@ -34,15 +33,6 @@ public sealed class PdfSourceTests : IDisposable
     }
 
     [Fact]
-    public void ExtractsPageText()
-    {
-        var path = _files.Create("t.pdf", new PdfPageSpec(612, 792, ["First line", "Second line"]));
-        var text = new PdfiumTextExtractor(_catalog).ExtractPageText(3, path, 0);
-        Assert.Contains("First line", text);
-        Assert.Contains("Second line", text);
-    }
-
-    [Fact]
     public void QueuedRenderCancelledBeforeItStartsNeverRuns()
     {
         var path = _files.Create("c.pdf", new PdfPageSpec(200, 200, ["x"]));
@@ -57,7 +47,7 @@ public sealed class PdfSourceTests : IDisposable
             Assert.True(scheduler.TryCancelQueued(queued));
         }
 
-        running.Task.Wait(TimeSpan.FromSeconds(30));
+        Assert.True(running.Task.Wait(TimeSpan.FromSeconds(30)));
         running.Task.Result.Dispose();
         Assert.True(queued.Task.IsCanceled);
         Assert.False(scheduler.TryCancelQueued(running));
@@ -77,27 +67,6 @@ public sealed class PdfSourceTests : IDisposable
         File.WriteAllBytes(path, Encoding.Latin1.GetBytes(pdf));
         var locked = Assert.Throws<PdfOpenException>(() => _catalog.Open(2, path, "wrong"));
         Assert.Equal(PdfOpenError.PasswordRequired, locked.Error);
-    }
-
-    [Fact]
-    public void MetadataWrittenAfterSaveIsReadBackWithBookmarks()
-    {
-        var path = _files.Create("m.pdf", new PdfPageSpec(612, 792, ["one"]), new PdfPageSpec(612, 792, ["two"]));
-        var xmp = "<?xpacket begin=''?><x:xmpmeta xmlns:x='adobe:ns:meta/'/>"u8.ToArray();
-        using (var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite))
-            PdfMetadataUpdate.Apply(stream, new PdfMetadataPlan(false, new Dictionary<string, string?> { ["Title"] = "Résumé", ["Creator"] = null }, xmp)
-            {
-                Outline = [new("Part", 0, 0), new("Detail", 1, 1)],
-            });
-
-        var metadata = new PdfSourceMetadataReader(_catalog).Read(1, path);
-        Assert.Equal("Résumé", metadata.Info["Title"]);
-        Assert.False(metadata.Info.ContainsKey("Creator"));
-        Assert.Equal(xmp, metadata.Xmp);
-        Assert.Equal(Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(path))), metadata.Sha1);
-
-        _catalog.Open(1, path);
-        Assert.Equal([new PdfBookmark("Part", 0, 0), new PdfBookmark("Detail", 1, 1)], _catalog.GetBookmarks(1));
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 /*
  * The production writer as the exporter calls it: IPdfProductionWriter.WriteDocument with
  * metadata, hashes and a stamp check, over sources made by PdfDocumentBuilder. The output is read
- * back with PDFium (text, page rotation and the stamp's box) and with PdfPig (Info, XMP, outline).
+ * back with PDFium (text, page rotation and the stamp's box), and with PdfPig and the source
+ * readers (Info, XMP, outline).
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -100,6 +101,15 @@ public sealed class ProductionWriterTests : IDisposable
         Assert.True(pdf.TryGetBookmarks(out var bookmarks));
         var tree = bookmarks.Roots.Select(r => (r.Title, Page(r), r.Children.Select(c => (c.Title, Page(c))).ToArray())).ToArray();
         Assert.Equal([("Letter", 1, [("Enclosure", 2)]), ("Reply", 2, [])], tree);
+
+        // The same file as the program reads a source back: its metadata and its bookmarks.
+        var read = new PdfSourceMetadataReader(_catalog).Read(2, output);
+        Assert.Equal("Exhibit Ω (1)", read.Info["Title"]);
+        Assert.Equal(xmp, read.Xmp);
+        Assert.Equal(Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(output))), read.Sha1);
+        _catalog.Open(2, output);
+        Assert.Equal([new PdfBookmark("Letter", 0, 0), new PdfBookmark("Enclosure", 1, 1), new PdfBookmark("Reply", 0, 1)],
+            _catalog.GetBookmarks(2));
     }
 
     [Fact]

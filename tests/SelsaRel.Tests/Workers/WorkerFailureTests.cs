@@ -82,8 +82,10 @@ public sealed class WorkerFailureTests : IDisposable
         var worker = Assert.Single(pool.WorkerProcessIds);
 
         var sleeping = pool.CountTextLayerCharsAsync(1, _source + "#sleep=30000", 0, JobPriority.Export, cancel.Token);
+        var waited = Stopwatch.StartNew();
         while (pool.Stats.BusyExport == 0)
         {
+            Assert.True(waited.Elapsed < WorkerTestPool.Bound && !sleeping.IsCompleted);
             await Task.Delay(20);
         }
         cancel.Cancel();
