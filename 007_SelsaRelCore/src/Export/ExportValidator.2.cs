@@ -1,7 +1,8 @@
 /*
- * The load-file checks: every field's template must be one the template language understands
- * against the project's schema names, and tokens that read the source PDFs' metadata are only
- * filled where that metadata can be read.
+ * The load-file checks: each load file that is on names an encoding the export can write, every
+ * field's template must be one the template language understands against the project's schema
+ * names, and tokens that read the source PDFs' metadata are only filled where that metadata can be
+ * read.
  */
 using System.Globalization;
 using SelsaRel.Core.Editing;
@@ -9,9 +10,21 @@ using SelsaRel.Core.Editing;
 namespace SelsaRel.Core.Export;
 
 internal static partial class ExportValidator {
-  /// <summary>Checks the fields' templates, when a DAT, CSV or manifest that writes them is on.</summary>
+  /// <summary>
+  /// Checks the encodings of the load files that are on, and the fields' templates when a DAT, CSV
+  /// or manifest that writes them is on.
+  /// </summary>
   private static void CheckLoadFiles(ProjectSnapshot snapshot, bool hasMetadataReader, Issues issues) {
     LoadFileProfile load = snapshot.Project.Export.LoadFile;
+    if (load.Dat.Enabled) {
+      CheckEncoding("DAT", load.Dat.Encoding, issues);
+    }
+    if (load.Opt.Enabled) {
+      CheckEncoding("OPT", load.Opt.Encoding, issues);
+    }
+    if (load.Csv.Enabled) {
+      CheckEncoding("CSV", load.Csv.Encoding, issues);
+    }
     if (!load.Dat.Enabled && !load.Csv.Enabled && !load.Json.Enabled) {
       return;
     }

@@ -12,7 +12,7 @@ public sealed class ExportValidationTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
-    public void MissingOutputFolderBlocksAndAValidProjectHasNothingThatBlocks()
+    public void MissingOutputFolderOrUnknownEncodingBlocksAndAValidProjectHasNothingThatBlocks()
     {
         string source = Path.Combine(_folder, "a.pdf");
         File.WriteAllText(source, "the preflight only looks for the file");
@@ -29,5 +29,10 @@ public sealed class ExportValidationTests : IDisposable
         session.Project.Export.OutputFolder = "";
         var missing = exporter.Validate(session.CreateSnapshot());
         Assert.Equal(IssueSeverity.Error, Assert.Single(missing.Issues, i => i.Message == "Choose an output folder.").Severity);
+
+        session.Project.Export.OutputFolder = Path.Combine(_folder, "out");
+        session.Project.Export.LoadFile.Dat.Encoding = "klingon-8";
+        var unknownEncoding = exporter.Validate(session.CreateSnapshot());
+        Assert.Equal("DAT: unknown encoding 'klingon-8'. Use utf-8, utf-16 or windows-1252.", Assert.Single(unknownEncoding.Errors).Message);
     }
 }

@@ -18,18 +18,6 @@ public sealed class LoadFileTests
     private static string[] SchemaNames(ProjectSnapshot snapshot) => [.. snapshot.Numberings.Select(n => n.Schema.Name)];
 
     [Fact]
-    public void TemplateCompilesAndRendersADocumentRecord()
-    {
-        var snapshot = TwoDocuments().CreateSnapshot();
-        var template = LoadFileTemplate.Compile("{BEGDOC},{ENDDOC},{PAGECOUNT}", SchemaNames(snapshot));
-        var context = new LoadFileRecordContext(snapshot, textExported: false);
-
-        context.MoveTo(1);
-
-        Assert.Equal("ABC0000005,ABC0000010,6", template.Evaluate(context));
-    }
-
-    [Fact]
     public void UnknownTokenIsReportedByValidateAndBeforeExport()
     {
         var session = TwoDocuments();
@@ -42,13 +30,14 @@ public sealed class LoadFileTests
     }
 
     [Fact]
-    public void RelativityPresetProducesItsFields()
+    public void RelativityPresetProducesItsFieldsAndMoveToReadsTheNextDocument()
     {
         var snapshot = TwoDocuments().CreateSnapshot();
         var profile = LoadFilePresets.Relativity();
         var context = new LoadFileRecordContext(snapshot, textExported: false);
 
-        var record = profile.Fields.ToDictionary(f => f.Header, f => LoadFileTemplate.Compile(f.Template, SchemaNames(snapshot)).Evaluate(context));
+        var templates = profile.Fields.ToDictionary(f => f.Header, f => LoadFileTemplate.Compile(f.Template, SchemaNames(snapshot)));
+        var record = templates.ToDictionary(t => t.Key, t => t.Value.Evaluate(context));
 
         Assert.Equal(
             ["BEGBATES", "ENDBATES", "BEGATTACH", "ENDATTACH", "PARENTBATES", "ATTACHBATES", "PAGECOUNT", "CUSTODIAN", "SOURCEFILE", "NATIVEPATH", "TEXTPATH"],
@@ -57,5 +46,9 @@ public sealed class LoadFileTests
             (record["BEGBATES"], record["ENDBATES"], record["PAGECOUNT"], record["CUSTODIAN"], record["SOURCEFILE"]));
         Assert.Equal(@"IMAGES\0001\ABC0000001.pdf", record["NATIVEPATH"]);
         Assert.Equal("", record["TEXTPATH"]);
+
+        context.MoveTo(1);
+        Assert.Equal(("ABC0000005", "ABC0000010", "6"),
+            (templates["BEGBATES"].Evaluate(context), templates["ENDBATES"].Evaluate(context), templates["PAGECOUNT"].Evaluate(context)));
     }
 }
