@@ -208,7 +208,7 @@ namespace SelsaRel.App
         private void OnUpdateToastRequested(object? sender, EventArgs e)
         {
             UpdateToast.Visibility = Visibility.Visible;
-            _viewModel.UpdateToastSeen();
+            Dispatcher.InvokeAsync(_viewModel.UpdateToastSeen, DispatcherPriority.Render);
         }
 
         private void OnCloseToast(object sender, RoutedEventArgs e) => UpdateToast.Visibility = Visibility.Collapsed;

@@ -26,6 +26,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
     private IRelayCommand<CommandId>? _executeCommand;
     private IReadOnlyList<StartAction>? _startActions;
+    private IReadOnlyList<StartAction>? _settingsActions;
 
     /// <summary>One numbered row of the start screen: what it says, its tooltip and what it runs.</summary>
     public sealed record StartAction(string Label, string Tooltip, ICommand Command);
@@ -38,6 +39,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [
         .. new[] { CommandId.NewProject, CommandId.OpenProject, CommandId.ImportPdfs }.Select(id =>
             new StartAction(CommandInfo.DisplayName(id) + "…", Tooltips[id.ToString()], new RelayCommand(() => Execute(id, "the start screen")))),
+    ];
+
+    /// <summary>The settings bar's action buttons, in the form of the start actions: its Export button.</summary>
+    public IReadOnlyList<StartAction> SettingsActions => _settingsActions ??=
+    [
+        .. new[] { CommandId.ExportProduction }.Select(id =>
+            new StartAction(CommandInfo.ShortName(id) + "…", Tooltips[id.ToString()], new RelayCommand(() => Execute(id, "the settings bar")))),
     ];
 
     /// <summary>The recent projects as the start screen's cards, most recent first; each opens its project.</summary>
