@@ -44,8 +44,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>The settings bar's action buttons, in the form of the start actions: its Export button.</summary>
     public IReadOnlyList<StartAction> SettingsActions => _settingsActions ??=
     [
-        .. new[] { CommandId.ExportProduction }.Select(id =>
-            new StartAction(CommandInfo.ShortName(id) + "…", Tooltips[id.ToString()], new RelayCommand(() => Execute(id, "the settings bar")))),
+        new StartAction(CommandInfo.ShortName(CommandId.ExportProduction) + "…", Tooltips[nameof(CommandId.ExportProduction)],
+                        new RelayCommand(() => Execute(CommandId.ExportProduction, "the settings bar"))),
     ];
 
     /// <summary>The recent projects as the start screen's cards, most recent first; each opens its project.</summary>
