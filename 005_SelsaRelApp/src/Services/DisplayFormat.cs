@@ -33,7 +33,7 @@ public static class DisplayFormat
     /// <summary>"42 s", "3 min 05 s", "1 h 02 min" (<see cref="EtaText.Elapsed"/>).</summary>
     public static string Elapsed(TimeSpan elapsed) => EtaText.Elapsed(elapsed);
 
-    /// <summary>Pages per second: "0.4 pages/s", "12 pages/s".</summary>
-    public static string Rate(double pagesPerSecond) =>
-        (double.IsFinite(pagesPerSecond) ? Math.Max(0, pagesPerSecond) : 0).ToString(pagesPerSecond < 10 ? "0.#" : "N0", CultureInfo.CurrentCulture) + " pages/s";
+    /// <summary>Items per second, without the unit, which the caller adds: "0.4", "12".</summary>
+    public static string Rate(double itemsPerSecond) =>
+        (double.IsFinite(itemsPerSecond) ? Math.Max(0, itemsPerSecond) : 0).ToString(itemsPerSecond < 10 ? "0.#" : "N0", CultureInfo.CurrentCulture);
 }
