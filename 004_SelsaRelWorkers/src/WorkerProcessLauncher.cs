@@ -1,9 +1,9 @@
 /*
  * Describes how to start this application again as a worker process, and turns the machine's core
  * counts into limits on concurrent background jobs. The launch factories build either the
- * executable plus the worker switch, or a dotnet host plus an absolute assembly path. Core
- * detection runs once and is cached; all concurrency limits come from one static calculation over
- * raw core counts.
+ * executable plus the worker switch, or a dotnet host plus an absolute assembly path and the
+ * switch. Core detection runs once and is cached; all concurrency limits come from one static
+ * calculation over raw core counts.
  */
 namespace SelsaRel.Workers;
 
@@ -44,7 +44,7 @@ public sealed record WorkerLaunch(
 
         // The assembly path is made absolute against this process's current directory, so it does
         // not depend on the worker's working directory.
-        return new(host, [Path.GetFullPath(dllPath)]);
+        return new(host, [Path.GetFullPath(dllPath), WorkerSwitch]);
     }
 }
 
