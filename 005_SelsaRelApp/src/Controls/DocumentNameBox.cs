@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using SelsaRel.App.ViewModels;
 
 namespace SelsaRel.App.Controls;
@@ -226,13 +227,22 @@ public sealed class DocumentNameBox : TextBox
     protected override void OnLostKeyboardFocus(KeyboardFocusChangedEventArgs e)
     {
         base.OnLostKeyboardFocus(e);
-        // Cancel is skipped during Close, when focus goes nowhere (NewFocus is null), and when
-        // focus stays on this box.
-        if (_closing || e.NewFocus is null || ReferenceEquals(e.NewFocus, this)) return;
+        // Cancel is skipped during Close, when focus goes nowhere (NewFocus is null), when
+        // focus stays on this box, and when it moves into this box's own context menu.
+        if (_closing || e.NewFocus is null || ReferenceEquals(e.NewFocus, this) ||
+            IsInOwnContextMenu(e.NewFocus)) return;
         WatchClicksOutside(null);
         _returnFocus = null;
         _returnWindow = null;
         Cancel?.Invoke();
+    }
+
+    private bool IsInOwnContextMenu(IInputElement element)
+    {
+        for (var node = element as DependencyObject; node is not null;
+             node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node))
+            if (node is ContextMenu menu) return ReferenceEquals(menu.PlacementTarget, this);
+        return false;
     }
 
     /// <summary>
