@@ -1,8 +1,8 @@
 /*
  * Wraps one NumberingSchema for the settings dialog. Each editable property reads straight from
  * the model and writes through the shared Set helper, which first clamps or null-coalesces the
- * value, then assigns it to the model, raises the property's change event plus Summary, and calls
- * the owner's changed callback. Derived flags such as IsNumbered, UsesPageSuffix and
+ * value, then assigns it to the model, raises the property's change event plus Summary and
+ * NameExample, and calls the owner's changed callback. Derived flags such as IsNumbered, UsesPageSuffix and
  * IsPageSuffixEditable are recomputed on every read, so the setters that change their inputs raise
  * those events by hand. ApplyPreset writes a group of fields through the same setters, and
  * ClosestPreset maps an existing schema back to a preset. Only IsPrimary, IsAdvancedExpanded and
@@ -335,13 +335,14 @@ public sealed class SchemaViewModel : ObservableObject
     /// <summary>
     /// The shared write path. SetProperty's model overload compares the values with the default
     /// equality comparer, runs apply on Model only when they differ and raises propertyName;
-    /// Summary is raised next, then the owner is notified. It returns whether anything changed, so
-    /// callers can raise their extra dependents.
+    /// Summary and NameExample are raised next, then the owner is notified. It returns whether
+    /// anything changed, so callers can raise their extra dependents.
     /// </summary>
     private bool Set<T>(T oldValue, T newValue, Action<NumberingSchema, T> apply, [CallerMemberName] string? propertyName = null)
     {
         if (!SetProperty(oldValue, newValue, Model, apply, propertyName)) return false;
         OnPropertyChanged(nameof(Summary));
+        OnPropertyChanged(nameof(NameExample));
         _changed();
         return true;
     }
