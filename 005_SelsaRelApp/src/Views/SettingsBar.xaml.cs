@@ -145,9 +145,8 @@ public partial class SettingsBar : UserControl
 			return false;
 		}
 
-		// Focus is already inside: keeping the earlier _returnFocusTo avoids overwriting it with
-		// an element of the bar itself.
-		if (IsKeyboardFocusWithin)
+		// Already in keyboard mode with focus inside: nothing more to do.
+		if (IsKeyboardFocusWithin && IsKeyboardMode)
 		{
 			return true;
 		}
@@ -155,7 +154,13 @@ public partial class SettingsBar : UserControl
 		// Drops a restore left armed by an earlier exit; otherwise the next window activation
 		// could pull focus out of the bar again.
 		StopRestoreOnActivation();
-		_returnFocusTo = Keyboard.FocusedElement;
+		// With focus already inside, keeping the earlier _returnFocusTo avoids overwriting it
+		// with an element of the bar itself.
+		if (!IsKeyboardFocusWithin)
+		{
+			_returnFocusTo = Keyboard.FocusedElement;
+		}
+
 		OpenOverlay();
 		IsKeyboardMode = true;
 		// The overlay has to be laid out before its buttons can take focus.
