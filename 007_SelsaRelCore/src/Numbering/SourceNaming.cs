@@ -88,8 +88,8 @@ internal sealed class SourceNaming
         bool parentSuffix = schema.NameAttachments == SourceNameAttachments.ParentSuffix;
         string separator = WindowsFileNames.Sanitize(schema.NameSeparator ?? "");
         string titleSeparator = WindowsFileNames.Sanitize(schema.TitleSeparator ?? "");
-        string prefix = schema.Prefix ?? "";
-        string suffix = schema.Suffix ?? "";
+        string prefix = WindowsFileNames.Sanitize(schema.Prefix ?? "");
+        string suffix = WindowsFileNames.Sanitize(schema.Suffix ?? "");
         var template = schema.NameStyle == SourceNameStyle.Custom
             ? NameTemplate.Parse(schema.NameTemplate) : null;
         for (int d = 0; d < documentCount; d++)

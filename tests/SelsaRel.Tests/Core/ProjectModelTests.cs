@@ -116,6 +116,11 @@ public sealed class ProjectModelTests : IDisposable
         Assert.Equal(("X0103", "X0104"), (numbering.GetBegDoc(1), numbering.GetEndDoc(1)));
         Assert.Equal(("X0103", "X0107"), (numbering.GetBegAttach(2), numbering.GetEndAttach(2)));
         Assert.Equal("X0103", numbering.GetParentDocId(2));
+
+        schema.Level = NumberingLevel.SourceName;
+        schema.Prefix = "Box 1: ";
+        numbering = session.GetNumbering();
+        Assert.Equal("Box 1_ a.001", numbering.GetDocId(0));
     }
 
     [Fact]
