@@ -10,6 +10,13 @@ using System.Linq;
 
 namespace SelsaRel.Core.Commands {
 
+    /// <summary>The hand a key or chord falls under on the keyboard sheet.</summary>
+    public enum KeyHand {
+        Anywhere = 0,
+        Left,
+        Right,
+    }
+
     /// <summary>The hand a key is most naturally pressed with, on a 104-key ANSI layout at the hand position.</summary>
     public static class KeyHands {
         // Everything to the left of the 6/Y-H-N seam belongs to the left hand.
