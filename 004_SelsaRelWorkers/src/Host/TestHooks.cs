@@ -59,8 +59,7 @@ internal static class TestHooks
                 return basePath;
 
             case "crashocr":
-                // Crashes only on the OCR job — the issue #1497 reproduction. The metadata job of the same
-                // file stays untouched.
+                // Crashes only on the OCR job. The metadata job of the same file stays untouched.
                 if (kind == JobKind.Ocr)
                     Crash();
                 return basePath;
@@ -125,8 +124,8 @@ internal static class TestHooks
                     int.TryParse(directive.AsSpan(8), NumberStyles.None, CultureInfo.InvariantCulture,
                         out var trickleMilliseconds))
                 {
-                    // A slot that burns CPU in short bursts with short waits between them — the issue #1499
-                    // shape — and stops early once cancelled.
+                    // A slot that burns CPU in short bursts with short waits between them, and stops
+                    // early once cancelled.
                     var burn = Stopwatch.StartNew();
                     while (burn.ElapsedMilliseconds < trickleMilliseconds)
                     {
