@@ -92,10 +92,10 @@ internal static class OcrRasterizer
         int darkest = ToGray(rendered, gray);
         // Reports the resolution actually achieved. A 10000-point width at 600 dpi clamps to 32000
         // pixels, so 32000 × 72 / 10000 gives 230 dpi instead of 600.
-        int dpmX = Math.Max(1, (int)Math.Round(rendered.Width * 72.0 / widthPoints));
+        int achievedDpi = Math.Max(1, (int)Math.Round(rendered.Width * 72.0 / widthPoints));
 
         bool isBlank = darkest >= InkThreshold || rendered.Width < MinSide || rendered.Height < MinSide;
-        return new GrayPage(gray, rendered.Width, rendered.Height, dpmX, isBlank);
+        return new GrayPage(gray, rendered.Width, rendered.Height, achievedDpi, isBlank);
     }
 
     /// <summary>Converts the page's BGRA pixels to 8-bit gray, reporting the darkest pixel.</summary>
