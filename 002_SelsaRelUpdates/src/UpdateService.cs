@@ -813,7 +813,7 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
         _ui.Post(_ =>
         {
             if (_disposed) return; // no settings, no notices during shutdown
-            var raiseStaged = false;
+            var raiseAvailable = false;
             _settings.LastUpdateCheckUtc = finishedUtc;
             // Recorded when a response was authenticated, whether or not it offered anything: it
             // is the anti-rollback floor for the next fetch.
@@ -836,13 +836,13 @@ internal sealed class UpdateService : IUpdateService, INotifyPropertyChanged, ID
                     // Remembered only in this window, so a notice the host hasn't yet confirmed is
                     // shown again after the next launch.
                     _raisedAvailableVersion = offeredVersion; // announced at most once per window
-                    raiseStaged = true;
+                    raiseAvailable = true;
                 }
             }
             // Saved even without a notice, because the last-check time and feed sequence changed.
             SaveSettings();
             // Raised after saving, so a handler sees settings that already include this check.
-            if (raiseStaged) Notice?.Invoke(this, new UpdateNotice(UpdateNoticeKind.Available, offeredVersion!));
+            if (raiseAvailable) Notice?.Invoke(this, new UpdateNotice(UpdateNoticeKind.Available, offeredVersion!));
         }, null);
     }
 
