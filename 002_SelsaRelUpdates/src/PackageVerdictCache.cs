@@ -30,8 +30,7 @@ internal sealed class PackageVerdictCache(IPackageSignatureCheck check) : IPacka
     /// <inheritdoc />
     public PackageCheckResult Check(string packagePath)
     {
-        (long Length, DateTime LastWriteUtc)? now = Stat(packagePath);
-        if (now is not { } stamp)
+        if (Stat(packagePath) is not { } stamp)
         {
             // Can't even be stat-ed — nothing real was learned; say so without remembering it.
             return new(PackageVerdict.CouldNotCheck, "the package isn't there any more");

@@ -60,7 +60,7 @@ internal static partial class WinTrust
                 dwUIChoice = WTD_UI_NONE,
 
                 // Either the whole chain's revocation is checked, or none of it.
-                fdwRevocationChecks = (uint)(checkRevocation ? WTD_REVOKE_WHOLECHAIN : WTD_REVOKE_NONE),
+                fdwRevocationChecks = checkRevocation ? WTD_REVOKE_WHOLECHAIN : WTD_REVOKE_NONE,
 
                 dwUnionChoice = WTD_CHOICE_FILE,
                 pFile = (IntPtr)(&fileInfo),
