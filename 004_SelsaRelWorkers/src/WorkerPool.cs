@@ -209,7 +209,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
         // OnHello accepts, or every worker is stopped after its handshake.
         _configuration = new ConfigureMessage
         {
-            ProtocolVersion = 6,
+            ProtocolVersion = ProtocolInfo.Version,
             TessdataRoot = tessdataRoot,
             UserTessdataRoot = userTessdataRoot
         };
@@ -851,7 +851,7 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
             }
             // A mismatched version leaves the slot Starting. The Stop below ends the process, and
             // OnExited then counts it as a failed start.
-            if (hello.ProtocolVersion != 6)
+            if (hello.ProtocolVersion != ProtocolInfo.Version)
             {
                 wrongProtocol = true;
             }

@@ -92,7 +92,7 @@ internal sealed class WorkerJobRunner : IDisposable
 
         return new HelloMessage
         {
-            ProtocolVersion = 6,
+            ProtocolVersion = ProtocolInfo.Version,
             ProcessId = Environment.ProcessId,
             TesseractVersion = ocr.IsAvailable ? ocr.EngineVersion : null,
             OcrError = ocr.IsAvailable ? null : ocr.Error,
