@@ -271,8 +271,8 @@ internal sealed class WorkerHostSession
         // Releases Run if the pipe closed before any configuration arrived.
         _configured.Set();
 
-        // The pipe is gone. A stuck native slot could otherwise keep this process alive forever (issue
-        // #1469), so a worker whose work hasn't unwound within the grace exits.
+        // The pipe is gone. A stuck native slot could otherwise keep this process alive forever, so a
+        // worker whose work hasn't unwound within the grace exits.
         if (!_finished.Wait(ExitGrace))
             Environment.Exit(_exitCode);
     }
