@@ -534,10 +534,9 @@ public sealed class WorkerPool : IWorkerProcessOwner, IDisposable
         }
         // Capabilities come from an actual worker, so they describe what the workers can do. A result
         // without OCR isn't kept, so it is asked again on the next demand.
-        var priority = JobPriority.Export;
         // The probe runs as an export job, so background throttling doesn't delay it. Concurrent
         // callers may each run a probe.
-        var response = await RunAsync(JobKind.Probe, priority,
+        var response = await RunAsync(JobKind.Probe, JobPriority.Export,
                 id => new JobRequest { Id = id, Kind = JobKind.Probe },
                 sourcePath: null, sourcePageIndex: null, subject: null, cancellationToken)
             .ConfigureAwait(false);
