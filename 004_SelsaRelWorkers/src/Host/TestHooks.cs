@@ -78,13 +78,13 @@ internal static class TestHooks
             case "crashonce":
                 // Crashes only on the first attempt at this file — the retry then succeeds, so the runner's
                 // controlled retry is exercised through the real product launch path.
-                var marker2 = basePath + ".crashonce";
+                var markerPath = basePath + ".crashonce";
                 // The marker sits beside the document, e.g. "C:\bad.pdf.crashonce". It is written
                 // empty before the crash so it persists, and nothing here deletes it, so every
                 // later attempt passes.
-                if (!File.Exists(marker2))
+                if (!File.Exists(markerPath))
                 {
-                    File.WriteAllText(marker2, "");
+                    File.WriteAllText(markerPath, "");
                     Crash();
                 }
 
