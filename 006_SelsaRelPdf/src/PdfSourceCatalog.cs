@@ -559,15 +559,15 @@ public sealed class PdfSourceCatalog : IDisposable
         ulong error = PdfiumNative.FPDF_GetLastError().Value;
         var (kind, message) = error switch
         {
-            2 =>
+            PdfiumNative.FPDF_ERR_FILE =>
                 (PdfOpenError.FileNotFound, $"The file '{fullPath}' could not be opened. It may be locked by another program or access may be denied."),
-            3 =>
+            PdfiumNative.FPDF_ERR_FORMAT =>
                 (PdfOpenError.BadFormat, $"'{fullPath}' is not a PDF or is damaged beyond repair."),
-            4 =>
+            PdfiumNative.FPDF_ERR_PASSWORD =>
                 (PdfOpenError.PasswordRequired, password is null
                     ? $"'{fullPath}' is password protected."
                     : $"The password for '{fullPath}' is incorrect."),
-            5 =>
+            PdfiumNative.FPDF_ERR_SECURITY =>
                 (PdfOpenError.UnsupportedSecurity, $"'{fullPath}' uses an unsupported security (encryption) scheme."),
             _ => (PdfOpenError.Unknown, $"'{fullPath}' could not be opened (PDFium error {error})."),
         };
@@ -673,7 +673,7 @@ public sealed class PdfSourceCatalog : IDisposable
         {
             var action = PdfiumNative.FPDFBookmark_GetAction(bookmark);
             if (action != 0 &&
-                (long)PdfiumNative.FPDFAction_GetType(action).Value == 1)
+                (long)PdfiumNative.FPDFAction_GetType(action).Value == PdfiumNative.PDFACTION_GOTO)
             {
                 dest = PdfiumNative.FPDFAction_GetDest(document, action);
             }

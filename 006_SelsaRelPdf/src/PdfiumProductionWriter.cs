@@ -594,7 +594,7 @@ public sealed class PdfiumProductionWriter : IPdfProductionWriter
 
                 // The background is inserted before the text, so the text is drawn over it.
                 PdfiumNative.FPDFPageObj_SetFillColor(rect, 255, 255, 255, 255); // white fill
-                _ = PdfiumNative.FPDFPath_SetDrawMode(rect, 2, 0);               // fill only, non-zero winding
+                _ = PdfiumNative.FPDFPath_SetDrawMode(rect, PdfiumNative.FPDF_FILLMODE_WINDING, 0);               // fill only, non-zero winding
 
                 var backMatrix = layout.MatrixAt(left - BackgroundPadding, bottom - BackgroundPadding);
                 PdfiumNative.FPDFPageObj_Transform(rect, backMatrix.Item1, backMatrix.Item2, backMatrix.Item3, backMatrix.Item4, backMatrix.Item5, backMatrix.Item6);
@@ -679,7 +679,7 @@ public sealed class PdfiumProductionWriter : IPdfProductionWriter
                     how = "clipped";
                 else if (PdfiumNative.FPDFPageObj_HasTransparency(obj) != 0)
                     how = "transparent";
-                else if (s.Type == (int)PdfPageObjectKind.Text && PdfiumNative.FPDFTextObj_GetTextRenderMode(obj) != 0)
+                else if (s.Type == (int)PdfPageObjectKind.Text && PdfiumNative.FPDFTextObj_GetTextRenderMode(obj) != PdfiumNative.FPDF_TEXTRENDERMODE_FILL)
                     how = "in a text mode that doesn't fill them (invisible or outlined)";
                 else
                     how = null;
