@@ -389,12 +389,11 @@ public sealed class PdfSourceCatalog : IDisposable
         }
 
         // Keep the parsed data within budget before the page is parsed.
-        int loadedPage = pageIndex;
         // The page is charged to the budget before it is loaded, so the budget is already charged
         // even if the load below then fails.
         PrepareToParseLocked(
             source,
-            new ReadOnlySpan<int>(in loadedPage));
+            new ReadOnlySpan<int>(in pageIndex));
         var page = PdfiumNative.FPDF_LoadPage(source.Document, pageIndex);
         if (page == 0)
         {
@@ -656,7 +655,7 @@ public sealed class PdfSourceCatalog : IDisposable
             PdfiumNative.FPDFBookmark_GetTitle(
                 bookmark,
                 buffer,
-                new CULong((nuint)bytes));
+                new CULong(bytes));
         }
 
         return new string(title, 0, title.Length - 1);

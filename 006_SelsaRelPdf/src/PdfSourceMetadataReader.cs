@@ -484,7 +484,7 @@ public sealed class PdfSourceMetadataReader : ISourceMetadataReader
         // terminator; the second call fills it.
         var buffer = new char[(int)(needed / 2)];
         fixed (char* bytes = buffer)
-            PdfiumNative.FPDF_GetMetaText(document, key, bytes, new CULong((nuint)needed));
+            PdfiumNative.FPDF_GetMetaText(document, key, bytes, new CULong(needed));
 
         return new string(buffer, 0, buffer.Length - 1);   // drop the terminator
     }
