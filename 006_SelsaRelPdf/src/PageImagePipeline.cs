@@ -145,19 +145,19 @@ public sealed class PageImagePipeline<TImage> : IDisposable where TImage : class
             List<InFlight>? releasedPromotions = null;
             // Omitted jobs are collected first because _prefetched can't change while it is being
             // enumerated.
-            foreach (var (request, task) in _prefetched)
+            foreach (var (request, flight) in _prefetched)
             {
                 if (!wanted.Contains(request))
-                    (releasedPromotions ??= []).Add(task);
+                    (releasedPromotions ??= []).Add(flight);
             }
             if (releasedPromotions is not null)
-                foreach (var task in releasedPromotions)
+                foreach (var flight in releasedPromotions)
                 {
-                    _prefetched.Remove(task.Request);
-                    task.Prefetched = false;
+                    _prefetched.Remove(flight.Request);
+                    flight.Prefetched = false;
                     // The job is cancelled only if it has no waiters, hasn't finished, and the
                     // scheduler still holds it queued.
-                    ReleaseIfUnwantedLocked(task);
+                    ReleaseIfUnwantedLocked(flight);
                 }
 
             // Walking backwards means requests[0] is touched last and ends up as the most recently
@@ -314,7 +314,7 @@ public sealed class PageImagePipeline<TImage> : IDisposable where TImage : class
         // request; the return value tells whether this job was still current.
         if (!_inFlight.TryGetValue(flight.Request, out var current) || current != flight) return false;
         _inFlight.Remove(flight.Request);
-        if (_prefetched.TryGetValue(flight.Request, out var task) && task == flight) _prefetched.Remove(flight.Request);
+        if (_prefetched.TryGetValue(flight.Request, out var prefetched) && prefetched == flight) _prefetched.Remove(flight.Request);
         return true;
     }
 

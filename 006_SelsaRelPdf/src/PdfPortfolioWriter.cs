@@ -443,13 +443,13 @@ internal static class PdfPortfolioWriter
             // A stack-based walk collects every node. The order of the walk does not matter,
             // because the list is sorted by number next.
             var nodes = new List<TreeNode>();
-            var queue = new Stack<TreeNode>();
-            queue.Push(root);
-            while (queue.Count > 0)
+            var pending = new Stack<TreeNode>();
+            pending.Push(root);
+            while (pending.Count > 0)
             {
-                var node = queue.Pop();
+                var node = pending.Pop();
                 nodes.Add(node);
-                foreach (var child in node.Kids ?? []) queue.Push(child);
+                foreach (var child in node.Kids ?? []) pending.Push(child);
             }
             nodes.Sort((a, b) => a.Number.CompareTo(b.Number));   // objects must be written in ascending number order
             foreach (var node in nodes)
