@@ -389,12 +389,11 @@ public sealed class PdfSourceCatalog : IDisposable
         }
 
         // Keep the parsed data within budget before the page is parsed.
-        int loadedPage = pageIndex;
         // The page is charged to the budget before it is loaded, so the budget is already charged
         // even if the load below then fails.
         PrepareToParseLocked(
             source,
-            new ReadOnlySpan<int>(in loadedPage));
+            new ReadOnlySpan<int>(in pageIndex));
         var page = PdfiumNative.FPDF_LoadPage(source.Document, pageIndex);
         if (page == 0)
         {
@@ -559,15 +558,15 @@ public sealed class PdfSourceCatalog : IDisposable
         ulong error = PdfiumNative.FPDF_GetLastError().Value;
         var (kind, message) = error switch
         {
-            2 =>
+            PdfiumNative.FPDF_ERR_FILE =>
                 (PdfOpenError.FileNotFound, $"The file '{fullPath}' could not be opened. It may be locked by another program or access may be denied."),
-            3 =>
+            PdfiumNative.FPDF_ERR_FORMAT =>
                 (PdfOpenError.BadFormat, $"'{fullPath}' is not a PDF or is damaged beyond repair."),
-            4 =>
+            PdfiumNative.FPDF_ERR_PASSWORD =>
                 (PdfOpenError.PasswordRequired, password is null
                     ? $"'{fullPath}' is password protected."
                     : $"The password for '{fullPath}' is incorrect."),
-            5 =>
+            PdfiumNative.FPDF_ERR_SECURITY =>
                 (PdfOpenError.UnsupportedSecurity, $"'{fullPath}' uses an unsupported security (encryption) scheme."),
             _ => (PdfOpenError.Unknown, $"'{fullPath}' could not be opened (PDFium error {error})."),
         };
@@ -656,7 +655,7 @@ public sealed class PdfSourceCatalog : IDisposable
             PdfiumNative.FPDFBookmark_GetTitle(
                 bookmark,
                 buffer,
-                new CULong((nuint)bytes));
+                new CULong(bytes));
         }
 
         return new string(title, 0, title.Length - 1);
@@ -673,7 +672,7 @@ public sealed class PdfSourceCatalog : IDisposable
         {
             var action = PdfiumNative.FPDFBookmark_GetAction(bookmark);
             if (action != 0 &&
-                (long)PdfiumNative.FPDFAction_GetType(action).Value == 1)
+                (long)PdfiumNative.FPDFAction_GetType(action).Value == PdfiumNative.PDFACTION_GOTO)
             {
                 dest = PdfiumNative.FPDFAction_GetDest(document, action);
             }
