@@ -4,7 +4,7 @@ namespace SelsaRel.Core.Persistence;
 /// One copy of a project header to keep.
 /// </summary>
 /// <param name="Path"><b>Required.</b> The copy file itself.</param>
-/// <param name="ProjectPath">The <c>.urproj</c> the copy belongs to, if known.</param>
+/// <param name="ProjectPath">The <c>.unitize</c> the copy belongs to, if known.</param>
 /// <param name="FolderMustExist">Whether a missing folder counts as a failure rather than being created.</param>
 /// <param name="FallbackPath">
 /// The same copy under another folder, for when <see cref="Path"/>'s folder can't be written.
