@@ -12,8 +12,8 @@ using System;
 /// <summary>
 /// The length and SHA-256 of each produced file, keyed by its position in the plan's volume order,
 /// recorded once at generation time. OCR text and the production index then reuse the bytes already
-/// written (ADR-0064) instead of re-reading the same files from disk - the double disk-read that
-/// closes #18. The file is read once, by the stream that writes it; the digest walks the buffer in
+/// written (ADR-0064) instead of re-reading the same files from disk - the double disk-read.
+/// The file is read once, by the stream that writes it; the digest walks the buffer in
 /// memory, which is far cheaper than the extra pass over the disk it removes (ADR-0070).
 /// <para>
 /// Each ordinal is written exactly once, by the calling stage, and is never relocated, so two
