@@ -594,7 +594,7 @@ internal static partial class ExportValidator {
       RelativePath path = layout.GetImagePathByOrdinal(i);
       // Only the file name is measured here, against the 255 limit on a single name, not the full
       // path.
-      if (path.FileName.Length > 255) {
+      if (path.FileName.Length > FileNameRules.MaxLength) {
         if (tooLong++ == 0) {
           firstTooLong = i;
         }
@@ -857,7 +857,7 @@ internal static partial class ExportValidator {
       // The first problem found wins: the name, then the folder if there is one, then the length.
       // A name of 252 characters plus ".pdf" reaches 256 and fails.
       string? problem = FileNameRules.GetProblem(name.Name) ?? (name.Folder.Length > 0 ? FileNameRules.GetProblem(name.Folder) : null) ??
-                        (name.Name.Length + ".pdf".Length > 255
+                        (name.Name.Length + ".pdf".Length > FileNameRules.MaxLength
                            ? "is longer than 251 characters"
                            : null);
       if (problem != null) {
@@ -913,7 +913,7 @@ internal static partial class ExportValidator {
                                                      out string? nameProblem);
       // When the resolver found nothing wrong, the length rule is applied, using the same
       // 251-character limit as for documents.
-      nameProblem ??= resolved.Length + ".pdf".Length > 255
+      nameProblem ??= resolved.Length + ".pdf".Length > FileNameRules.MaxLength
         ? "is longer than 251 characters" : null;
       if (nameProblem != null) {
         issues.Error("The " + label + "'s name '" + resolved + "' " + nameProblem +

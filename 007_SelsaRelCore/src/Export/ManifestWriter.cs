@@ -366,7 +366,7 @@ internal static class ManifestWriter
             var w = _w;
             w.WriteStartObject();
             w.WriteString(N.Format, "selsarel.production");
-            w.WriteNumber(N.FormatVersion, 1);
+            w.WriteNumber(N.FormatVersion, ProductionManifest.FormatVersion);
             WriteGenerator();
             WriteExport();
             WriteNumbering();
@@ -676,7 +676,7 @@ internal static class ManifestWriter
             w.WriteStartArray(N.Custodians);
             // Custodians come from the load-file context for the Custodian token with index −1, so
             // they match what the load file records for the document.
-            foreach (string author in context.GetValues(LoadFileToken.Custodian, -1))
+            foreach (string author in context.GetValues(LoadFileToken.Custodian, TemplateSegment.PrimarySchema))
                 w.WriteStringValue(author);
             w.WriteEndArray();
 

@@ -40,7 +40,7 @@ internal sealed class TolerantEnumConverterFactory : JsonConverterFactory
 internal sealed class TolerantEnumConverter<T> : JsonConverter<T> where T : struct, Enum
 {
     /// <summary>The fallback value when a value cannot map to an existing enum member.</summary>
-    internal static readonly T Unknown = (T)Enum.ToObject(typeof(T), -2147483648);
+    internal static readonly T Unknown = (T)Enum.ToObject(typeof(T), int.MinValue);
 
     /// <summary>Reads the string or number token and chains to Enum.TryParse to safely map to the member, falling back to Unknown on failure.</summary>
     public override T Read(
