@@ -141,8 +141,7 @@ public sealed class HashingWriteStream : Stream
     {
         // A one-byte span over the parameter gives single bytes the same tracking as any other
         // write.
-        ReadOnlySpan<byte> one = new ReadOnlySpan<byte>(in value);
-        Write(one);
+        Write(new ReadOnlySpan<byte>(in value));
     }
 
     public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer,

@@ -184,7 +184,7 @@ public sealed class ProjectState
         }
 
         // FormatVersion is recomputed from Mode, not taken from the captured project.
-        var project = new UnitizationProject
+        return new UnitizationProject
         {
             FormatVersion = FormatVersion,
             Name = Name,
@@ -195,8 +195,6 @@ public sealed class ProjectState
             PrimarySchemaId = PrimarySchemaId,
             Export = Export.Clone(),
         };
-
-        return project;
     }
 
     /// <summary>Writes this snapshot as this app's save-file JSON. Pages are written in a compact
