@@ -128,10 +128,10 @@ public static class ConformanceClaims {
 
         // None of the encodings that Decode builds emits a byte-order mark, so the original
         // preamble bytes are put back in front explicitly.
-        var out_ = encoding.GetBytes(edited);
-        var packet = new byte[preamble.Length + out_.Length];
+        var encoded = encoding.GetBytes(edited);
+        var packet = new byte[preamble.Length + encoded.Length];
         preamble.CopyTo(packet, 0);
-        out_.CopyTo(packet, preamble.Length);
+        encoded.CopyTo(packet, preamble.Length);
         return new Result(packet, removed, false);
     }
 

@@ -676,8 +676,8 @@ internal static class ManifestWriter
             w.WriteStartArray(N.Custodians);
             // Custodians come from the load-file context for the Custodian token with index −1, so
             // they match what the load file records for the document.
-            foreach (string author in context.GetValues(LoadFileToken.Custodian, TemplateSegment.PrimarySchema))
-                w.WriteStringValue(author);
+            foreach (string custodian in context.GetValues(LoadFileToken.Custodian, TemplateSegment.PrimarySchema))
+                w.WriteStringValue(custodian);
             w.WriteEndArray();
 
             bool flagged = false;
@@ -689,7 +689,7 @@ internal static class ManifestWriter
             w.WriteNumber(N.PageCount, document.PageCount);
 
             w.WriteStartArray(N.PdfFiles);
-            ProducedFileDigests pages_pdf = _in.PdfDigests;
+            ProducedFileDigests pdfDigests = _in.PdfDigests;
             // In per-page mode each page has its own PDF, indexed in the digest table by
             // production ordinal. A document starting at ordinal 40 with 3 pages uses entries 40,
             // 41 and 42.
@@ -699,7 +699,7 @@ internal static class ManifestWriter
                 {
                     int ordinal = document.FirstProductionOrdinal + p;
                     WriteFile(ExportLayout.ToManifestPath(layout.GetPageImagePath(document.PageAt(p))), 1,
-                        pages_pdf.LengthAt(ordinal), pages_pdf.Sha256At(ordinal));
+                        pdfDigests.LengthAt(ordinal), pdfDigests.Sha256At(ordinal));
                     FlushIfFull();
                 }
             }
@@ -708,7 +708,7 @@ internal static class ManifestWriter
                 // In per-document mode there is one PDF, holding every page, and its digest entry
                 // is indexed by the document number d.
                 WriteFile(ExportLayout.ToManifestPath(layout.GetDocumentImagePath(d)), document.PageCount,
-                    pages_pdf.LengthAt(d), pages_pdf.Sha256At(d));
+                    pdfDigests.LengthAt(d), pdfDigests.Sha256At(d));
             }
             w.WriteEndArray();
 

@@ -37,16 +37,16 @@ public static class CenterBarLayout
         // Negative widths are treated as zero and start is clamped to the bar, so every slot width
         // stays between zero and the bar width.
         width = Math.Max(0, width);
-        var start1 = Math.Clamp(start, 0, width);
+        var startWidth = Math.Clamp(start, 0, width);
         // End and centre are all-or-nothing: each keeps its full width if it fits the room left,
         // and otherwise drops to zero.
-        var endWidth = Math.Max(0, end) <= width - start1 ? Math.Max(0, end) : 0;
-        var centerWidth = Math.Max(0, center) <= width - start1 - endWidth ? Math.Max(0, center) : 0;
+        var endWidth = Math.Max(0, end) <= width - startWidth ? Math.Max(0, end) : 0;
+        var centerWidth = Math.Max(0, center) <= width - startWidth - endWidth ? Math.Max(0, center) : 0;
         // The free room lies between the two ends: after the start slot when unmirrored, and after
         // the end slot at the left edge when mirrored.
-        var shelfStart = mirrored ? endWidth : start1;
-        var rest = Math.Max(0, width - start1 - endWidth - centerWidth);
-        BarSlot startSlot = new(mirrored ? width - start1 : 0, start1);
+        var shelfStart = mirrored ? endWidth : startWidth;
+        var rest = Math.Max(0, width - startWidth - endWidth - centerWidth);
+        BarSlot startSlot = new(mirrored ? width - startWidth : 0, startWidth);
         BarSlot endSlot = new(mirrored ? 0 : width - endWidth, endWidth);
         // Example: width 100, start 30, centre 20 and end 40 put the start at 0 and the end at 60,
         // leave rest 10, and place the centre at 30 + 5 = 35. Mirrored, the start sits at 70, the
