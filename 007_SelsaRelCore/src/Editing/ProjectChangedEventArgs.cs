@@ -5,7 +5,7 @@
 namespace SelsaRel.Core.Editing;
 
 /// <summary>
-/// Diagnostic <c>EventArgs</c> for <c>ProjectEditor.ProjectChanged</c>.
+/// Diagnostic <c>EventArgs</c> for <c>ProjectSession.Changed</c>.
 /// Subscribers ignore this and pull a fresh snapshot on every firing.
 /// </summary>
 public sealed class ProjectChangedEventArgs : EventArgs

@@ -20,7 +20,7 @@ namespace SelsaRel.Core.Export;
 /// index so a whole export pass re-binds without allocating.</summary>
 public sealed class LoadFileRecordContext
 {
-    /// <summary>Tokens whose value is a LIST, packed with the setting's <see cref="DatFileSpec.MultiValueDelimiter"/> when
+    /// <summary>Tokens whose value is a LIST, packed with the setting's <see cref="DatOptions.MultiValueDelimiter"/> when
     /// evaluated as a single value -- vs the single-valued tokens, which read one string off the cursor.</summary>
     internal static readonly LoadFileToken[] MultiValueTokens =
         [ LoadFileToken.AttachIds, LoadFileToken.Custodian, LoadFileToken.SourceFile, LoadFileToken.SourcePath,
@@ -60,7 +60,7 @@ public sealed class LoadFileRecordContext
 
     /// <param name="snapshot">the frozen, exportable state -- its <see cref="ProjectSnapshot.Numberings"/> must be
     /// filled for every index the template references. </param>
-    /// <param name="textExported"><c>{TEXT_PATH}</c> is populated iff typed pages will be written, through the exact
+    /// <param name="textExported"><c>{TEXTPATH}</c> is populated iff typed pages will be written, through the exact
     /// <see cref="ExportLayout"/> exporters and the export runner share.</param>
     /// <param name="sourceMetadata">The collected PDF/file metadata per source -- <b>null</b> leaves the
     /// <see cref="MetadataTokens"/> empty.</param>

@@ -12,7 +12,7 @@ public static class LoadFileTokens
     /// (<c>{PDF_CREATED:yyyy-MM-dd}</c>).</param>
     public sealed record TokenInfo(string Name, bool TakesSchema, string Description, bool TakesFormat = false);
 
-    /// <summary>Every token <see cref="LoadFileValues"/> can substitute.</summary>
+    /// <summary>Every token <see cref="LoadFileRecordContext"/> can substitute.</summary>
     public static IReadOnlyList<TokenInfo> All { get; } =
     [
         new("BEGDOC", true, "First page id of the document"),
