@@ -59,16 +59,16 @@ namespace SelsaRel.App.Controls
         {
             // With fewer than three children, Child returns null, Wanted gives 0 and the
             // null-conditional Arrange below skips that child.
-            UIElement startingCondition = Child(0);
-            UIElement thruthValue = Child(1);
-            UIElement termCondition = Child(2);
+            UIElement startChild = Child(0);
+            UIElement centerChild = Child(1);
+            UIElement endChild = Child(2);
 
-            (BarSlot left, BarSlot paren, BarSlot right) = CenterBarLayout.Arrange(
-                finalSize.Width, Wanted(startingCondition), Wanted(thruthValue), Wanted(termCondition), IsMirrored);
+            (BarSlot start, BarSlot center, BarSlot end) = CenterBarLayout.Arrange(
+                finalSize.Width, Wanted(startChild), Wanted(centerChild), Wanted(endChild), IsMirrored);
 
-            startingCondition?.Arrange(new Rect(left.X, 0, left.Width, finalSize.Height));
-            thruthValue?.Arrange(new Rect(paren.X, 0, paren.Width, finalSize.Height));
-            termCondition?.Arrange(new Rect(right.X, 0, right.Width, finalSize.Height));
+            startChild?.Arrange(new Rect(start.X, 0, start.Width, finalSize.Height));
+            centerChild?.Arrange(new Rect(center.X, 0, center.Width, finalSize.Height));
+            endChild?.Arrange(new Rect(end.X, 0, end.Width, finalSize.Height));
 
             // children beyond the third get an empty rect
             for (int i = 3; i < InternalChildren.Count; i++)

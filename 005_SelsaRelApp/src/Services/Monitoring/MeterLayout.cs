@@ -57,11 +57,11 @@ public static class MeterLayout
         // Divisors are tried from the square root downwards, so the first fit is the closest to
         // square. The loop variable becomes the row count and the quotient the column count, kept
         // to at most twice the rows: for 12 cells the divisor 3 gives 3 rows of 4.
-        for (var columns = root; columns >= 1; columns--)
+        for (var rows = root; rows >= 1; rows--)
         {
-            if (cells % columns == 0 && cells / columns <= 2 * columns)
+            if (cells % rows == 0 && cells / rows <= 2 * rows)
             {
-                return (columns, cells / columns);
+                return (rows, cells / rows);
             }
         }
 
@@ -222,7 +222,7 @@ public static class MeterLayout
         var top = inner.Y + insetY;
         var height = inner.Height - (2 * insetY);
         // The box's bottom is passed to the sink with every run's start and end.
-        var oldest = inner.Bottom;
+        var baseline = inner.Bottom;
 
         // The run of the defined samples being traced, and where they start.
         var start = -1;
@@ -250,15 +250,15 @@ public static class MeterLayout
                         // span is only half a step wide, and with step 0 it has no width.
                         var b = Math.Min(right, last + (step / 2d));
 
-                        sink.BeginRun(a, startY, oldest);
+                        sink.BeginRun(a, startY, baseline);
                         sink.LineTo(b, startY);
-                        sink.EndRun(b, oldest);
+                        sink.EndRun(b, baseline);
                     }
                     else
                     {
                         // A longer run has already been begun and extended, so only its end at the
                         // last defined sample is left.
-                        sink.EndRun(last, oldest);
+                        sink.EndRun(last, baseline);
                     }
 
                     start = -1;
@@ -281,7 +281,7 @@ public static class MeterLayout
                 {
                     // The look-ahead decides whether to begin the run now. A last sample that
                     // starts a run fails it and is left for the closing NaN step to draw.
-                    sink.BeginRun(XOf(i), y, oldest);
+                    sink.BeginRun(XOf(i), y, baseline);
                 }
             }
             else
@@ -320,37 +320,37 @@ public static class MeterLayout
         // The padding is at least one pixel, and the inner width and height never drop below zero
         // when the bar is narrower than two paddings.
         var pad = Math.Max(1L, Round(drawing.Edge * s));
-        var inset = Math.Max(0L, total - (2L * pad));
-        var insetHeight = Math.Max(0L, totalHeight - (2L * pad));
+        var innerWidth = Math.Max(0L, total - (2L * pad));
+        var innerHeight = Math.Max(0L, totalHeight - (2L * pad));
 
         // The Outer border and the box the inner one is inset from, in DIPs.
         var box = new MeterRect(0, 0, total / s, totalHeight / s);
-        var inner = new MeterRect(pad / s, pad / s, inset / s, insetHeight / s);
+        var inner = new MeterRect(pad / s, pad / s, innerWidth / s, innerHeight / s);
 
         // The widths, counted from the Inner border's left edge, whole pixels:
         // everything Selsarel used and then, including that, everything the
         // machine's processes used.
-        var unitized = 0L;
+        var selsarelWidth = 0L;
         var busy = 0L;
 
         if (share is not null)
         {
             // With an inner width of 100 pixels, Selsarel at 0.25 and other programs at 0.4,
-            // unitized is 25 and busy is round(0.65 × 100) = 65, so the other band is 40 pixels
+            // selsarelWidth is 25 and busy is round(0.65 × 100) = 65, so the other band is 40 pixels
             // wide. NaN shares count as zero, and a sum above 1 fills the bar.
-            unitized = Round(Clamp01(share.Selsarel) * inset);
+            selsarelWidth = Round(Clamp01(share.Selsarel) * innerWidth);
 
             // The total of the two is clamped up to the Selsarel's, whatever either was
             // measured at, so that a degenerate measurement never turns the other
             // programs' band into a negative one.
-            busy = Math.Max(unitized, Round(Clamp01(share.Selsarel + share.OtherPrograms) * inset));
+            busy = Math.Max(selsarelWidth, Round(Clamp01(share.Selsarel + share.OtherPrograms) * innerWidth));
         }
 
         // The two bands side by side, each the Inner border's full height.
-        var selsarel = new MeterRect(inner.X, inner.Y, unitized / s, inner.Height);
+        var selsarel = new MeterRect(inner.X, inner.Y, selsarelWidth / s, inner.Height);
         // The other band starts at the pixel where the Selsarel band ends, so the two meet with no
         // rounding seam.
-        var other = new MeterRect((pad + unitized) / s, inner.Y, (busy - unitized) / s, inner.Height);
+        var other = new MeterRect((pad + selsarelWidth) / s, inner.Y, (busy - selsarelWidth) / s, inner.Height);
 
         // The hatch pitch in whole pixels, at least two so the lines never merge; the
         // lines themselves at least one pixel thick.
@@ -382,12 +382,12 @@ public static class MeterLayout
     {
         // The content box shrinks by the edge on every side and is empty, not negative, when the
         // cell is narrower than two edges; a 52 pixel cell with a 2 pixel edge gets 48.
-        long a = Math.Max(0L, width - (2L * edge));
-        long b = Math.Max(0L, height - (2L * edge));
+        long innerWidth = Math.Max(0L, width - (2L * edge));
+        long innerHeight = Math.Max(0L, height - (2L * edge));
 
         return new(
             processor,
             new(x / s, y / s, width / s, height / s),
-            new((x + edge) / s, (y + edge) / s, a / s, b / s));
+            new((x + edge) / s, (y + edge) / s, innerWidth / s, innerHeight / s));
     }
 }

@@ -40,21 +40,21 @@ public sealed record ShareBarPlan(
 
         var offset = MeterLayout.Round(Inner.X * Scale);
         var top = MeterLayout.Round(Inner.Y * Scale);
-        var inset = MeterLayout.Round(Inner.Width * Scale);
+        var width = MeterLayout.Round(Inner.Width * Scale);
         var height = MeterLayout.Round(Inner.Height * Scale);
         // The spacing is held to two pixels or more here as well, so a record built with a smaller
         // HatchSpacing still gets separate lines.
         var spacing = Math.Max(2L, MeterLayout.Round(HatchSpacing * Scale));
 
         // An empty Inner border has no lines.
-        if (inset <= 0 || height <= 0)
+        if (width <= 0 || height <= 0)
         {
             return lines;
         }
 
         // Each line seen from its bottom end, rising one pixel for every pixel it
         // runs to the right.
-        for (var start = -height; start < inset; start += spacing)
+        for (var start = -height; start < width; start += spacing)
         {
             // Each line spans as many pixels across as the border is high, so starting at −height
             // lets the first one reach the top left corner. The lines are not clipped, and their
