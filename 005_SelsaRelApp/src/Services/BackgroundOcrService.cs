@@ -929,10 +929,10 @@ public sealed class BackgroundOcrService : IDisposable
 
         private async Task<BackgroundPageState> RecognizeAsync(OcrPageKey key, string path, CancellationToken token)
         {
-            OcrPageResult band = await _pool.RecognizeAsync(Request(key, path), _settings, JobPriority.Background, token).ConfigureAwait(false);
-            // A failed band marks the page Failed. Enqueue never requeues Failed, so the walk
+            OcrPageResult result = await _pool.RecognizeAsync(Request(key, path), _settings, JobPriority.Background, token).ConfigureAwait(false);
+            // A failed result marks the page Failed. Enqueue never requeues Failed, so the walk
             // doesn't try that page again.
-            return band.Failed ? BackgroundPageState.Failed : BackgroundPageState.Ready;
+            return result.Failed ? BackgroundPageState.Failed : BackgroundPageState.Ready;
         }
 
         private void Record(OcrPageKey key, BackgroundPageState state)

@@ -333,12 +333,12 @@ public sealed class DockManager
     {
         // A non-finite saved width falls back to 720.
         var requested = double.IsFinite(Settings.DockedViewerWidth) ? Settings.DockedViewerWidth : DefaultViewerWidth;
-        var fieldWidth = _layout.Grid.ActualWidth;
+        var gridWidth = _layout.Grid.ActualWidth;
         // Before layout the grid's ActualWidth is 0, so there is no upper limit yet. The maximum
         // is never below 300, so on a 600-pixel grid the viewer gets 300 even though the workspace
         // gets less than 400.
-        var maximum = fieldWidth > 0
-            ? Math.Max(MinViewerWidth, fieldWidth - MinWorkspaceWidth - SplitterWidth)
+        var maximum = gridWidth > 0
+            ? Math.Max(MinViewerWidth, gridWidth - MinWorkspaceWidth - SplitterWidth)
             : double.MaxValue;
         return Math.Clamp(requested, MinViewerWidth, maximum);
     }

@@ -379,10 +379,10 @@ public sealed partial class EtaEstimator
 
         // The activity's own clock when there is one, else the step's.
         TimeSpan elapsed = t.ActivityElapsed ?? StepElapsed(t, step);
-        // Despite its name this is the current culture, so counts are grouped the way the user's
+        // This is the current culture, so counts are grouped the way the user's
         // settings group them.
-        CultureInfo inv = CultureInfo.CurrentCulture;
-        string N(long value) => value.ToString("N0", inv);
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        string N(long value) => value.ToString("N0", culture);
 
         TimeSpan? hashingLeft = null;
         string text;
@@ -422,7 +422,7 @@ public sealed partial class EtaEstimator
                 if (text == "Waiting for the source hashes"
                     && t.SourceHashing is { } hashing)
                 {
-                    text += $" ({N(hashing.Done)} of {N(hashing.Total)}{EtaText.Bytes(hashing, inv)})";
+                    text += $" ({N(hashing.Done)} of {N(hashing.Total)}{EtaText.Bytes(hashing, culture)})";
                     hashingLeft = HashingLeft(hashing);
                 }
                 break;
@@ -861,7 +861,7 @@ public sealed partial class EtaEstimator
             : t.Pages - t.TextPagesDone;
         // At least one item is reported even when the counters already show none left.
         itemsLeft = Math.Max(1, itemsLeft);
-        CultureInfo inv = CultureInfo.CurrentCulture;
+        CultureInfo culture = CultureInfo.CurrentCulture;
         string remaining;
         if (step == ExportStep.Pdfs)
         {
@@ -871,18 +871,18 @@ public sealed partial class EtaEstimator
             string largest = inFlight.Select(entry => entry.Job)
                 .Where(job => job.PageCount is not null)
                 .MaxBy(job => job.PageCount!.Value)?.PageCount is { } owedPages
-                ? EtaText.Pages(owedPages, inv)
+                ? EtaText.Pages(owedPages, culture)
                 : "";
             remaining = itemsLeft == 1
                 ? $"Finishing the last {(perDocument ? "document" : "PDF file")}" +
                   (largest.Length > 0 ? $" ({largest})" : "")
-                : $"Finishing the last {itemsLeft.ToString("N0", inv)} " +
+                : $"Finishing the last {itemsLeft.ToString("N0", culture)} " +
                   $"{(perDocument ? "documents" : "PDF files")}" +
                   (largest.Length > 0 ? $" (largest {largest})" : "");
         }
         else
         {
-            remaining = $"Finishing the last {(itemsLeft == 1 ? "page" : $"{itemsLeft.ToString("N0", inv)} pages")}";
+            remaining = $"Finishing the last {(itemsLeft == 1 ? "page" : $"{itemsLeft.ToString("N0", culture)} pages")}";
         }
         (int Slot, WorkerJobInfo Job) worker = Longest(inFlight);
         // Remaining is the longest expected time still owed, not smoothed; it is null when no job

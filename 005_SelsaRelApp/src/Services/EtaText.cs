@@ -62,14 +62,14 @@ public static class EtaText
         }
 
         // From 59.5 min on: "2 h 05 min", not "125 min".
-        long moreMinutes = (long)(
+        long roundedMinutes = (long)(
             Math.Round(totalSeconds / 300.0,
                 MidpointRounding.AwayFromZero) * 5.0);
         // Counts whole 5-minute steps, then splits them into hours and minutes. For example, 7290
         // s / 300 = 24.3, which rounds to 24 steps, or 120 min, and reads "2 h 00 min". At the
         // threshold, 3570 s gives 11.9, which rounds to 12 steps and reads "1 h 00 min".
         return string.Format(CultureInfo.InvariantCulture,
-            "{0} h {1:00} min", moreMinutes / 60, moreMinutes % 60);
+            "{0} h {1:00} min", roundedMinutes / 60, roundedMinutes % 60);
     }
     /// <summary>
     /// A range between two durations. Swapped ends are reordered,

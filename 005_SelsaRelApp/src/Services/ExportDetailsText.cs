@@ -181,13 +181,13 @@ public static class ExportDetailsText
 
     text.AppendLine();
     Line("State", input.State);
-    if (input.Telemetry is { } videoPdfTelemetry)
+    if (input.Telemetry is { } telemetry)
     {
-      Line("Progress", $"{Count(videoPdfTelemetry.PdfPagesWritten)} / {Count(videoPdfTelemetry.Pages)} pp written · " +
-        $"{Count(videoPdfTelemetry.TextPagesDone)} / {Count(videoPdfTelemetry.Pages)} pp of text · " +
-        $"{Count(videoPdfTelemetry.DocumentsDone)} / {Count(videoPdfTelemetry.Documents)} docs · " +
-        $"elapsed {EtaText.Elapsed(videoPdfTelemetry.Elapsed)}");
-      Line("Issues", videoPdfTelemetry.IssueCounts.Describe(videoPdfTelemetry.Finished, provider));
+      Line("Progress", $"{Count(telemetry.PdfPagesWritten)} / {Count(telemetry.Pages)} pp written · " +
+        $"{Count(telemetry.TextPagesDone)} / {Count(telemetry.Pages)} pp of text · " +
+        $"{Count(telemetry.DocumentsDone)} / {Count(telemetry.Documents)} docs · " +
+        $"elapsed {EtaText.Elapsed(telemetry.Elapsed)}");
+      Line("Issues", telemetry.IssueCounts.Describe(telemetry.Finished, provider));
     }
     Line("Rate", input.Rate);
     Line("Time left", input.TimeLeft);

@@ -126,10 +126,10 @@ public sealed class ExportEventLog
 	internal static string Summary(ExportStep step, ExportTelemetrySnapshot s)
 	{
 		// The shell's culture: app text is English, and a counter is a number, not a message.
-		var inv = CultureInfo.CurrentCulture;
+		var culture = CultureInfo.CurrentCulture;
 		// Counters get the culture's grouping separators, e.g. 1234 reads 1,234 under an English
 		// culture.
-		string N(int value) => value.ToString("N0", inv);
+		string N(int value) => value.ToString("N0", culture);
 		switch (step)
 		{
 			case ExportStep.Sources:

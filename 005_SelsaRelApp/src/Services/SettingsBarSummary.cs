@@ -135,14 +135,14 @@ public sealed record SettingsBarSummary(
             familyDetail = string.Join("\n", families.Select(f => DescribeFamily(f).Item2));
         }
         // Blank or whitespace-only problems are left out of both the count and the tooltip list.
-        List<string> problemDwells = problems.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
+        List<string> problemLines = problems.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         return new SettingsBarSummary(
             DisplayName(primary.Schema),
             PageRange(primary),
             familyText,
             familyDetail,
-            problemDwells.Count,
-            string.Join("\n", problemDwells));
+            problemLines.Count,
+            string.Join("\n", problemLines));
     }
 
     /// <summary>
@@ -160,14 +160,14 @@ public sealed record SettingsBarSummary(
         string unnamedText = unnamed == 0 ? "· all named" : "· " + Number(unnamed) + " unnamed";
         string namesDetail = countText + ", " + (unnamed == 0 ? "all named" : Number(unnamed) + " unnamed")
             + (renamed > 0 ? ", " + Number(renamed) + " renamed to stay unique" : "");
-        List<string> problemDwells = problems.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
+        List<string> problemLines = problems.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         return new SettingsBarSummary(
             countText,
             unnamedText,
             "",
             "",
-            problemDwells.Count,
-            string.Join("\n", problemDwells))
+            problemLines.Count,
+            string.Join("\n", problemLines))
         {
             IsNames = true,
             NamesDetail = namesDetail,
