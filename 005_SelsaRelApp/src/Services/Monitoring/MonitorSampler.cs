@@ -225,7 +225,7 @@ namespace SelsaRel.App.Services.Monitoring
             var description = sample.Source switch
             {
                 ProcessorSource.PerProcessor => "per-processor figures",
-                ProcessorSource.Aggregate => layout.LogicalProcessors > 128
+                ProcessorSource.Aggregate => layout.LogicalProcessors > ExportMonitorOptions.MaxProcessorsShown
                     ? "the average (over 128 processors)"
                     : "the average only (per-processor figures unavailable)",
                 _ => _options.MachineSampling ? "no processor figures (unavailable)" : "no processor figures (SELSAREL_EXPORT_MONITOR=off)",

@@ -72,7 +72,7 @@ public static class MonitorText
                     : "The processor monitor is off (SELSAREL_EXPORT_MONITOR).");
                 break;
 
-            case ProcessorSource.Aggregate when layout.LogicalProcessors > 128:
+            case ProcessorSource.Aggregate when layout.LogicalProcessors > ExportMonitorOptions.MaxProcessorsShown:
                 notes.Add("The monitor averages all " + Number(layout.LogicalProcessors) + " logical processors.");
                 break;
 
