@@ -39,7 +39,7 @@ public sealed record ExportMonitorContext
 public static class ExportMonitor
 {
     /// <summary>
-    /// Builds the monitor. The monitor is returned <b>stopped</b>: the caller owns its life (Update #5.2) and
+    /// Builds the monitor. The monitor is returned <b>stopped</b>: the caller owns its life and
     /// decides when to sample.
     /// </summary>
     public static IExportMonitor Create(ExportMonitorContext context)

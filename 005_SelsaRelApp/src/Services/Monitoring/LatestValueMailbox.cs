@@ -6,7 +6,7 @@
 namespace SelsaRel.App.Services.Monitoring;
 
 /// <summary>
-/// A one-slot mailbox whose consumer always takes the latest value and never sees a backlog. Update #6.7: used so
+/// A one-slot mailbox whose consumer always takes the latest value and never sees a backlog. Used so
 /// a slow UI marshal cannot stack up behind one sample per second. This is the ExportService prepared/error
 /// mailbox shape, generalised.
 /// </summary>

@@ -11,13 +11,13 @@ namespace SelsaRel.App.Services.Monitoring;
 /// <summary>The processor monitor's wording, kept out of the panel's code-behind so it is testable and one place says it.</summary>
 public static class MonitorText
 {
-    /// <summary>The tooltip that explains what the figure means, and why it is not Task Manager's (#5.5).</summary>
+    /// <summary>The tooltip that explains what the figure means, and why it is not Task Manager's.</summary>
     public const string CpuFigureToolTip =
         "Time busy: the share of each second a logical processor spent running something, " +
         "as Resource Monitor shows it. Task Manager shows \"utility\", which is scaled by the " +
         "processor's clock speed, so its numbers can differ.";
 
-    /// <summary>The note that tells a reader an idle sibling hyper-thread is not a bug (#5.4).</summary>
+    /// <summary>The note that tells a reader an idle sibling hyper-thread is not a bug.</summary>
     public const string SmtNote =
         "One worker per physical core: each core's second thread stays mostly idle by design.";
 
@@ -26,7 +26,7 @@ public static class MonitorText
 
     /// <summary>
     /// The notes that apply to the sample's layout, read from the <b>latest sample</b>: the monitor can degrade
-    /// mid-export and the tab's first layout line must not keep naming processors it stopped reading (#9.5).
+    /// mid-export and the tab's first layout line must not keep naming processors it stopped reading.
     /// </summary>
     public static IReadOnlyList<string> LayoutNotes(MonitorSample sample)
     {
