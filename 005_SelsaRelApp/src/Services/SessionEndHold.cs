@@ -50,10 +50,9 @@ internal static class SessionEndHold
         // Drops any earlier timer and reason, so repeated calls do not stack holds.
         Release();
 
-        var shut = NativeMethods.ShutdownBlockReasonCreate(
+        if (!NativeMethods.ShutdownBlockReasonCreate(
             handle,
-            "Unsaved changes in " + viewModel.ProjectName);
-        if (!shut)
+            "Unsaved changes in " + viewModel.ProjectName))
         {
             AppLog.Warn(
                 "The reason for holding up the end of the Windows session couldn't be set " +
