@@ -5,7 +5,7 @@
 namespace SelsaRel.App.Dialogs;
 
 /// <summary>
-/// A page whose continuous-OCR attempt failed persistently (P8): the technical detail the I34 dialog's on-hover
+/// A page whose continuous-OCR attempt failed persistently: the technical detail the dialog's on-hover
 /// surface reveals. It carries no user-visible text content, hence no <c>DataType.Text</c> annotation at the seam.
 /// </summary>
 public sealed record OcrFailurePage(string PageId, int PageIndex, string Detail)
