@@ -2135,7 +2135,7 @@ public sealed partial class ExportViewModel : ObservableObject
     /// The CPU strip's bounded history, created with a bound of 60 and cleared when each run
     /// starts.
     /// </summary>
-    private readonly ProcessorHistory _cpuHistory = new(60);
+    private readonly ProcessorHistory _cpuHistory = new(ProcessorHistory.DefaultCapacity);
 
     public ObservableCollection<ExportWorkerRow> WorkerRows { get; } = new();
 

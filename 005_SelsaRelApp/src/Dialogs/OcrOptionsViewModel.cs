@@ -88,7 +88,7 @@ public sealed class OcrOptionsViewModel : ObservableObject
         // configured count so that count stays selectable, and is capped at 64. With recommended 8
         // and configured 20, max(16,8)=16, max(16,20)=20 and min(20,64)=20. With recommended 96 it
         // is capped at 64.
-        var max = Math.Min(Math.Max(Math.Max(16, recommended), _workerProcesses), 64);
+        var max = Math.Min(Math.Max(Math.Max(16, recommended), _workerProcesses), WorkerPoolService.MaxWorkerProcesses);
         WorkerChoices = Choices.WorkerCounts(recommended, max);
         // Runs last because the hint texts read the worker count and effort fields set above.
         Refresh();
@@ -279,7 +279,7 @@ public sealed class OcrOptionsViewModel : ObservableObject
         set
         {
             // Same 64 cap as the choice list built in the constructor.
-            if (!SetProperty(ref _workerProcesses, Math.Clamp(value, 0, 64)))
+            if (!SetProperty(ref _workerProcesses, Math.Clamp(value, 0, WorkerPoolService.MaxWorkerProcesses)))
             {
                 return;
             }

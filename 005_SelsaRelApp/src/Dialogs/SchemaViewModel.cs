@@ -103,13 +103,13 @@ public sealed class SchemaViewModel : ObservableObject
         get => Model.StartNumber;
         // Out-of-range input is clamped rather than rejected: -5 is stored as 0, and anything
         // above 999999999999999 is stored as that value.
-        set => Set(Model.StartNumber, Math.Clamp(value, 0, 999999999999999), (m, v) => m.StartNumber = v);
+        set => Set(Model.StartNumber, Math.Clamp(value, 0, NumberingSchema.MaxStartNumber), (m, v) => m.StartNumber = v);
     }
     /// <summary>
     /// Clamped to 0..18. Summary pads StartNumber to this width with zeros, so start 42 with
     /// padding 6 reads 000042.
     /// </summary>
-    public int Padding { get => Model.Padding; set => Set(Model.Padding, Math.Clamp(value, 0, 18), (m, v) => m.Padding = v); }
+    public int Padding { get => Model.Padding; set => Set(Model.Padding, Math.Clamp(value, 0, NumberingSchema.MaxPadding), (m, v) => m.Padding = v); }
     public string Suffix { get => Model.Suffix; set => Set(Model.Suffix, value ?? "", (m, v) => m.Suffix = v); }
     public bool IncludePageSuffix
     {
