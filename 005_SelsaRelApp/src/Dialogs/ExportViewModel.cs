@@ -1311,13 +1311,13 @@ public sealed partial class ExportViewModel : ObservableObject
         var workers = _workers?.DescribeExportWorkers(engine.Workers) ?? WorkerPoolService.DescribeWorkers(engine.Workers);
         // The efficiency-core count is passed only for a hybrid processor topology, otherwise
         // zero.
-        var batterySaver = _workers?.Topology?.IsHybrid == true ? _workers.Topology.EfficiencyCores : 0;
+        var efficiencyCores = _workers?.Topology?.IsHybrid == true ? _workers.Topology.EfficiencyCores : 0;
         return ExportModeText.ProcessingRow(
             IsBackground,
             workers,
             engine.Workers,
             _workers?.BackgroundExportLimitFor(engine.Workers),
-            batterySaver);
+            efficiencyCores);
     }
 
     private void OnModeChanged(bool switchedWhileRunning)
@@ -1467,7 +1467,7 @@ public sealed partial class ExportViewModel : ObservableObject
 
         // _tick is read before it is incremented, so ticks 0, 4, 8 and so on are slow, starting
         // with a run's first tick.
-        var first = _tick++ % SlowTickEvery == 0;
+        var slowTick = _tick++ % SlowTickEvery == 0;
         var now = _stopwatch.Elapsed;
         // One snapshot per tick is shared by the ETA, the card, the events and the overall
         // progress, so they all agree.
@@ -1475,7 +1475,7 @@ public sealed partial class ExportViewModel : ObservableObject
         _lastSnapshot = snapshot;
         _stats = _workers?.PoolStats;
         _activity = _workers?.GetActivity() ?? Array.Empty<WorkerActivity>();
-        if (first && _workers is { } pool)
+        if (slowTick && _workers is { } pool)
         {
             // Job timings depend on the pace, so they are fetched for the current mode.
             _timings = EtaJobTimings.From(pool.GetJobTimings, IsBackground);
@@ -1505,7 +1505,7 @@ public sealed partial class ExportViewModel : ObservableObject
         }
 
         // One tick in SlowTickEvery does the slower bookkeeping.
-        if (!first)
+        if (!slowTick)
         {
             return;
         }

@@ -92,7 +92,7 @@ public partial class ExportWindow : Window
     private Size _sizeAtMoveStart;
 
     // The window's height and top before the details grew it, plus where it stood after growing.
-    private (double Height, double Top, double Left, double Top0)? _beforeDetails;
+    private (double Height, double Top, double Left, double GrownTop)? _beforeDetails;
 
     public ExportWindow(
         SelsaRel.Core.Editing.ProjectSession session,
@@ -461,7 +461,7 @@ public partial class ExportWindow : Window
         // Each pass tries once; only the last pass's failure is logged and reported.
         for (int attempt = 1; attempt <= ClipboardAttempts; attempt++)
         {
-            int then = 0;
+            int retry = 0;
             try
             {
                 // copy: true asks for the text to stay on the clipboard after the app has exited.
@@ -472,7 +472,7 @@ public partial class ExportWindow : Window
             {
                 // Marks that this attempt lost and another follows; the last attempt falls through
                 // to the next catch instead.
-                then = 1;
+                retry = 1;
             }
             catch (System.Runtime.InteropServices.ExternalException ex)
             {
@@ -482,7 +482,7 @@ public partial class ExportWindow : Window
 
             // Example: five failures wait after attempts 1 to 4, then attempt 5 logs and returns
             // false.
-            if (then == 1) await Task.Delay(ClipboardRetryDelay);
+            if (retry == 1) await Task.Delay(ClipboardRetryDelay);
         }
 
         // Reached only if ClipboardAttempts were below 1, since every pass either returns or
