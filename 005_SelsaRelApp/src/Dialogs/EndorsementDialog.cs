@@ -139,7 +139,7 @@ public static class ExportComputer
         string product = key.GetValue("ProductName") as string ?? "Windows";
         string build = key.GetValue("CurrentBuild") as string ?? v.Build.ToString(CultureInfo.InvariantCulture);
         // ProductName is left at "Windows 10" on Windows 11; the build number is what's authoritative.
-        if (int.TryParse(build, NumberStyles.Integer, CultureInfo.InvariantCulture, out int building) && building >= 22000)
+        if (int.TryParse(build, NumberStyles.Integer, CultureInfo.InvariantCulture, out int buildNumber) && buildNumber >= 22000)
             product = product.Replace("Windows 10", "Windows 11", StringComparison.Ordinal);
         // DisplayVersion is preferred and ReleaseId is the fallback; with neither, the release
         // part is dropped from the result.

@@ -1191,9 +1191,9 @@ public sealed class ProductionSettingsViewModel : ObservableObject
             }
         }
         // A schema that isn't primary doesn't take the stamp.
-        var notPrimary = !schema.IsPrimary &&
+        var dropStamp = !schema.IsPrimary &&
             preset is NumberingPreset.BegDoc or NumberingPreset.BateStampEachPage or NumberingPreset.FamilyCaldaBex;
-        if (notPrimary)
+        if (dropStamp)
         {
             schema.StampEnabled = false;
             if (preset == NumberingPreset.FamilyCaldaBex && schema.Name.StartsWith("Schema", StringComparison.Ordinal))
