@@ -211,8 +211,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>Sets a custom zoom (the percentage box and the slider) and pins <see cref="SelsaRel.Core.Persistence.ZoomMode.Custom"/>.</summary>
     public void SetCustomZoom(double zoom)
     {
-        // The zoom is held between MinZoom and 8.0: a request of 12 becomes 8.0.
-        CustomZoom = Math.Clamp(zoom, MinZoom, 8.0);
+        // The zoom is held between MinZoom and MaxZoom: a request of 12 becomes 8.0.
+        CustomZoom = Math.Clamp(zoom, MinZoom, MaxZoom);
         ZoomMode = ZoomMode.Custom;
     }
 

@@ -116,9 +116,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         DocumentsTabStatus = "";
         PagesTabStatus = "";
         FamiliesText = "";
-        // NaN or infinity falls back to 1 before clamping to the range MinZoom to 8. For example,
+        // NaN or infinity falls back to 1 before clamping to the range MinZoom to MaxZoom. For example,
         // a saved 12 becomes 8.
-        CustomZoom = Math.Clamp(double.IsFinite(settings.CustomZoom) ? settings.CustomZoom : 1, MinZoom, 8);
+        CustomZoom = Math.Clamp(double.IsFinite(settings.CustomZoom) ? settings.CustomZoom : 1, MinZoom, MaxZoom);
         ZoomMode = settings.Zoom;
         ShowThumbnails = settings.ShowThumbnails;
         ShowSettingsBar = settings.ShowSettingsBar;

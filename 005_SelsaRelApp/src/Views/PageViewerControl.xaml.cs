@@ -794,8 +794,8 @@ public partial class PageViewerControl : UserControl
     {
         switch (command)
         {
-            case CommandId.ZoomIn: ZoomBy(1.25); break;
-            case CommandId.ZoomOut: ZoomBy(1 / 1.25); break;
+            case CommandId.ZoomIn: ZoomBy(MainViewModel.ZoomStep); break;
+            case CommandId.ZoomOut: ZoomBy(1 / MainViewModel.ZoomStep); break;
             case CommandId.ScrollDown: ScrollPage(1); break;
             case CommandId.ScrollUp: ScrollPage(-1); break;
         }
@@ -924,8 +924,8 @@ public partial class PageViewerControl : UserControl
             e.Handled = true;
             _zoomWheelDelta += e.Delta;
 
-            while (_zoomWheelDelta >= WheelNotch) { _zoomWheelDelta -= WheelNotch; ZoomBy(1.25); }
-            while (_zoomWheelDelta <= -WheelNotch) { _zoomWheelDelta += WheelNotch; ZoomBy(1 / 1.25); }
+            while (_zoomWheelDelta >= WheelNotch) { _zoomWheelDelta -= WheelNotch; ZoomBy(MainViewModel.ZoomStep); }
+            while (_zoomWheelDelta <= -WheelNotch) { _zoomWheelDelta += WheelNotch; ZoomBy(1 / MainViewModel.ZoomStep); }
 
             return;
         }
