@@ -121,10 +121,10 @@ public sealed class KeyboardMapViewModel : ObservableObject, IDisposable
         RightColumnWidth = compact ? 200 : 300;
         // The left block is 7.25 units wide and 4 high, and the right block 3 by 6, each less one
         // gap. With a unit of 40 and a gap of 4, the left block is 286 by 156.
-        LeftWidth = 7.25 * _unit - _gap;
-        LeftHeight = 4 * _unit - _gap;
-        RightWidth = 3 * _unit - _gap;
-        RightHeight = 6 * _unit - _gap;
+        LeftWidth = KeyboardLayout.LeftHandWidth * _unit - _gap;
+        LeftHeight = KeyboardLayout.LeftHandHeight * _unit - _gap;
+        RightWidth = KeyboardLayout.RightHandWidth * _unit - _gap;
+        RightHeight = KeyboardLayout.RightHandHeight * _unit - _gap;
         // Rebuild runs before subscribing, so the lists are filled before any change event can
         // arrive.
         Rebuild();
