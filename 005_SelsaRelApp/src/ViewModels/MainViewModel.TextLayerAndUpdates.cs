@@ -284,7 +284,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // subscriptions.
         DetachUpdates();
         Updates = updates;
-        ((INotifyPropertyChanged)updates).PropertyChanged += OnUpdatesPropertyChanged;
+        updates.PropertyChanged += OnUpdatesPropertyChanged;
         updates.Notice += OnUpdateNotice;
 
         // Updates and the checkbox are announced after the swap so that bindings read the new
@@ -616,7 +616,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private void DetachUpdates()
     {
-        ((INotifyPropertyChanged)Updates).PropertyChanged -= OnUpdatesPropertyChanged;
+        Updates.PropertyChanged -= OnUpdatesPropertyChanged;
         Updates.Notice -= OnUpdateNotice;
     }
 
