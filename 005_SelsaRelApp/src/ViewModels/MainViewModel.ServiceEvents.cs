@@ -270,7 +270,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
   private string DescribeBackgroundOcr(BackgroundOcrProgress progress)
   {
-    var configured = Workers.EffectiveBackgroundOcrEffort;
+    var effective = Workers.EffectiveBackgroundOcrEffort;
     // A limit of 1 reads as one worker and a larger limit as "up to" that many. A limit of zero or
     // less falls back to "idle workers".
     var scale = Workers.BackgroundWorkerLimit is > 0 and var limit
@@ -278,12 +278,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
       : "idle workers";
 
     var detail = new StringBuilder();
-    detail.Append("Background OCR (").Append(configured).Append("): while you work, ")
+    detail.Append("Background OCR (").Append(effective).Append("): while you work, ")
       .Append(scale).Append(" recognise the pages the export will OCR, so the export mostly ")
       .AppendLine("reads finished text from the OCR cache. They run at idle priority in "
         + "Windows' Efficiency mode, so anything you do comes first.");
     // The battery line appears only when the chosen effort is above the effective one.
-    if (Workers.IsOnBattery && Workers.BackgroundOcrEffort > configured)
+    if (Workers.IsOnBattery && Workers.BackgroundOcrEffort > effective)
       detail.Append("On battery power it runs at Low; ").Append(Workers.BackgroundOcrEffort)
         .AppendLine(" resumes when the PC is plugged in.");
     detail.AppendLine();

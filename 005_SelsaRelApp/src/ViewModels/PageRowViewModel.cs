@@ -64,10 +64,10 @@ public sealed class PageRowViewModel : ObservableObject, IRealizable
             // ordinal is 10 and this page's ordinal is 12, then 12 - 10 + 1 = 3 and the text is
             // "p. " plus Number(3).
             var position = index.ProductionOrdinal(PageIndex) - index.Documents[documentIndex].FirstProductionOrdinal + 1;
-            var file = "p. " + SessionContext.Number(position);
+            var pagePart = "p. " + SessionContext.Number(position);
             var name = _context.NameOf(documentIndex)?.Name;
             // A null or empty name leaves only the page part.
-            return string.IsNullOrEmpty(name) ? file : name + " " + file;
+            return string.IsNullOrEmpty(name) ? pagePart : name + " " + pagePart;
         }
     }
 

@@ -515,20 +515,20 @@ public sealed partial class SettingsBarViewModel : ObservableObject
     {
         // The wording for standalone documents depends only on BlankAttachRangeForStandalone. The
         // short note goes on the pill text and the full sentence ends every tooltip.
-        string before = schema.BlankAttachRangeForStandalone
+        string standaloneSentence = schema.BlankAttachRangeForStandalone
             ? " BEGATTACH/ENDATTACH are left blank for documents without attachments."
             : " Documents without attachments get their own range as BEGATTACH/ENDATTACH.";
-        string after = schema.BlankAttachRangeForStandalone ? " · blank for standalone" : "";
+        string standaloneNote = schema.BlankAttachRangeForStandalone ? " · blank for standalone" : "";
         switch (schema.Level)
         {
             case NumberingLevel.Family:
             {
                 string attachmentStyle = schema.AttachmentSeparator + Pad(1, schema.AttachmentPadding);
                 return (
-                    "Attachments: parent + " + attachmentStyle + after,
+                    "Attachments: parent + " + attachmentStyle + standaloneNote,
                     $"an attachment's id is its parent's plus {attachmentStyle}, {schema.AttachmentSeparator}{Pad(2, schema.AttachmentPadding)}…; "
                         + "BEGATTACH–ENDATTACH span the family, and PARENTID/ATTACHIDS link parent and attachments."
-                        + before);
+                        + standaloneSentence);
             }
 
             case NumberingLevel.SourceName:
@@ -537,17 +537,17 @@ public sealed partial class SettingsBarViewModel : ObservableObject
                 {
                     string nameStyle = schema.NameSeparator + Pad(1, schema.NamePadding);
                     return (
-                        "Attachments: parent + " + nameStyle + after,
-                        "an attachment is named after its parent plus " + nameStyle + "; BEGATTACH–ENDATTACH span the family." + before);
+                        "Attachments: parent + " + nameStyle + standaloneNote,
+                        "an attachment is named after its parent plus " + nameStyle + "; BEGATTACH–ENDATTACH span the family." + standaloneSentence);
                 }
 
                 return (
-                    "Attachments: in sequence" + after,
-                    "attachments are named in their PDF's sequence like any other document; BEGATTACH–ENDATTACH span the family." + before);
+                    "Attachments: in sequence" + standaloneNote,
+                    "attachments are named in their PDF's sequence like any other document; BEGATTACH–ENDATTACH span the family." + standaloneSentence);
             }
 
             default:
-                return ("BEGATTACH range" + after, "BEGATTACH–ENDATTACH span each family (parent and attachments), and PARENTID/ATTACHIDS link them." + before);
+                return ("BEGATTACH range" + standaloneNote, "BEGATTACH–ENDATTACH span each family (parent and attachments), and PARENTID/ATTACHIDS link them." + standaloneSentence);
         }
     }
 

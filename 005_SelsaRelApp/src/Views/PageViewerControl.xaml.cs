@@ -431,7 +431,7 @@ public partial class PageViewerControl : UserControl
         }
 
         var dpi = VisualTreeHelper.GetDpi(this);
-        double cssWidth, cssHeight;
+        double pixelWidth, pixelHeight;
 
         switch (_viewModel.ZoomMode)
         {
@@ -441,8 +441,8 @@ public partial class PageViewerControl : UserControl
                 // capped at four times the width and at MaxPixels in total. Example: width 800 at
                 // scale 1.5 gives 1200, and the height is min(4800, 40,000,000 / 1200 ≈ 33,333) =
                 // 4800.
-                cssWidth = Math.Floor(viewport.Width * dpi.DpiScaleX);
-                cssHeight = Math.Floor(Math.Min(cssWidth * 4, MaxPixels / Math.Max(1, cssWidth)));
+                pixelWidth = Math.Floor(viewport.Width * dpi.DpiScaleX);
+                pixelHeight = Math.Floor(Math.Min(pixelWidth * 4, MaxPixels / Math.Max(1, pixelWidth)));
                 break;
             }
             case ZoomMode.Custom:
@@ -459,41 +459,41 @@ public partial class PageViewerControl : UserControl
                 var size = new Size((rotated ? pageSize.Height : pageSize.Width) * scale, (rotated ? pageSize.Width : pageSize.Height) * scale);
                 desiredSize = size;
 
-                cssWidth = size.Width * dpi.DpiScaleX;
-                cssHeight = size.Height * dpi.DpiScaleY;
+                pixelWidth = size.Width * dpi.DpiScaleX;
+                pixelHeight = size.Height * dpi.DpiScaleY;
 
                 // If the area exceeds MaxPixels both sides are scaled by the same root, keeping
                 // the aspect ratio. Example: 16,000 × 10,000 = 160,000,000 pixels gives adjust =
                 // sqrt(0.25) = 0.5, so the request is 8,000 × 5,000.
-                double adjust = Math.Sqrt(MaxPixels / (cssWidth * cssHeight));
+                double adjust = Math.Sqrt(MaxPixels / (pixelWidth * pixelHeight));
 
                 if (adjust < 1)
                 {
-                    cssWidth *= adjust;
-                    cssHeight *= adjust;
+                    pixelWidth *= adjust;
+                    pixelHeight *= adjust;
                 }
 
-                cssWidth = Math.Ceiling(cssWidth);
-                cssHeight = Math.Ceiling(cssHeight);
+                pixelWidth = Math.Ceiling(pixelWidth);
+                pixelHeight = Math.Ceiling(pixelHeight);
                 break;
             }
             default:
             {
                 // FitPage and any other mode render to the viewport box in physical pixels.
-                cssWidth = Math.Floor(viewport.Width * dpi.DpiScaleX);
-                cssHeight = Math.Floor(viewport.Height * dpi.DpiScaleY);
+                pixelWidth = Math.Floor(viewport.Width * dpi.DpiScaleX);
+                pixelHeight = Math.Floor(viewport.Height * dpi.DpiScaleY);
                 break;
             }
         }
 
-        if (cssWidth < 1 || cssHeight < 1)
+        if (pixelWidth < 1 || pixelHeight < 1)
         {
             return false;
         }
 
         // Equal inputs give equal requests, which the == comparisons in Refresh and the duplicate
         // check in Prefetch rely on.
-        request = new RenderRequest(record.SourceId, record.SourcePageIndex, record.QuarterTurns, (int)cssWidth, (int)cssHeight, RenderQuality.Full);
+        request = new RenderRequest(record.SourceId, record.SourcePageIndex, record.QuarterTurns, (int)pixelWidth, (int)pixelHeight, RenderQuality.Full);
         return true;
     }
 
