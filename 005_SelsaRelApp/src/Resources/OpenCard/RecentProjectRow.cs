@@ -23,7 +23,7 @@ public sealed class RecentProjectRow
     public RecentProjectRow(string path, IRelayCommand open)
     {
         _path = path;
-        LocateImageDirectoryCommand = open;
+        OpenProjectCommand = open;
         _summary = new Lazy<ProjectSummary?>(ReadSummary);
     }
 
@@ -31,13 +31,13 @@ public sealed class RecentProjectRow
     public string FileName => Path.GetFileName(_path);
 
     /// <summary>The folder the project lives in, shown as the card's clickable pill.</summary>
-    public string ImageDirectory => Path.GetDirectoryName(_path) ?? "";
+    public string ProjectFolder => Path.GetDirectoryName(_path) ?? "";
 
     /// <summary>The full path, as the pill's help text.</summary>
-    public string ImageDirectoryTooltip => _path;
+    public string ProjectPath => _path;
 
     /// <summary>What the pill runs: opens the project.</summary>
-    public IRelayCommand LocateImageDirectoryCommand { get; }
+    public IRelayCommand OpenProjectCommand { get; }
 
     /// <summary>The reviewed pages of all pages, such as "45 of 120 pages reviewed"; empty without pages or a readable file.</summary>
     public string PageProgress => _summary.Value is { PageCount: > 0 } summary
